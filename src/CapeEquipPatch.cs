@@ -257,6 +257,7 @@ namespace CyviLio
         }
     }
 
+#if false // repeated in another built file (see README)
     [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.EquipItem))]
     internal static class EquipmentArmorEquipPatch
     {
@@ -743,6 +744,7 @@ namespace CyviLio
             ExtraUtilityController.UnequipAll(player);
         }
     }
+#endif
 
     [HarmonyPatch(typeof(Player), nameof(Player.UnequipDeathDropItems))]
     internal static class PlayerUnequipDeathDropPatch
@@ -785,6 +787,7 @@ namespace CyviLio
         }
     }
 
+#if false // repeated in another built file (see README)
     [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.UpdateEquipment))]
     internal static class ExtraUtilityDurabilityPatch
     {
@@ -856,4 +859,5 @@ namespace CyviLio
             }
         }
     }
+#endif
 }

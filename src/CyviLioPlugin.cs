@@ -9,6 +9,7 @@ using UnityEngine;
 namespace CyviLio
 {
     [BepInPlugin("com.brinolix.equipmentslots", "Brinolix's Equipment Slots", "1.0.5")]
+    [BepInDependency(LanmelinWaistAppearanceConfigPlugin.PluginGUID)]
     public sealed class CyviLioPlugin : BaseUnityPlugin
     {
         public const string PluginGUID = "com.brinolix.equipmentslots";

@@ -8,7 +8,9 @@ using UnityEngine;
 
 namespace CyviLio
 {
+#if false // repeated in another built file (see README)
     internal enum LanmelinAppearanceSlot { Helmet, Chest, Legs, Cape, Other }
+#endif
 
     internal static class LanmelinAppearanceController
     {
@@ -590,7 +592,7 @@ namespace CyviLio
             if (item == null || item.m_shared == null) return false;
             if (slot == LanmelinAppearanceSlot.Cape) return ItemUtility.IsCape(item);
             EquipmentSlotsGridUI.EquipmentKind kind = EquipmentSlotsGridUI.GetEquipmentKind(item);
-            if (slot == LanmelinAppearanceSlot.Helmet) return kind == EquipmentSlotsGridUI.EquipmentKind.Helmet;
+            if (slot == LanmelinAppearanceSlot.Head) return kind == EquipmentSlotsGridUI.EquipmentKind.Helmet;
             if (slot == LanmelinAppearanceSlot.Chest) return kind == EquipmentSlotsGridUI.EquipmentKind.Chest;
             if (slot == LanmelinAppearanceSlot.Legs) return kind == EquipmentSlotsGridUI.EquipmentKind.Legs;
             return slot == LanmelinAppearanceSlot.Other && IsOtherAppearanceVisual(item);

@@ -121,6 +121,22 @@ namespace CyviLio
     internal static class EquipmentSlotsMouseSlotMovePatch
     {
         private static readonly MethodInfo SetupDragItemMethod = AccessTools.Method(typeof(InventoryGui), "SetupDragItem");
+        private static readonly FieldInfo DragItemField = AccessTools.Field(typeof(InventoryGui), "m_dragItem");
+
+        /// <summary>
+        /// True while the native drag holds an equipped utility of a custom utility slot: the drag's
+        /// UnequipItem call is then part of the move, not an explicit unequip.
+        /// </summary>
+        internal static bool ShouldPreserveEquippedUtilityDrag(Humanoid humanoid, ItemDrop.ItemData item)
+        {
+            InventoryGui gui = InventoryGui.instance;
+            if (humanoid == null || item == null || gui == null || humanoid != Player.m_localPlayer || DragItemField == null)
+            {
+                return false;
+            }
+
+            return item.m_equipped && ItemUtility.GetUtilitySlot(item) >= 0 && ReferenceEquals(DragItemField.GetValue(gui), item);
+        }
 
         /// <summary>
         /// Clears native drag state when we handle quick transfer or wheel capture without running vanilla OnSelectedItem.
@@ -740,7 +756,7 @@ namespace CyviLio
                 (item.m_shared.m_food > 0f || item.m_shared.m_foodStamina > 0f || item.m_shared.m_foodEitr > 0f);
             bool ammo = QuickSlotState.IsAmmo(item);
             bool cape = ItemUtility.IsCape(item);
-            bool equipment = EquipmentSlotsGridUI.GetEquipmentKind(item) != EquipmentKind.None;
+            bool equipment = EquipmentSlotsGridUI.GetEquipmentKind(item) != EquipmentSlotsGridUI.EquipmentKind.None;
             bool misc = ItemUtility.IsMiscOrManual(item);
             bool special = ItemUtility.IsSpecial(item);
             bool coin = ItemUtility.IsCoin(item);

@@ -1,5 +1,6 @@
 namespace CyviLio;
 
+#if false // repeated in another built file (see README)
 internal enum LanmelinOverlayDragOwner
 {
   None,
@@ -9,6 +10,7 @@ internal enum LanmelinOverlayDragOwner
   MagicBarShadow,
   EquipmentContainer
 }
+#endif
 
 internal static class LanmelinOverlayPanelDragCapture
 {

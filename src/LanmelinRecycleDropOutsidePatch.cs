@@ -8,19 +8,19 @@ namespace CyviLio
     [HarmonyPatch(typeof(InventoryGui), "OnDropOutside")]
     static class LanmelinRecycleDropOutsidePatch
     {
-        static void Prefix(InventoryGui __instance, ref bool __runOriginal)
+        static bool Prefix(InventoryGui __instance, bool __runOriginal)
         {
-            if (!__runOriginal || __instance == null || Player.m_localPlayer == null) return;
+            if (!__runOriginal || __instance == null || Player.m_localPlayer == null) return true;
             if (LanmelinRecycleUI.TryAcceptOutsideDrop(__instance))
             {
-                __runOriginal = false;
-                return;
+                return false;
             }
             if (LanmelinAppearanceUI.IsMouseOverPanel())
             {
                 try { AccessTools.Method(typeof(InventoryGui), "SetupDragItem")?.Invoke(__instance, new object[] { null, null, 1 }); } catch { }
-                __runOriginal = false;
+                return false;
             }
+            return true;
         }
     }
 

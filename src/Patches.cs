@@ -223,7 +223,7 @@ namespace CyviLio
             // The refresh covers only the quick bar, based on the decision recorded in the prefix
             // before the drop changed any slot state.
             if (__state.ShouldRefreshUtility)
-                LanmelinOtherUtilityVisuals.RequestLiveRefresh(player, refreshQuickBarOnly: true);
+                LanmelinOtherUtilityVisuals.RequestLiveRefresh(player, forceUtilityVisualRefresh: false);
 
             // Read before the early exit below because both branches after it compare
             // fromInventory with this value.
@@ -396,7 +396,7 @@ namespace CyviLio
                     // The equipped flag is cleared only when the item is neither a utility nor a
                     // custom-slot equipment kind. Those two kinds keep their flag because their
                     // slot state owns it.
-                    if (!ItemUtility.IsUtility(item) && EquipmentSlotsGridUI.GetEquipmentKind(item) == EquipmentSlotKind.None)
+                    if (!ItemUtility.IsUtility(item) && EquipmentSlotsGridUI.GetEquipmentKind(item) == EquipmentSlotsGridUI.EquipmentKind.None)
                         item.m_equipped = false;
                 }
 
@@ -633,7 +633,7 @@ namespace CyviLio
                 // nothing.
                 if (player != null && inv != null && pending != null && inv.ContainsItem(pending))
                 {
-                    if (EquipmentSlotsGridUI.GetEquipmentKind(pending) != EquipmentSlotKind.None && EquipmentSlotsGridUI.GetMarkedSlotIndexForMouse(player, pending) < 0)
+                    if (EquipmentSlotsGridUI.GetEquipmentKind(pending) != EquipmentSlotsGridUI.EquipmentKind.None && EquipmentSlotsGridUI.GetMarkedSlotIndexForMouse(player, pending) < 0)
                         EquipmentSlotsGridUI.AdoptPickedUpEquipment(player, pending);
                     else if (ItemUtility.IsUtility(pending) && ItemUtility.GetUtilitySlot(pending) < 0)
                         EquipmentSlotsGridUI.AdoptPickedUpUtility(player, pending);
@@ -736,7 +736,7 @@ namespace CyviLio
             if (player == null || __instance == null || item == null ||
                 __instance != PlayerInventoryAccess.Get(player) ||
                 !WorldPickupUtilityState.IsPending(item) ||
-                EquipmentSlotsGridUI.GetEquipmentKind(item) == EquipmentSlotKind.None)
+                EquipmentSlotsGridUI.GetEquipmentKind(item) == EquipmentSlotsGridUI.EquipmentKind.None)
                 return true;
 
             if (___m_inventory == null)
@@ -821,7 +821,7 @@ namespace CyviLio
             if (ItemUtility.IsUtility(item) && EquipmentSlotsGridUI.AdoptPickedUpUtility(player, item))
                 return;
 
-            if (EquipmentSlotsGridUI.GetEquipmentKind(item) != EquipmentSlotKind.None && EquipmentSlotsGridUI.AdoptPickedUpEquipment(player, item))
+            if (EquipmentSlotsGridUI.GetEquipmentKind(item) != EquipmentSlotsGridUI.EquipmentKind.None && EquipmentSlotsGridUI.AdoptPickedUpEquipment(player, item))
                 return;
 
             // Capes are adopted only when the cape quick-transfer guard has not suppressed them.

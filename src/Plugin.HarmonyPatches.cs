@@ -109,7 +109,7 @@ namespace CyviLio
                         var selectedField = AccessTools.Field(typeof(HotkeyBar), "m_selected");
                         if (selectedField != null)
                         {
-                            selectedField.SetValue(__instance, LanmelinQuickBarUI.GetNativeSelectedIndexForRender(player ?? Player.m_localPlayer, padAmmoBarMode));
+                            selectedField.SetValue(__instance, LanmelinQuickBarUI.GetNativeSelectedIndexForRender(player ?? Player.m_localPlayer, padAmmoBarMode ? 1 : 0));
                         }
                     }
                     catch { }
