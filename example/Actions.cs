@@ -1,0 +1,190 @@
+// The player's actions the start takes, and the `show` printout of what the screen holds.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+
+namespace CyviLio.Example
+{
+    public sealed class Actions
+    {
+        private readonly World world;
+        private readonly TextWriter output;
+        private bool quit;
+
+        public Actions(World world, TextWriter output)
+        {
+            this.world = world;
+            this.output = output;
+        }
+
+        // Runs one action line; false once the player quit.
+        public bool Run(string line)
+        {
+            if (quit) return false;
+            string[] words = (line ?? "").Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0 || words[0].StartsWith("#")) return true;
+            string arg = words.Length > 1 ? words[1] : null;
+            int count = words.Length > 2 && int.TryParse(words[2], out int n) ? n : 1;
+            switch (words[0].ToLowerInvariant())
+            {
+                case "frames":
+                    Frames(arg != null && int.TryParse(arg, out int frames) ? frames : 1);
+                    break;
+                case "key":
+                    Input.SetKey(Key(arg), true);
+                    Frames(1);
+                    Input.SetKey(Key(arg), false);
+                    Frames(1);
+                    break;
+                case "hold":
+                    Input.SetKey(Key(arg), true);
+                    Frames(1);
+                    break;
+                case "release":
+                    Input.SetKey(Key(arg), false);
+                    Frames(1);
+                    break;
+                case "button":
+                    Button(arg);
+                    break;
+                case "give":
+                    Give(arg, count);
+                    break;
+                case "open":
+                    if (!InventoryGui.IsVisible()) Button("Inventory");
+                    break;
+                case "close":
+                    if (InventoryGui.IsVisible()) Button("Inventory");
+                    break;
+                case "show":
+                    Show();
+                    break;
+                case "quit":
+                    quit = true;
+                    if (Game.instance != null) Game.instance.Shutdown();
+                    UnityEngine.Object.DestroyImmediate(world.Loader);
+                    return false;
+                default:
+                    output.WriteLine("unknown action: " + line.Trim());
+                    break;
+            }
+            return true;
+        }
+
+        public static void Frames(int count)
+        {
+            for (int i = 0; i < count; i++) EngineLoop.RunFrame();
+        }
+
+        private static KeyCode Key(string name)
+        {
+            return Enum.TryParse(name, true, out KeyCode key) ? key : KeyCode.None;
+        }
+
+        // A named game button (as the game's input maps keys and pad buttons) pressed for one frame.
+        private static void Button(string name)
+        {
+            ZInput.SetButton(name, true);
+            Frames(1);
+            ZInput.SetButton(name, false);
+            Frames(1);
+        }
+
+        private void Give(string prefab, int amount)
+        {
+            ItemDrop.ItemData item = world.NewItem(prefab, amount);
+            if (item == null)
+            {
+                output.WriteLine("no such item: " + prefab);
+                return;
+            }
+            bool added = world.Player.GetInventory().AddItem(item);
+            output.WriteLine(added ? "given " + prefab + " x" + item.m_stack : "inventory full: " + prefab);
+            Frames(1);
+        }
+
+        private void Show()
+        {
+            Player player = world.Player;
+            Inventory inventory = player.GetInventory();
+            output.WriteLine("inventory " + inventory.GetWidth() + "x" + inventory.GetHeight() + (InventoryGui.IsVisible() ? " (open)" : " (closed)"));
+            foreach (ItemDrop.ItemData item in inventory.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x))
+                output.WriteLine("  " + Describe(item));
+            output.WriteLine("equipped: " + string.Join(", ", inventory.GetAllItems().Where(i => i.m_equipped).Select(i => i.m_shared.m_name)));
+            ShowPanels(inventory);
+            ShowBars();
+            output.WriteLine("messages: " + string.Join(" | ", MessageHud.instance != null ? MessageHud.instance.m_messages.Skip(Math.Max(0, MessageHud.instance.m_messages.Count - 5)) : Enumerable.Empty<string>()));
+        }
+
+        private static string Describe(ItemDrop.ItemData item)
+        {
+            return "(" + item.m_gridPos.x + "," + item.m_gridPos.y + ") " + item.m_shared.m_name + " x" + item.m_stack + (item.m_equipped ? " [equipped]" : "");
+        }
+
+        // Every panel the plug-in built in the inventory screen, with the grid cells it shows.
+        private void ShowPanels(Inventory inventory)
+        {
+            Transform root = world.Gui.m_inventoryRoot;
+            foreach (Transform layout in Children(root).Where(t => t.name.StartsWith("Lanmelin")))
+            {
+                output.WriteLine(layout.name + (layout.gameObject.activeInHierarchy ? "" : " (hidden)"));
+                foreach (Transform panel in Children(layout))
+                {
+                    RectTransform rect = panel as RectTransform;
+                    string where = rect != null ? " at (" + F(rect.anchoredPosition.x) + "," + F(rect.anchoredPosition.y) + ") scale " + F(rect.localScale.x) : "";
+                    output.WriteLine("  " + panel.name + (panel.gameObject.activeSelf ? "" : " (hidden)") + where);
+                    if (rect != null && panel.gameObject.activeInHierarchy && CellsIn(rect, inventory).Any())
+                        output.WriteLine("    slots: " + string.Join(", ", CellsIn(rect, inventory)));
+                }
+            }
+        }
+
+        // The player grid's cells whose centre lies inside the panel on screen, with their items.
+        private IEnumerable<string> CellsIn(RectTransform panel, Inventory inventory)
+        {
+            var corners = new Vector3[4];
+            panel.GetWorldCorners(corners);
+            Transform gridRoot = world.Gui.m_playerGrid.m_gridRoot;
+            int width = inventory.GetWidth();
+            int index = 0;
+            foreach (Transform cell in Children(gridRoot))
+            {
+                int i = index++;
+                if (!cell.gameObject.activeSelf) continue;
+                Vector3 p = cell.position;
+                if (p.x < corners[0].x || p.x > corners[2].x || p.y < corners[0].y || p.y > corners[2].y) continue;
+                ItemDrop.ItemData item = inventory.GetItemAt(i % width, i / width);
+                yield return "(" + (i % width) + "," + (i / width) + ")" + (item != null ? " " + item.m_shared.m_name + " x" + item.m_stack + (item.m_equipped ? " [equipped]" : "") : " -");
+            }
+        }
+
+        // Every quick bar on the HUD with the icons and amounts it shows.
+        private void ShowBars()
+        {
+            foreach (HotkeyBar bar in Resources.FindObjectsOfTypeAll(typeof(HotkeyBar)).Cast<HotkeyBar>().OrderBy(b => b.name))
+            {
+                var shown = Children(bar.transform).Where(e => e.gameObject.activeSelf).Select(e =>
+                {
+                    UnityEngine.UI.Image icon = e.GetComponentsInChildren<UnityEngine.UI.Image>(true).FirstOrDefault(i => i.gameObject.activeSelf && i.sprite != null);
+                    UnityEngine.UI.Text amount = e.GetComponentInChildren<UnityEngine.UI.Text>();
+                    return icon == null ? null : icon.sprite.name + (amount != null && amount.text.Length > 0 ? " " + amount.text : "");
+                }).Where(e => e != null);
+                output.WriteLine("bar " + bar.name + (bar.gameObject.activeInHierarchy ? "" : " (hidden)") + ": " + string.Join(", ", shown));
+            }
+        }
+
+        private static IEnumerable<Transform> Children(Transform t)
+        {
+            for (int i = 0; i < t.childCount; i++) yield return t.GetChild(i);
+        }
+
+        private static string F(float value)
+        {
+            return value.ToString("0.##", CultureInfo.InvariantCulture);
+        }
+    }
+}

@@ -1,0 +1,203 @@
+// The start's scene: the loader's part (config folder, the plug-ins on one GameObject) and the game's
+// part (the local player, the inventory screen, the HUD, the item database), built as the hosts would.
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace CyviLio.Example
+{
+    public sealed class World
+    {
+        public string ConfigPath { get; private set; }
+        public GameObject Loader { get; private set; }
+        public Player Player { get; private set; }
+        public InventoryGui Gui { get; private set; }
+        public Container Chest { get; private set; }
+        public ObjectDB Db { get; private set; }
+
+        // Item prefabs: name, shown name, type, max stack, and for food/drink the food value.
+        private static readonly (string Prefab, string Name, ItemDrop.ItemData.ItemType Type, int Stack, float Food, bool Drink, bool Quest)[] Items =
+        {
+            ("HelmetLeather", "$item_helmet_leather", ItemDrop.ItemData.ItemType.Helmet, 1, 0f, false, false),
+            ("HelmetBronze", "$item_helmet_bronze", ItemDrop.ItemData.ItemType.Helmet, 1, 0f, false, false),
+            ("HelmetIron", "$item_helmet_iron", ItemDrop.ItemData.ItemType.Helmet, 1, 0f, false, false),
+            ("ArmorLeatherChest", "$item_chest_leather", ItemDrop.ItemData.ItemType.Chest, 1, 0f, false, false),
+            ("ArmorBronzeChest", "$item_chest_bronze", ItemDrop.ItemData.ItemType.Chest, 1, 0f, false, false),
+            ("ArmorLeatherLegs", "$item_legs_leather", ItemDrop.ItemData.ItemType.Legs, 1, 0f, false, false),
+            ("ArmorBronzeLegs", "$item_legs_bronze", ItemDrop.ItemData.ItemType.Legs, 1, 0f, false, false),
+            ("CapeDeerHide", "$item_cape_deerhide", ItemDrop.ItemData.ItemType.Shoulder, 1, 0f, false, false),
+            ("CapeWolf", "$item_cape_wolf", ItemDrop.ItemData.ItemType.Shoulder, 1, 0f, false, false),
+            ("CapeLinen", "$item_cape_linen", ItemDrop.ItemData.ItemType.Shoulder, 1, 0f, false, false),
+            ("BeltStrength", "$item_belt_strength", ItemDrop.ItemData.ItemType.Utility, 1, 0f, false, false),
+            ("BeltWanderer", "$item_belt_wanderer", ItemDrop.ItemData.ItemType.Utility, 1, 0f, false, false),
+            ("RingSwift", "$item_ring_swift", ItemDrop.ItemData.ItemType.Utility, 1, 0f, false, false),
+            ("CookedMeat", "$item_cookedmeat", ItemDrop.ItemData.ItemType.Misc, 20, 30f, false, false),
+            ("CookedFish", "$item_cookedfish", ItemDrop.ItemData.ItemType.Misc, 20, 40f, false, false),
+            ("Bread", "$item_bread", ItemDrop.ItemData.ItemType.Misc, 10, 25f, false, false),
+            ("Honey", "$item_honey", ItemDrop.ItemData.ItemType.Misc, 50, 8f, false, false),
+            ("Raspberry", "$item_raspberries", ItemDrop.ItemData.ItemType.Misc, 50, 7f, false, false),
+            ("Blueberries", "$item_blueberries", ItemDrop.ItemData.ItemType.Misc, 50, 8f, false, false),
+            ("MeadHealthMinor", "$item_mead_hp_minor", ItemDrop.ItemData.ItemType.Misc, 10, 0f, true, false),
+            ("MeadStaminaMinor", "$item_mead_stamina_minor", ItemDrop.ItemData.ItemType.Misc, 10, 0f, true, false),
+            ("ArrowWood", "$item_arrow_wood", ItemDrop.ItemData.ItemType.Ammo, 100, 0f, false, false),
+            ("ArrowFlint", "$item_arrow_flint", ItemDrop.ItemData.ItemType.Ammo, 100, 0f, false, false),
+            ("Resin", "$item_resin", ItemDrop.ItemData.ItemType.Misc, 50, 0f, false, false),
+            ("Feathers", "$item_feathers", ItemDrop.ItemData.ItemType.Misc, 50, 0f, false, false),
+            ("CryptKey", "$item_cryptkey", ItemDrop.ItemData.ItemType.Misc, 1, 0f, false, true),
+            ("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Misc, 999, 0f, false, false),
+            ("Club", "$item_club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 0f, false, false),
+        };
+
+        // Loads the plug-ins with their configs in configPath (a fresh folder when null), then builds
+        // the game's scene and spawns the local player.
+        public static World Start(string configPath)
+        {
+            EngineLoop.Reset();
+            var world = new World();
+            world.ConfigPath = configPath ?? Directory.CreateTempSubdirectory("cyvilio-config").FullName;
+            Directory.CreateDirectory(world.ConfigPath);
+            Paths.ConfigPath = world.ConfigPath;
+            world.Loader = new GameObject("BepInEx_Manager");
+            Chainloader.LoadPlugins(world.Loader, typeof(CyviLioPlugin).Assembly);
+            world.BuildGame();
+            EngineLoop.RunFrame();
+            return world;
+        }
+
+        private void BuildGame()
+        {
+            new GameObject("ZInput").AddComponent<ZInput>();
+            new GameObject("EventSystem").AddComponent<EventSystem>();
+            var game = new GameObject("Game").AddComponent<Game>();
+
+            var db = new GameObject("ObjectDB");
+            var scene = new GameObject("ZNetScene").AddComponent<ZNetScene>();
+            Db = db.AddComponent<ObjectDB>();
+            foreach (var spec in Items)
+            {
+                var prefab = new GameObject(spec.Prefab);
+                prefab.SetActive(false);
+                var drop = prefab.AddComponent<ItemDrop>();
+                var shared = drop.m_itemData.m_shared;
+                shared.m_name = spec.Name;
+                shared.m_itemType = spec.Type;
+                shared.m_maxStackSize = spec.Stack;
+                shared.m_food = spec.Food;
+                shared.m_isDrink = spec.Drink;
+                shared.m_questItem = spec.Quest;
+                shared.m_weight = 1f;
+                Sprite icon = Sprite.Create(new Texture2D(64, 64), new Rect(0f, 0f, 64f, 64f), Vector2.zero);
+                icon.name = spec.Prefab;
+                shared.m_icons = new[] { icon };
+                drop.m_itemData.m_dropPrefab = prefab;
+                Db.m_items.Add(prefab);
+                scene.m_prefabs.Add(prefab);
+            }
+            foreach (string made in new[] { "HelmetBronze", "ArmorBronzeChest", "BeltStrength", "ArrowWood" })
+            {
+                var recipe = new Recipe();
+                recipe.m_item = Prefab(made).GetComponent<ItemDrop>();
+                recipe.m_resources = new[] { new Piece.Requirement { m_resItem = Prefab("Resin").GetComponent<ItemDrop>(), m_amount = 2 } };
+                Db.m_recipes.Add(recipe);
+            }
+
+            BuildInventoryGui();
+            BuildHud();
+            new GameObject("Minimap").AddComponent<Minimap>();
+            new GameObject("MessageHud").AddComponent<MessageHud>();
+            Chest = new GameObject("Chest").AddComponent<Container>();
+            Chest.m_name = "Chest";
+
+            var playerObject = new GameObject("Player");
+            var visual = new GameObject("Visual");
+            visual.transform.SetParent(playerObject.transform, false);
+            new GameObject("attach_utility").transform.SetParent(visual.transform, false);
+            var vis = playerObject.AddComponent<VisEquipment>();
+            vis.m_visual = visual;
+            Player = playerObject.AddComponent<Player>();
+            game.m_playerPrefab = playerObject;
+            Player.OnSpawned();
+        }
+
+        private void BuildInventoryGui()
+        {
+            var guiObject = new GameObject("InventoryGui");
+            guiObject.AddComponent<RectTransform>();
+            var root = Child(guiObject.transform, "root", 0f, 0f, 1920f, 1080f);
+            var player = Child(root, "Player", 0f, -110f, 600f, 340f);
+            Child(player, "Bkg", 0f, 0f, 600f, 340f).gameObject.AddComponent<Image>();
+            var playerGrid = Grid(player, "PlayerGrid");
+            var container = Child(root, "Container", 0f, 300f, 600f, 240f);
+            Child(container, "Bkg", 0f, 0f, 600f, 240f).gameObject.AddComponent<Image>();
+            var containerGrid = Grid(container, "ContainerGrid");
+            var crafting = Child(root, "Crafting", -700f, 0f, 500f, 600f);
+            var split = Child(root, "SplitDialog", 0f, 0f, 300f, 120f).gameObject.AddComponent<SplitDialog>();
+            split.m_splitSlider = Child(split.transform, "Slider", 0f, 0f, 200f, 20f).gameObject.AddComponent<Slider>();
+            split.gameObject.SetActive(false);
+
+            Gui = guiObject.AddComponent<InventoryGui>();
+            Gui.m_inventoryRoot = root;
+            Gui.m_player = player;
+            Gui.m_container = container;
+            Gui.m_crafting = crafting;
+            Gui.m_playerGrid = playerGrid;
+            Gui.m_containerGrid = containerGrid;
+            Gui.m_splitDialog = split;
+            Gui.m_uiGroups = new[] { playerGrid.m_uiGroup, containerGrid.m_uiGroup };
+            root.gameObject.SetActive(false);
+        }
+
+        private static InventoryGrid Grid(Transform parent, string name)
+        {
+            var rect = Child(parent, name, 0f, 0f, 560f, 280f);
+            var grid = rect.gameObject.AddComponent<InventoryGrid>();
+            grid.m_gridRoot = Child(rect, "Root", 0f, 0f, 560f, 280f);
+            grid.m_gridRoot.anchorMin = grid.m_gridRoot.anchorMax = grid.m_gridRoot.pivot = new Vector2(0f, 1f);
+            grid.m_uiGroup = rect.gameObject.AddComponent<UIGroupHandler>();
+            return grid;
+        }
+
+        private void BuildHud()
+        {
+            var hud = new GameObject("Hud").AddComponent<Hud>();
+            hud.gameObject.AddComponent<RectTransform>();
+            var hudroot = Child(hud.transform, "hudroot", 0f, 0f, 1920f, 1080f);
+            hud.m_rootObject = hudroot.gameObject;
+            Child(hudroot, "HotKeyBar", -600f, 480f, 600f, 80f).gameObject.AddComponent<HotkeyBar>();
+        }
+
+        private static RectTransform Child(Transform parent, string name, float x, float y, float w, float h)
+        {
+            var rect = new GameObject(name).AddComponent<RectTransform>();
+            rect.SetParent(parent, false);
+            rect.anchoredPosition = new Vector2(x, y);
+            rect.sizeDelta = new Vector2(w, h);
+            return rect;
+        }
+
+        public GameObject Prefab(string name)
+        {
+            return Db.m_items.Find(p => p.name == name);
+        }
+
+        // A new item of the prefab, as the game makes one.
+        public ItemDrop.ItemData NewItem(string prefab, int amount)
+        {
+            GameObject source = Prefab(prefab);
+            if (source == null) return null;
+            ItemDrop.ItemData item = source.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = source;
+            item.m_stack = Mathf.Clamp(amount, 1, item.m_shared.m_maxStackSize);
+            return item;
+        }
+
+        public IEnumerable<string> PrefabNames()
+        {
+            foreach (var spec in Items) yield return spec.Prefab;
+        }
+    }
+}
