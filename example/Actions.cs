@@ -54,6 +54,22 @@ namespace CyviLio.Example
                 case "give":
                     Give(arg, count);
                     break;
+                case "use":
+                    Use(arg);
+                    break;
+                case "pickup":
+                    Pickup(arg, count);
+                    break;
+                case "click":
+                    Click(arg, words.Length > 2 ? words[2] : null);
+                    break;
+                case "save":
+                    world.Player.Save();
+                    break;
+                case "load":
+                    world.Load();
+                    Frames(1);
+                    break;
                 case "open":
                     if (!InventoryGui.IsVisible()) Button("Inventory");
                     break;
@@ -107,6 +123,58 @@ namespace CyviLio.Example
             Frames(1);
         }
 
+        // The player uses (equips, unequips, eats) the first item of that prefab in the inventory.
+        private void Use(string prefab)
+        {
+            ItemDrop.ItemData item = world.Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
+            if (item == null)
+            {
+                output.WriteLine("not in the inventory: " + prefab);
+                return;
+            }
+            world.Player.UseItem(null, item, false);
+            Frames(1);
+        }
+
+        // An item lying on the ground beside the player is picked up.
+        private void Pickup(string prefab, int amount)
+        {
+            ItemDrop.ItemData item = world.NewItem(prefab, amount);
+            if (item == null)
+            {
+                output.WriteLine("no such item: " + prefab);
+                return;
+            }
+            ItemDrop drop = ItemDrop.DropItem(item, item.m_stack, world.Player.transform.position, Quaternion.identity);
+            output.WriteLine(world.Player.Pickup(drop.gameObject) ? "picked up " + prefab : "could not pick up " + prefab);
+            Frames(1);
+        }
+
+        // The pointer pressed and released over the player grid's cell (x,y).
+        private void Click(string x, string y)
+        {
+            Inventory inventory = world.Player.GetInventory();
+            if (!int.TryParse(x, out int cx) || !int.TryParse(y, out int cy) || cx < 0 || cy < 0 || cx >= inventory.GetWidth() || cy >= inventory.GetHeight())
+            {
+                output.WriteLine("no such cell: " + x + " " + y);
+                return;
+            }
+            Transform gridRoot = world.Gui.m_playerGrid.m_gridRoot;
+            int index = cy * inventory.GetWidth() + cx;
+            if (index >= gridRoot.childCount)
+            {
+                output.WriteLine("the cell is not shown: " + x + " " + y);
+                return;
+            }
+            var corners = new Vector3[4];
+            ((RectTransform)gridRoot.GetChild(index)).GetWorldCorners(corners);
+            Input.mousePosition = (corners[0] + corners[2]) * 0.5f;
+            Input.SetMouseButton(0, true);
+            Frames(1);
+            Input.SetMouseButton(0, false);
+            Frames(1);
+        }
+
         private void Show()
         {
             Player player = world.Player;
@@ -122,7 +190,8 @@ namespace CyviLio.Example
 
         private static string Describe(ItemDrop.ItemData item)
         {
-            return "(" + item.m_gridPos.x + "," + item.m_gridPos.y + ") " + item.m_shared.m_name + " x" + item.m_stack + (item.m_equipped ? " [equipped]" : "");
+            return "(" + item.m_gridPos.x + "," + item.m_gridPos.y + ") " + item.m_shared.m_name + " x" + item.m_stack + (item.m_equipped ? " [equipped]" : "")
+                + (item.m_customData.Count > 0 ? " {" + string.Join(";", item.m_customData.Select(k => k.Key.Replace(CyviLioPlugin.PluginGUID + ".", "") + "=" + k.Value)) + "}" : "");
         }
 
         // Every panel the plug-in built in the inventory screen, with the grid cells it shows.

@@ -35,14 +35,14 @@ namespace CyviLio.Example
             ("BeltStrength", "$item_belt_strength", ItemDrop.ItemData.ItemType.Utility, 1, 0f, false, false),
             ("BeltWanderer", "$item_belt_wanderer", ItemDrop.ItemData.ItemType.Utility, 1, 0f, false, false),
             ("RingSwift", "$item_ring_swift", ItemDrop.ItemData.ItemType.Utility, 1, 0f, false, false),
-            ("CookedMeat", "$item_cookedmeat", ItemDrop.ItemData.ItemType.Misc, 20, 30f, false, false),
-            ("CookedFish", "$item_cookedfish", ItemDrop.ItemData.ItemType.Misc, 20, 40f, false, false),
-            ("Bread", "$item_bread", ItemDrop.ItemData.ItemType.Misc, 10, 25f, false, false),
-            ("Honey", "$item_honey", ItemDrop.ItemData.ItemType.Misc, 50, 8f, false, false),
-            ("Raspberry", "$item_raspberries", ItemDrop.ItemData.ItemType.Misc, 50, 7f, false, false),
-            ("Blueberries", "$item_blueberries", ItemDrop.ItemData.ItemType.Misc, 50, 8f, false, false),
-            ("MeadHealthMinor", "$item_mead_hp_minor", ItemDrop.ItemData.ItemType.Misc, 10, 0f, true, false),
-            ("MeadStaminaMinor", "$item_mead_stamina_minor", ItemDrop.ItemData.ItemType.Misc, 10, 0f, true, false),
+            ("CookedMeat", "$item_cookedmeat", ItemDrop.ItemData.ItemType.Consumable, 20, 30f, false, false),
+            ("CookedFish", "$item_cookedfish", ItemDrop.ItemData.ItemType.Consumable, 20, 40f, false, false),
+            ("Bread", "$item_bread", ItemDrop.ItemData.ItemType.Consumable, 10, 25f, false, false),
+            ("Honey", "$item_honey", ItemDrop.ItemData.ItemType.Consumable, 50, 8f, false, false),
+            ("Raspberry", "$item_raspberries", ItemDrop.ItemData.ItemType.Consumable, 50, 7f, false, false),
+            ("Blueberries", "$item_blueberries", ItemDrop.ItemData.ItemType.Consumable, 50, 8f, false, false),
+            ("MeadHealthMinor", "$item_mead_hp_minor", ItemDrop.ItemData.ItemType.Consumable, 10, 0f, true, false),
+            ("MeadStaminaMinor", "$item_mead_stamina_minor", ItemDrop.ItemData.ItemType.Consumable, 10, 0f, true, false),
             ("ArrowWood", "$item_arrow_wood", ItemDrop.ItemData.ItemType.Ammo, 100, 0f, false, false),
             ("ArrowFlint", "$item_arrow_flint", ItemDrop.ItemData.ItemType.Ammo, 100, 0f, false, false),
             ("Resin", "$item_resin", ItemDrop.ItemData.ItemType.Misc, 50, 0f, false, false),
@@ -112,15 +112,33 @@ namespace CyviLio.Example
             Chest = new GameObject("Chest").AddComponent<Container>();
             Chest.m_name = "Chest";
 
+            Player = SpawnPlayer(new PlayerProfile());
+            game.m_playerPrefab = Player.gameObject;
+        }
+
+        // The game's spawn: a new player object, the profile's saved data loaded into it, then spawned.
+        private static Player SpawnPlayer(PlayerProfile profile)
+        {
             var playerObject = new GameObject("Player");
             var visual = new GameObject("Visual");
             visual.transform.SetParent(playerObject.transform, false);
             new GameObject("attach_utility").transform.SetParent(visual.transform, false);
             var vis = playerObject.AddComponent<VisEquipment>();
             vis.m_visual = visual;
-            Player = playerObject.AddComponent<Player>();
-            game.m_playerPrefab = playerObject;
-            Player.OnSpawned();
+            Player player = playerObject.AddComponent<Player>();
+            player.m_playerProfile = profile;
+            profile.LoadPlayerData(player);
+            player.OnSpawned();
+            return player;
+        }
+
+        // Logs out and back in: the player object goes, a new one is spawned from what was last saved.
+        public void Load()
+        {
+            PlayerProfile profile = Player.m_playerProfile;
+            Object.DestroyImmediate(Player.gameObject);
+            Player = SpawnPlayer(profile);
+            Game.instance.m_playerPrefab = Player.gameObject;
         }
 
         private void BuildInventoryGui()

@@ -254,7 +254,7 @@ namespace CyviLio
             int desired = -1;
             int remembered = EquipmentSlotsGridUI.GetRememberedOrActiveEquipmentSlot(actual);
             if (remembered >= baseSlot && remembered < baseSlot + 2 &&
-                EquipmentSlotsGridUI.GetItemMarkedForSlotForMouse(player, remembered) == null)
+                (EquipmentSlotsGridUI.GetItemMarkedForSlotForMouse(player, remembered) ?? actual) == actual)
                 desired = remembered;
             if (desired < 0)
             {
@@ -263,7 +263,7 @@ namespace CyviLio
                 for (int candidate = baseSlot; candidate < baseSlot + 2; candidate++)
                 {
                     if (!EquipmentSlotsGridUI.EquipmentSlotMatches(actual, candidate)) continue;
-                    if (EquipmentSlotsGridUI.GetItemMarkedForSlotForMouse(player, candidate) == null)
+                    if ((EquipmentSlotsGridUI.GetItemMarkedForSlotForMouse(player, candidate) ?? actual) == actual)
                     {
                         desired = candidate;
                         break;

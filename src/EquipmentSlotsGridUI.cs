@@ -3382,7 +3382,7 @@ namespace CyviLio
             var dest = -1;
             var remembered = GetRememberedEquipmentSlot(item);
             if (remembered >= 0 && EquipmentSlotMatches(item, remembered) &&
-                GetItemMarkedForSlotForMouse(player, remembered) == null)
+                (GetItemMarkedForSlotForMouse(player, remembered) ?? item) == item)
             {
                 dest = remembered;
             }
@@ -3396,7 +3396,7 @@ namespace CyviLio
                         continue;
                     }
 
-                    if (GetItemMarkedForSlotForMouse(player, i) != null)
+                    if ((GetItemMarkedForSlotForMouse(player, i) ?? item) != item)
                     {
                         continue;
                     }

@@ -97,9 +97,7 @@ public class Inventory
                 Changed();
                 return false;
             }
-            item.m_stack = left;
-            item.m_gridPos = cell;
-            m_inventory.Add(item);
+            AddItem(item, left, cell.x, cell.y, false);
         }
         Changed();
         return true;

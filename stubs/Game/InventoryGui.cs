@@ -402,6 +402,7 @@ public class InventoryGrid : MonoBehaviour
             RectTransform rect = cell.AddComponent<RectTransform>();
             rect.SetParent(root, false);
             rect.sizeDelta = new Vector2(m_elementSpace, m_elementSpace);
+            cell.AddComponent<Image>();
             UIInputHandler handler = cell.AddComponent<UIInputHandler>();
             handler.m_onLeftDown = OnLeftDown;
             m_elements.Add(handler);

@@ -37,6 +37,7 @@ public class ItemDrop : MonoBehaviour
             Trophy,
             TwoHandedWeapon,
             Misc,
+            Consumable,
             Shoulder,
             Utility,
             Tool,
