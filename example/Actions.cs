@@ -61,7 +61,13 @@ namespace CyviLio.Example
                     Pickup(arg, count);
                     break;
                 case "click":
-                    Click(arg, words.Length > 2 ? words[2] : null);
+                    if (Point(arg, words.Length > 2 ? words[2] : null)) { Mouse(true); Mouse(false); }
+                    break;
+                case "mousedown":
+                    if (Point(arg, words.Length > 2 ? words[2] : null)) Mouse(true);
+                    break;
+                case "mouseup":
+                    if (Point(arg, words.Length > 2 ? words[2] : null)) Mouse(false);
                     break;
                 case "save":
                     world.Player.Save();
@@ -150,28 +156,33 @@ namespace CyviLio.Example
             Frames(1);
         }
 
-        // The pointer pressed and released over the player grid's cell (x,y).
-        private void Click(string x, string y)
+        // The pointer moved over the player grid's cell (x,y).
+        private bool Point(string x, string y)
         {
             Inventory inventory = world.Player.GetInventory();
             if (!int.TryParse(x, out int cx) || !int.TryParse(y, out int cy) || cx < 0 || cy < 0 || cx >= inventory.GetWidth() || cy >= inventory.GetHeight())
             {
                 output.WriteLine("no such cell: " + x + " " + y);
-                return;
+                return false;
             }
             Transform gridRoot = world.Gui.m_playerGrid.m_gridRoot;
             int index = cy * inventory.GetWidth() + cx;
             if (index >= gridRoot.childCount)
             {
                 output.WriteLine("the cell is not shown: " + x + " " + y);
-                return;
+                return false;
             }
             var corners = new Vector3[4];
             ((RectTransform)gridRoot.GetChild(index)).GetWorldCorners(corners);
             Input.mousePosition = (corners[0] + corners[2]) * 0.5f;
-            Input.SetMouseButton(0, true);
-            Frames(1);
-            Input.SetMouseButton(0, false);
+            return true;
+        }
+
+        // The left mouse button pressed or released where the pointer is, for one frame.
+        private static void Mouse(bool down)
+        {
+            Input.SetMouseButton(0, down);
+            ZInput.SetMouseButton(0, down);
             Frames(1);
         }
 

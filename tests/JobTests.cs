@@ -106,7 +106,7 @@ namespace CyviLio.Tests
         [Fact]
         public void AnItemTakenOutOfItsSlotIsNotSortedBack()
         {
-            Run("give CookedMeat 5", "open", "click 7 10", "click 3 2", "close", "open");
+            Run("give CookedMeat 5", "open", "mousedown 7 10", "mouseup 3 2", "close", "open");
             At(Item("CookedMeat"), 3, 2);
             Assert.True(Item("CookedMeat").m_customData.ContainsKey(CyviLioPlugin.PluginGUID + ".released"));
             Run("quit");

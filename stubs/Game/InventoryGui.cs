@@ -385,7 +385,7 @@ public class InventoryGrid : MonoBehaviour
         m_selected = new Vector2i(Mathf.Clamp(pos.x, 0, m_inventory.GetWidth() - 1), Mathf.Clamp(pos.y, 0, m_inventory.GetHeight() - 1));
     }
 
-    // One cell per slot of the inventory, laid out row by row.
+    // One cell per slot of the inventory, laid out row by row; the cell under the pointer is the selected one.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateGui()
     {
@@ -431,9 +431,21 @@ public class InventoryGrid : MonoBehaviour
             {
                 rect.anchoredPosition = new Vector2(x * m_elementSpace, -y * m_elementSpace);
             }
+            if (!ZInput.IsGamepadActive() && rect != null && element.gameObject.activeInHierarchy && Contains(rect, Input.mousePosition))
+            {
+                m_selected = new Vector2i(x, y);
+            }
             ItemDrop.ItemData item = m_inventory.GetItemAt(x, y);
             element.gameObject.name = item != null ? "Element" + i + ":" + item.m_shared.m_name : "Element" + i;
         }
+    }
+
+    // The pointer is over the element's rectangle on screen.
+    private static bool Contains(RectTransform rect, Vector3 point)
+    {
+        Vector3[] corners = new Vector3[4];
+        rect.GetWorldCorners(corners);
+        return point.x >= corners[0].x && point.x <= corners[2].x && point.y >= corners[0].y && point.y <= corners[2].y;
     }
 
     // A cell was clicked: selects it; shift splits, control moves.

@@ -170,18 +170,10 @@ namespace UnityEngine
 
     public static class PlayerPrefs
     {
-        static readonly Dictionary<string, string> s_strings = new Dictionary<string, string>();
-
+        // Nothing here writes settings, so every key reads its default.
         public static string GetString(string key, string defaultValue)
         {
-            string value;
-            return key != null && s_strings.TryGetValue(key, out value) ? value : defaultValue;
-        }
-
-        // For the start: the game writes its settings here.
-        public static void SetString(string key, string value)
-        {
-            s_strings[key] = value;
+            return defaultValue;
         }
     }
 }
