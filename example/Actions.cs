@@ -61,13 +61,20 @@ namespace CyviLio.Example
                     Pickup(arg, count);
                     break;
                 case "click":
-                    if (Point(arg, words.Length > 2 ? words[2] : null)) { Mouse(true); Mouse(false); }
+                    if (Point(words)) { Mouse(true); Mouse(false); }
                     break;
                 case "mousedown":
-                    if (Point(arg, words.Length > 2 ? words[2] : null)) Mouse(true);
+                    if (Point(words)) Mouse(true);
                     break;
                 case "mouseup":
-                    if (Point(arg, words.Length > 2 ? words[2] : null)) Mouse(false);
+                    if (Point(words)) Mouse(false);
+                    break;
+                case "chest":
+                    if (InventoryGui.instance != null) InventoryGui.instance.Show(world.Chest);
+                    Frames(1);
+                    break;
+                case "set":
+                    Set(line.Trim().Substring(3).Trim());
                     break;
                 case "save":
                     world.Player.Save();
@@ -156,16 +163,19 @@ namespace CyviLio.Example
             Frames(1);
         }
 
-        // The pointer moved over the player grid's cell (x,y).
-        private bool Point(string x, string y)
+        // The pointer moved over the cell (x,y) of the player grid, or of the chest's grid after "chest".
+        private bool Point(string[] words)
         {
-            Inventory inventory = world.Player.GetInventory();
+            bool chest = words.Length > 1 && words[1] == "chest";
+            string x = words.Length > (chest ? 2 : 1) ? words[chest ? 2 : 1] : null;
+            string y = words.Length > (chest ? 3 : 2) ? words[chest ? 3 : 2] : null;
+            Inventory inventory = chest ? world.Chest.GetInventory() : world.Player.GetInventory();
             if (!int.TryParse(x, out int cx) || !int.TryParse(y, out int cy) || cx < 0 || cy < 0 || cx >= inventory.GetWidth() || cy >= inventory.GetHeight())
             {
                 output.WriteLine("no such cell: " + x + " " + y);
                 return false;
             }
-            Transform gridRoot = world.Gui.m_playerGrid.m_gridRoot;
+            Transform gridRoot = (chest ? world.Gui.m_containerGrid : world.Gui.m_playerGrid).m_gridRoot;
             int index = cy * inventory.GetWidth() + cx;
             if (index >= gridRoot.childCount)
             {
@@ -176,6 +186,22 @@ namespace CyviLio.Example
             ((RectTransform)gridRoot.GetChild(index)).GetWorldCorners(corners);
             Input.mousePosition = (corners[0] + corners[2]) * 0.5f;
             return true;
+        }
+
+        // A setting changed as the user would edit it: "[Section] Key = Value", in any plug-in's config.
+        private void Set(string setting)
+        {
+            System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(setting, @"^\[(.+?)\]\s*(.+?)\s*=\s*(.*)$");
+            var id = (m.Groups[1].Value, m.Groups[2].Value);
+            var entry = BepInEx.Bootstrap.Chainloader.PluginInfos.Values.Select(p => p.Instance.Config.entries.TryGetValue(id, out var e) ? e : null).FirstOrDefault(e => e != null);
+            if (!m.Success || entry == null)
+            {
+                output.WriteLine("no such setting: " + setting);
+                return;
+            }
+            entry.SetTextValue(m.Groups[3].Value);
+            output.WriteLine("[" + id.Item1 + "] " + id.Item2 + " = " + entry.GetTextValue());
+            Frames(1);
         }
 
         // The left mouse button pressed or released where the pointer is, for one frame.

@@ -13,8 +13,8 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly object fileLock = new object();
-        // Bound settings in bind order, by (section, key).
-        private readonly Dictionary<(string Section, string Key), ConfigEntryBase> entries =
+        // Bound settings in bind order, by (section, key); the start changes a setting through it.
+        internal readonly Dictionary<(string Section, string Key), ConfigEntryBase> entries =
             new Dictionary<(string Section, string Key), ConfigEntryBase>();
         // Values read from the file for settings not bound (yet); kept so saving does not lose them.
         private readonly Dictionary<(string Section, string Key), string> orphanedEntries =
