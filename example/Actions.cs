@@ -92,6 +92,19 @@ namespace CyviLio.Example
                 case "show":
                     Show();
                     break;
+                case "guiclick":
+                    if (PointAt(words, 0, out Vector2 at)) { Gui(EventType.MouseDown, 0, at, Vector2.zero); Gui(EventType.MouseUp, 0, at, Vector2.zero); }
+                    Frames(1);
+                    break;
+                case "guidrag":
+                case "guirightdrag":
+                    if (PointAt(words, 2, out at)) Drag(words[0].ToLowerInvariant() == "guidrag" ? 0 : 1, at, Number(words, 2), Number(words, 1));
+                    Frames(1);
+                    break;
+                case "guiwheel":
+                    if (PointAt(words, 1, out at)) Gui(EventType.ScrollWheel, 0, at, new Vector2(0f, Number(words, 1)));
+                    Frames(1);
+                    break;
                 case "quit":
                     quit = true;
                     if (Game.instance != null) Game.instance.Shutdown();
@@ -222,6 +235,7 @@ namespace CyviLio.Example
             output.WriteLine("equipped: " + string.Join(", ", inventory.GetAllItems().Where(i => i.m_equipped).Select(i => i.m_shared.m_name)));
             ShowPanels(inventory);
             ShowBars();
+            ShowLooks(player);
             output.WriteLine("messages: " + string.Join(" | ", MessageHud.instance != null ? MessageHud.instance.m_messages.Skip(Math.Max(0, MessageHud.instance.m_messages.Count - 5)) : Enumerable.Empty<string>()));
         }
 
@@ -281,6 +295,91 @@ namespace CyviLio.Example
                 }).Where(e => e != null);
                 output.WriteLine("bar " + bar.name + (bar.gameObject.activeInHierarchy ? "" : " (hidden)") + ": " + string.Join(", ", shown));
             }
+        }
+
+        // The on-screen (IMGUI) element last drawn with that text or icon, named by the words before the trailing numbers.
+        private bool PointAt(string[] words, int numbers, out Vector2 at)
+        {
+            string name = string.Join(" ", words.Skip(1).Take(words.Length - 1 - numbers));
+            var found = GUI.drawn.LastOrDefault(d => string.Equals(d.Key, name, StringComparison.OrdinalIgnoreCase));
+            at = found.Value.center;
+            if (found.Key == null || words.Length < 2 + numbers) output.WriteLine("nothing on the screen named: " + name);
+            return found.Key != null && words.Length >= 2 + numbers;
+        }
+
+        private static float Number(string[] words, int fromEnd)
+        {
+            return float.TryParse(words[words.Length - fromEnd], NumberStyles.Float, CultureInfo.InvariantCulture, out float value) ? value : 0f;
+        }
+
+        // One pointer event for the on-screen panels, with the pointer at that point (GUI pixels, origin top-left), for one frame.
+        private static void Gui(EventType type, int button, Vector2 at, Vector2 delta)
+        {
+            Input.mousePosition = new Vector3(at.x, Screen.height - at.y, 0f);
+            EngineLoop.QueueGuiEvent(new Event { type = type, button = button, mousePosition = at, delta = delta });
+            Frames(1);
+        }
+
+        // A button pressed on the point, the pointer moved by (dx, dy) pixels (y down), the button released.
+        private static void Drag(int button, Vector2 at, float dx, float dy)
+        {
+            Vector2 to = at + new Vector2(dx, dy);
+            Gui(EventType.MouseDown, button, at, Vector2.zero);
+            Gui(EventType.MouseDrag, button, to, to - at);
+            Gui(EventType.MouseUp, button, to, Vector2.zero);
+        }
+
+        // What the character visibly wears, the models hung on it with their place on their socket, its lights,
+        // each camera that renders into a texture with what it sees, and the elements on the screen's panels.
+        private void ShowLooks(Player player)
+        {
+            VisEquipment vis = player.GetComponent<VisEquipment>();
+            string Worn(string field)
+            {
+                object hash = typeof(VisEquipment).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(vis);
+                GameObject prefab = hash is int h ? ObjectDB.instance.GetItemPrefab(h) : null;
+                return prefab != null ? prefab.name : hash is string name && name.Length > 0 ? name : "-";
+            }
+            output.WriteLine("character: helmet " + Worn("m_helmetItemHash") + ", chest " + Worn("m_chestItemHash") + ", legs " + Worn("m_legItemHash")
+                + ", cape " + Worn("m_shoulderItemHash") + ", utility " + Worn("m_utilityItemHash") + ", trinket " + Worn("m_trinketItem"));
+            foreach (Transform model in player.GetComponentsInChildren<Transform>(true).Where(t => t.parent != null && world.Prefab(t.name) != null))
+            {
+                Transform socket = model;
+                while (socket.parent != null && socket.parent != vis.m_visual.transform && socket.parent != player.transform) socket = socket.parent;
+                output.WriteLine("  " + model.name + " on " + socket.name + " at " + V(Quaternion.Inverse(model.rotation) * (model.position - socket.position) * 100f) + " cm, rotation "
+                    + V(Euler(Quaternion.Inverse(socket.rotation) * model.rotation)) + ", scale " + F(model.lossyScale.x / socket.lossyScale.x));
+                foreach (Light light in model.GetComponentsInChildren<Light>(true))
+                    output.WriteLine("    light intensity " + F(light.intensity) + ", range " + F(light.range) + ", shadow " + F(light.shadowStrength));
+            }
+            foreach (Camera camera in Resources.FindObjectsOfTypeAll(typeof(Camera)).Cast<Camera>().Where(c => c.targetTexture != null))
+            {
+                Transform holder = camera.transform.parent;
+                output.WriteLine("camera " + camera.name + (holder != null ? " in " + holder.name + " at " + V(holder.position) : "") + ": renders " + camera.targetTexture.name
+                    + " " + camera.targetTexture.width + "x" + camera.targetTexture.height + ", fov " + F(camera.fieldOfView));
+                foreach (Transform seen in holder != null ? Children(holder).Where(t => t != camera.transform) : Enumerable.Empty<Transform>())
+                    output.WriteLine("  " + seen.name + " " + F(Length(seen.position - camera.transform.position)) + " away, yaw " + F(Euler(seen.rotation).y)
+                        + (seen.GetComponent<Light>() != null ? ", light " + F(seen.GetComponent<Light>().intensity) : ""));
+            }
+            var shown = GUI.drawn.Where((d, i) => i == 0 || d.Key != GUI.drawn[i - 1].Key).Select(d => d.Key + " (" + F(d.Value.center.x) + "," + F(d.Value.center.y) + ")");
+            if (shown.Any()) output.WriteLine("screen: " + string.Join(", ", shown));
+        }
+
+        // Degrees about X, Y and Z, as the engine applies them (Z, then X, then Y).
+        private static Vector3 Euler(Quaternion q)
+        {
+            Vector3 right = q * new Vector3(1f, 0f, 0f), up = q * new Vector3(0f, 1f, 0f), forward = q * new Vector3(0f, 0f, 1f);
+            double x = Math.Asin(Math.Clamp(-forward.y, -1f, 1f)), y = Math.Atan2(forward.x, forward.z), z = Math.Atan2(right.y, up.y);
+            return new Vector3((float)(x * 180.0 / Math.PI), (float)(y * 180.0 / Math.PI), (float)(z * 180.0 / Math.PI));
+        }
+
+        private static float Length(Vector3 v)
+        {
+            return (float)Math.Sqrt(v.x * v.x + v.y * v.y + v.z * v.z);
+        }
+
+        private static string V(Vector3 v)
+        {
+            return "(" + F(v.x) + "," + F(v.y) + "," + F(v.z) + ")";
         }
 
         private static IEnumerable<Transform> Children(Transform t)

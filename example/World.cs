@@ -52,6 +52,15 @@ namespace CyviLio.Example
             ("Club", "$item_club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 0f, false, false),
         };
 
+        // Weapons that can hang at the hip (one-handed, by skill), and a light item whose model holds a light.
+        private static readonly (string Prefab, string Name, Skills.SkillType Skill)[] HipItems =
+        {
+            ("SwordIron", "$item_sword_iron", Skills.SkillType.Swords),
+            ("KnifeFlint", "$item_knife_flint", Skills.SkillType.Knives),
+            ("AxeBronze", "$item_axe_bronze", Skills.SkillType.Axes),
+            ("LanmelinLight", "$item_lanmelin_light", Skills.SkillType.None),
+        };
+
         // Loads the plug-ins with their configs in configPath (a fresh folder when null), then builds
         // the game's scene and spawns the local player.
         public static World Start(string configPath)
@@ -90,13 +99,14 @@ namespace CyviLio.Example
                 shared.m_isDrink = spec.Drink;
                 shared.m_questItem = spec.Quest;
                 shared.m_weight = 1f;
-                Sprite icon = Sprite.Create(new Texture2D(64, 64), new Rect(0f, 0f, 64f, 64f), Vector2.zero);
+                Sprite icon = Sprite.Create(new Texture2D(64, 64) { name = spec.Prefab }, new Rect(0f, 0f, 64f, 64f), Vector2.zero);
                 icon.name = spec.Prefab;
                 shared.m_icons = new[] { icon };
                 drop.m_itemData.m_dropPrefab = prefab;
                 Db.m_items.Add(prefab);
                 scene.m_prefabs.Add(prefab);
             }
+            AddHipItems(scene);
             foreach (string made in new[] { "HelmetBronze", "ArmorBronzeChest", "BeltStrength", "ArrowWood" })
             {
                 var recipe = new Recipe();
@@ -116,6 +126,36 @@ namespace CyviLio.Example
             game.m_playerPrefab = Player.gameObject;
         }
 
+        private void AddHipItems(ZNetScene scene)
+        {
+            foreach (var spec in HipItems)
+            {
+                var prefab = new GameObject(spec.Prefab);
+                prefab.SetActive(false);
+                var drop = prefab.AddComponent<ItemDrop>();
+                var shared = drop.m_itemData.m_shared;
+                shared.m_name = spec.Name;
+                shared.m_itemType = spec.Skill == Skills.SkillType.None ? ItemDrop.ItemData.ItemType.Misc : ItemDrop.ItemData.ItemType.OneHandedWeapon;
+                shared.m_skillType = spec.Skill;
+                var texture = new Texture2D(64, 64) { name = spec.Prefab };
+                shared.m_icons = new[] { Sprite.Create(texture, new Rect(0f, 0f, 64f, 64f), Vector2.zero) };
+                shared.m_icons[0].name = spec.Prefab;
+                drop.m_itemData.m_dropPrefab = prefab;
+                var model = new GameObject("attach");
+                model.transform.SetParent(prefab.transform, false);
+                if (spec.Skill == Skills.SkillType.None)
+                {
+                    var light = new GameObject("Point light");
+                    light.transform.SetParent(model.transform, false);
+                    Light l = light.AddComponent<Light>();
+                    l.intensity = 3f;
+                    l.range = 10f;
+                }
+                Db.m_items.Add(prefab);
+                scene.m_prefabs.Add(prefab);
+            }
+        }
+
         // The game's spawn: a new player object, the profile's saved data loaded into it, then spawned.
         private static Player SpawnPlayer(PlayerProfile profile)
         {
@@ -125,6 +165,10 @@ namespace CyviLio.Example
             new GameObject("attach_utility").transform.SetParent(visual.transform, false);
             var vis = playerObject.AddComponent<VisEquipment>();
             vis.m_visual = visual;
+            vis.m_backTool = new GameObject("BackTool_attach").transform;
+            vis.m_backTool.SetParent(visual.transform, false);
+            vis.m_backMelee = new GameObject("BackOneHanded_attach").transform;
+            vis.m_backMelee.SetParent(visual.transform, false);
             Player player = playerObject.AddComponent<Player>();
             player.m_playerProfile = profile;
             profile.LoadPlayerData(player);

@@ -456,6 +456,27 @@ public class VisEquipment : MonoBehaviour
         m_hairColor = color;
     }
 
+    // The item's model (its prefab's "attach" child, else an empty object) under the joint, named after the item.
+    private GameObject AttachItem(int itemHash, int variant, Transform joint, bool enableEquipEffects = true, bool backAttach = false)
+    {
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(itemHash) : null;
+        if (prefab == null || joint == null)
+        {
+            return null;
+        }
+        Transform attach = prefab.transform.Find("attach");
+        GameObject instance = attach != null ? UnityEngine.Object.Instantiate(attach.gameObject, joint, false) : new GameObject(prefab.name);
+        instance.name = prefab.name;
+        instance.transform.SetParent(joint, false);
+        return instance;
+    }
+
+    // The item's model on the back: at the one-handed socket for the right hand, else at the tool socket.
+    private GameObject AttachBackItem(int hash, int variant, bool rightHand, int quality)
+    {
+        return AttachItem(hash, variant, rightHand ? m_backMelee : m_backTool, false, true);
+    }
+
     private void LateUpdate()
     {
         UpdateEquipmentVisuals();

@@ -157,6 +157,10 @@ namespace UnityEngine
         static readonly Stack<Vector2> s_scrollOffsets = new Stack<Vector2>();
         static readonly Dictionary<MonoBehaviour, int> s_scriptIndex = new Dictionary<MonoBehaviour, int>(ReferenceEqualityComparer.Instance);
 
+        // What the last repaint drew, for the start to point at: each label's text and each texture's name, with its
+        // rectangle on the screen (GUI pixels, origin top-left).
+        public static readonly List<KeyValuePair<string, Rect>> drawn = new List<KeyValuePair<string, Rect>>();
+
         public static Color color { get; set; } = Color.white;
 
         public static int depth
@@ -219,6 +223,14 @@ namespace UnityEngine
             color = Color.white;
         }
 
+        static void Drew(string name, Rect position)
+        {
+            Event e = Event.current;
+            if (e == null || e.type != EventType.Repaint || string.IsNullOrEmpty(name)) return;
+            foreach (Vector2 offset in s_scrollOffsets) position.position = position.position + offset;
+            drawn.Add(new KeyValuePair<string, Rect>(name, position));
+        }
+
         internal static void NameControl(int id)
         {
             if (s_nextControlName == null) return;
@@ -241,14 +253,17 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text)
         {
+            Drew(text, position);
         }
 
         public static void Label(Rect position, string text, GUIStyle style)
         {
+            Drew(text, position);
         }
 
         public static void Box(Rect position, string text)
         {
+            Drew(text, position);
         }
 
         public static void Box(Rect position, GUIContent content)
@@ -295,14 +310,17 @@ namespace UnityEngine
 
         public static void DrawTexture(Rect position, Texture image)
         {
+            Drew(image != null ? image.name : null, position);
         }
 
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend)
         {
+            Drew(image != null ? image.name : null, position);
         }
 
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend)
         {
+            Drew(image != null ? image.name : null, position);
         }
 
         // Controls between Begin and End are placed in viewRect's space, moved by the scroll position.

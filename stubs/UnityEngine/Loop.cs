@@ -241,6 +241,7 @@ namespace UnityEngine
                 second = new Event();
                 second.type = EventType.Repaint;
                 second.mousePosition = guiMouse;
+                GUI.drawn.Clear();
             }
             DeliverGuiEvent(scripts, layout);
             DeliverGuiEvent(scripts, second);
