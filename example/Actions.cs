@@ -346,7 +346,7 @@ namespace CyviLio.Example
             {
                 Transform socket = model;
                 while (socket.parent != null && socket.parent != vis.m_visual.transform && socket.parent != player.transform) socket = socket.parent;
-                output.WriteLine("  " + model.name + " on " + socket.name + " at " + V(Quaternion.Inverse(model.rotation) * (model.position - socket.position) * 100f) + " cm, rotation "
+                output.WriteLine("  " + model.name + " on " + (socket != model ? socket.name : "the character") + " at " + V(Quaternion.Inverse(model.rotation) * (model.position - socket.position) * 100f) + " cm, rotation "
                     + V(Euler(Quaternion.Inverse(socket.rotation) * model.rotation)) + ", scale " + F(model.lossyScale.x / socket.lossyScale.x));
                 foreach (Light light in model.GetComponentsInChildren<Light>(true))
                     output.WriteLine("    light intensity " + F(light.intensity) + ", range " + F(light.range) + ", shadow " + F(light.shadowStrength));
@@ -355,7 +355,7 @@ namespace CyviLio.Example
             {
                 Transform holder = camera.transform.parent;
                 output.WriteLine("camera " + camera.name + (holder != null ? " in " + holder.name + " at " + V(holder.position) : "") + ": renders " + camera.targetTexture.name
-                    + " " + camera.targetTexture.width + "x" + camera.targetTexture.height + ", fov " + F(camera.fieldOfView));
+                    + " " + camera.targetTexture.width + "x" + camera.targetTexture.height + ", fov " + F(camera.fieldOfView) + (camera.enabled ? "" : " (off)"));
                 foreach (Transform seen in holder != null ? Children(holder).Where(t => t != camera.transform) : Enumerable.Empty<Transform>())
                     output.WriteLine("  " + seen.name + " " + F(Length(seen.position - camera.transform.position)) + " away, yaw " + F(Euler(seen.rotation).y)
                         + (seen.GetComponent<Light>() != null ? ", light " + F(seen.GetComponent<Light>().intensity) : ""));
@@ -379,7 +379,7 @@ namespace CyviLio.Example
 
         private static string V(Vector3 v)
         {
-            return "(" + F(v.x) + "," + F(v.y) + "," + F(v.z) + ")";
+            return "(" + F((float)Math.Round(v.x, 2) + 0f) + "," + F((float)Math.Round(v.y, 2) + 0f) + "," + F((float)Math.Round(v.z, 2) + 0f) + ")";
         }
 
         private static IEnumerable<Transform> Children(Transform t)
