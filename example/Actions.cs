@@ -92,6 +92,10 @@ namespace CyviLio.Example
                 case "show":
                     Show();
                     break;
+                case "unequipall":
+                    world.Player.UnequipAllItems();
+                    Frames(1);
+                    break;
                 case "quit":
                     quit = true;
                     if (Game.instance != null) Game.instance.Shutdown();
@@ -220,6 +224,7 @@ namespace CyviLio.Example
             foreach (ItemDrop.ItemData item in inventory.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x))
                 output.WriteLine("  " + Describe(item));
             output.WriteLine("equipped: " + string.Join(", ", inventory.GetAllItems().Where(i => i.m_equipped).Select(i => i.m_shared.m_name)));
+            ShowWorn(player, inventory);
             ShowPanels(inventory);
             ShowBars();
             output.WriteLine("messages: " + string.Join(" | ", MessageHud.instance != null ? MessageHud.instance.m_messages.Skip(Math.Max(0, MessageHud.instance.m_messages.Count - 5)) : Enumerable.Empty<string>()));
@@ -281,6 +286,27 @@ namespace CyviLio.Example
                 }).Where(e => e != null);
                 output.WriteLine("bar " + bar.name + (bar.gameObject.activeInHierarchy ? "" : " (hidden)") + ": " + string.Join(", ", shown));
             }
+        }
+
+        // What the player wears as the game sees it: the equipment fields, each worn utility, the
+        // equipment figures, and the plug-in's keys in the player's data.
+        private void ShowWorn(Player player, Inventory inventory)
+        {
+            string Field(string name)
+            {
+                var item = typeof(Humanoid).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(player) as ItemDrop.ItemData;
+                return name.Substring(2, name.Length - 6).ToLowerInvariant() + " " + (item != null ? item.m_shared.m_name : "-");
+            }
+            output.WriteLine("worn: " + string.Join(", ", new[] { "m_helmetItem", "m_chestItem", "m_legItem", "m_shoulderItem", "m_utilityItem", "m_trinketItem" }.Select(Field)));
+            string released = CyviLioPlugin.PluginGUID + ".released";
+            var utilities = inventory.GetAllItems().Where(i => i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Utility && i.m_equipped).OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x);
+            output.WriteLine("worn utilities: " + string.Join(", ", utilities.Select(i => i.m_shared.m_name + " (" + i.m_gridPos.x + "," + i.m_gridPos.y + ")" + (i.m_customData.ContainsKey(released) ? " overflow" : ""))));
+            var sets = inventory.GetAllItems().Where(i => i.m_equipped && i.m_shared.m_setName.Length > 0).Select(i => i.m_shared.m_setName).Distinct();
+            var seman = typeof(Character).GetField("m_seman", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(player);
+            var effects = (List<StatusEffect>)typeof(SEMan).GetField("m_statusEffects", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(seman);
+            output.WriteLine("armour " + F(player.GetBodyArmor()) + ", weight " + F(player.GetEquipmentWeight()) + ", eitr regen " + F(player.GetEquipmentEitrRegenModifier())
+                + ", sets: " + string.Join(", ", sets.Select(set => set + " " + player.GetSetCount(set))) + ", effects: " + string.Join(", ", effects.Select(e => e.name)));
+            output.WriteLine("player data: " + string.Join(", ", player.m_customData.Where(k => k.Key.StartsWith(CyviLioPlugin.PluginGUID)).Select(k => k.Key.Replace(CyviLioPlugin.PluginGUID + ".", "") + "=" + k.Value)));
         }
 
         private static IEnumerable<Transform> Children(Transform t)

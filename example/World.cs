@@ -35,6 +35,10 @@ namespace CyviLio.Example
             ("BeltStrength", "$item_belt_strength", ItemDrop.ItemData.ItemType.Utility, 1, 0f, false, false),
             ("BeltWanderer", "$item_belt_wanderer", ItemDrop.ItemData.ItemType.Utility, 1, 0f, false, false),
             ("RingSwift", "$item_ring_swift", ItemDrop.ItemData.ItemType.Utility, 1, 0f, false, false),
+            ("BeltIron", "$item_belt_iron", ItemDrop.ItemData.ItemType.Utility, 1, 0f, false, false),
+            ("RingBone", "$item_ring_bone", ItemDrop.ItemData.ItemType.Utility, 1, 0f, false, false),
+            ("AmuletAmber", "$item_amulet_amber", ItemDrop.ItemData.ItemType.Utility, 1, 0f, false, false),
+            ("AmuletJade", "$item_amulet_jade", ItemDrop.ItemData.ItemType.Utility, 1, 0f, false, false),
             ("CookedMeat", "$item_cookedmeat", ItemDrop.ItemData.ItemType.Consumable, 20, 30f, false, false),
             ("CookedFish", "$item_cookedfish", ItemDrop.ItemData.ItemType.Consumable, 20, 40f, false, false),
             ("Bread", "$item_bread", ItemDrop.ItemData.ItemType.Consumable, 10, 25f, false, false),
@@ -50,6 +54,13 @@ namespace CyviLio.Example
             ("CryptKey", "$item_cryptkey", ItemDrop.ItemData.ItemType.Misc, 1, 0f, false, true),
             ("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Misc, 999, 0f, false, false),
             ("Club", "$item_club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 0f, false, false),
+        };
+
+        // Worn stats of some utilities: armour, weight, eitr regen, set name, equip and set status effects.
+        private static readonly (string Prefab, float Armor, float Weight, float Eitr, string Set, string Effect, string SetEffect)[] UtilityStats =
+        {
+            ("BeltStrength", 10f, 2f, 0.1f, "$set_belt", "SE_Strength", "SE_BeltSet"),
+            ("BeltWanderer", 10f, 3f, 0.2f, "$set_belt", "SE_Wanderer", "SE_BeltSet"),
         };
 
         // Loads the plug-ins with their configs in configPath (a fresh folder when null), then builds
@@ -94,6 +105,16 @@ namespace CyviLio.Example
                 icon.name = spec.Prefab;
                 shared.m_icons = new[] { icon };
                 drop.m_itemData.m_dropPrefab = prefab;
+                foreach (var stats in UtilityStats)
+                {
+                    if (stats.Prefab != spec.Prefab) continue;
+                    shared.m_armor = stats.Armor;
+                    shared.m_weight = stats.Weight;
+                    shared.m_eitrRegenModifier = stats.Eitr;
+                    shared.m_setName = stats.Set;
+                    shared.m_equipStatusEffect = Effect(stats.Effect);
+                    shared.m_setStatusEffect = Effect(stats.SetEffect);
+                }
                 Db.m_items.Add(prefab);
                 scene.m_prefabs.Add(prefab);
             }
@@ -186,6 +207,19 @@ namespace CyviLio.Example
             var hudroot = Child(hud.transform, "hudroot", 0f, 0f, 1920f, 1080f);
             hud.m_rootObject = hudroot.gameObject;
             Child(hudroot, "HotKeyBar", -600f, 480f, 600f, 80f).gameObject.AddComponent<HotkeyBar>();
+        }
+
+        // One status effect object per name, as the game's database holds them.
+        private readonly Dictionary<string, StatusEffect> effects = new Dictionary<string, StatusEffect>();
+
+        private StatusEffect Effect(string name)
+        {
+            if (!effects.TryGetValue(name, out StatusEffect effect))
+            {
+                effect = new StatusEffect { name = name };
+                effects[name] = effect;
+            }
+            return effect;
         }
 
         private static RectTransform Child(Transform parent, string name, float x, float y, float w, float h)

@@ -37,10 +37,11 @@ namespace CyviLio
             }
 
             // An item counts only while it is both present and flagged m_equipped, so a slot that
-            // still holds an unequipped item adds nothing.
+            // still holds an unequipped item adds nothing. The item also held in the native utility
+            // field is already in the game's total (IsExtra is false for it).
             foreach (SlotItem slot in SlotState.Get(player).Utilities)
             {
-                if (slot.Item != null && slot.Item.m_equipped && slot.Item.m_shared != null)
+                if (slot.Item != null && slot.Item.m_equipped && ExtraUtilityController.IsExtra(player, slot.Item) && slot.Item.m_shared != null)
                 {
                     __result += slot.Item.m_shared.m_weight;
                 }
@@ -59,7 +60,7 @@ namespace CyviLio
         {
             foreach (SlotItem slot in SlotState.Get(__instance).Utilities)
             {
-                if (slot.Item != null && slot.Item.m_equipped && slot.Item.m_shared != null)
+                if (slot.Item != null && slot.Item.m_equipped && ExtraUtilityController.IsExtra(__instance, slot.Item) && slot.Item.m_shared != null)
                 {
                     __result += slot.Item.m_shared.m_eitrRegenModifier;
                 }
@@ -126,7 +127,7 @@ namespace CyviLio
             foreach (SlotItem slot in SlotState.Get(__instance).Utilities)
             {
                 ItemDrop.ItemData item = slot.Item;
-                if (item == null || !item.m_equipped || item.m_shared == null)
+                if (item == null || !item.m_equipped || !ExtraUtilityController.IsExtra(__instance, item) || item.m_shared == null)
                 {
                     continue;
                 }
@@ -285,6 +286,7 @@ namespace CyviLio
             {
                 if (slot.Item != null
                     && slot.Item.m_equipped
+                    && ExtraUtilityController.IsExtra(player, slot.Item)
                     && slot.Item.m_shared != null
                     && slot.Item.m_shared.m_setName == setName)
                 {
