@@ -268,19 +268,41 @@ namespace CyviLio.Example
             }
         }
 
-        // Every quick bar on the HUD with the icons and amounts it shows.
+        // Every quick bar on the HUD with its position, scale and the items it shows, slot by slot (from 1):
+        // icon, amount and key label, "*" on the selected slot, [equipped] on the worn item; then the foods eaten.
         private void ShowBars()
         {
             foreach (HotkeyBar bar in Resources.FindObjectsOfTypeAll(typeof(HotkeyBar)).Cast<HotkeyBar>().OrderBy(b => b.name))
             {
-                var shown = Children(bar.transform).Where(e => e.gameObject.activeSelf).Select(e =>
+                var rect = (RectTransform)bar.transform;
+                var corners = new Vector3[4];
+                rect.GetWorldCorners(corners);
+                float slot = corners[1].y - corners[0].y;
+                var slots = new SortedDictionary<int, List<string>>();
+                foreach (Transform e in Children(bar.transform).Where(e => e.gameObject.activeSelf))
                 {
-                    UnityEngine.UI.Image icon = e.GetComponentsInChildren<UnityEngine.UI.Image>(true).FirstOrDefault(i => i.gameObject.activeSelf && i.sprite != null);
-                    UnityEngine.UI.Text amount = e.GetComponentInChildren<UnityEngine.UI.Text>();
-                    return icon == null ? null : icon.sprite.name + (amount != null && amount.text.Length > 0 ? " " + amount.text : "");
-                }).Where(e => e != null);
-                output.WriteLine("bar " + bar.name + (bar.gameObject.activeInHierarchy ? "" : " (hidden)") + ": " + string.Join(", ", shown));
+                    var c = new Vector3[4];
+                    ((RectTransform)e).GetWorldCorners(c);
+                    int index = Mathf.FloorToInt(((c[0].x + c[2].x) * 0.5f - corners[0].x) / slot);
+                    if (!slots.TryGetValue(index, out List<string> shown)) slots[index] = shown = new List<string>();
+                    var parts = Shown(e).ToList();
+                    bool selected = e.name == "LanmelinQuickBarCursor" || parts.Any(t => t.name == "selected");
+                    if (selected) shown.Insert(0, "*");
+                    shown.AddRange(parts.Select(t => t.GetComponent<UnityEngine.UI.Image>()).Where(i => i != null && i.sprite != null).Select(i => i.sprite.name)
+                        .Concat(parts.Select(t => t.GetComponent<UnityEngine.UI.Text>()).Where(t => t != null && t.text.Length > 0).Select(t => t.text))
+                        .Concat(parts.Where(t => t.name == "equiped").Select(t => "[equipped]")));
+                }
+                var items = slots.Where(p => p.Value.Any(v => v != "*")).Select(p => (p.Key + 1) + " " + string.Join(" ", p.Value.Distinct()).Replace("* ", "*"));
+                output.WriteLine("bar " + bar.name + (bar.gameObject.activeInHierarchy ? "" : " (hidden)") + " at (" + F(rect.anchoredPosition.x) + "," + F(rect.anchoredPosition.y)
+                    + ") scale " + F(rect.localScale.x) + ": " + string.Join(", ", items));
             }
+            output.WriteLine("foods eaten: " + string.Join(", ", world.Player.GetFoods()));
+        }
+
+        // The object and those below it that are shown.
+        private static IEnumerable<Transform> Shown(Transform t)
+        {
+            return new[] { t }.Concat(Children(t).Where(c => c.gameObject.activeSelf).SelectMany(Shown));
         }
 
         private static IEnumerable<Transform> Children(Transform t)

@@ -109,6 +109,8 @@ namespace CyviLio.Example
             BuildHud();
             new GameObject("Minimap").AddComponent<Minimap>();
             new GameObject("MessageHud").AddComponent<MessageHud>();
+            new GameObject("Chat").AddComponent<Chat>();
+            new GameObject("Console").AddComponent<Console>();
             Chest = new GameObject("Chest").AddComponent<Container>();
             Chest.m_name = "Chest";
 

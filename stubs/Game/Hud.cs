@@ -45,7 +45,7 @@ public class Hud : MonoBehaviour
     }
 }
 
-// The quick bar: one element per item of the inventory's first row.
+// The quick bar: one element per item of the inventory's first row; with a gamepad, the selected one is marked.
 public class HotkeyBar : MonoBehaviour
 {
     private class ElementData
@@ -55,6 +55,7 @@ public class HotkeyBar : MonoBehaviour
         public Image m_icon;
         public Text m_amount;
         public GameObject m_equiped;
+        public GameObject m_selection;
     }
 
     private readonly List<ItemDrop.ItemData> m_items = new List<ItemDrop.ItemData>();
@@ -95,8 +96,14 @@ public class HotkeyBar : MonoBehaviour
         player.GetInventory().GetBoundItems(m_items);
         while (m_elements.Count < m_items.Count)
         {
+            // Elements stand left to right, one square of the bar's height each.
             GameObject go = new GameObject("Element" + m_elements.Count);
-            go.AddComponent<RectTransform>().SetParent(transform, false);
+            RectTransform rect = go.AddComponent<RectTransform>();
+            rect.SetParent(transform, false);
+            float size = ((RectTransform)transform).rect.height;
+            rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0f, 1f);
+            rect.sizeDelta = new Vector2(size, size);
+            rect.anchoredPosition = new Vector2(m_elements.Count * size, 0f);
             ElementData element = new ElementData();
             element.m_go = go;
             GameObject icon = new GameObject("icon");
@@ -107,6 +114,8 @@ public class HotkeyBar : MonoBehaviour
             element.m_amount = amount.AddComponent<Text>();
             element.m_equiped = new GameObject("equiped");
             element.m_equiped.transform.SetParent(go.transform, false);
+            element.m_selection = new GameObject("selected");
+            element.m_selection.transform.SetParent(go.transform, false);
             m_elements.Add(element);
         }
         while (m_elements.Count > m_items.Count)
@@ -125,6 +134,7 @@ public class HotkeyBar : MonoBehaviour
             element.m_icon.gameObject.SetActive(item != null);
             element.m_amount.text = item != null && item.m_stack > 1 ? item.m_stack.ToString() : "";
             element.m_equiped.SetActive(item != null && item.m_equipped);
+            element.m_selection.SetActive(ZInput.IsGamepadActive() && i == m_selected);
         }
     }
 }

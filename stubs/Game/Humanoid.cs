@@ -297,7 +297,7 @@ public class Humanoid : Character
         }
     }
 
-    // Equips or unequips an equipable item; eats food.
+    // Equips or unequips an equipable item; eats food or drinks a mead.
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
     {
         if (inventory == null)
@@ -320,8 +320,13 @@ public class Humanoid : Character
             }
             return;
         }
-        if (item.m_shared.m_food > 0f || item.m_shared.m_foodStamina > 0f || item.m_shared.m_foodEitr > 0f)
+        if (item.m_shared.m_food > 0f || item.m_shared.m_foodStamina > 0f || item.m_shared.m_foodEitr > 0f || item.m_shared.m_isDrink)
         {
+            Player player = this as Player;
+            if (player != null && !item.m_shared.m_isDrink)
+            {
+                player.GetFoods().Add(item.m_shared.m_name);
+            }
             if (item.m_stack > 1)
             {
                 item.m_stack--;

@@ -92,6 +92,15 @@ public class Console : MonoBehaviour
     {
         return s_instance != null && s_instance.m_visible;
     }
+
+    // F5 opens and closes the console.
+    private void Update()
+    {
+        if (Input.GetKeyDown(KeyCode.F5))
+        {
+            m_visible = !m_visible;
+        }
+    }
 }
 
 public class Chat : MonoBehaviour
@@ -103,6 +112,15 @@ public class Chat : MonoBehaviour
     private void Awake()
     {
         instance = this;
+    }
+
+    // Return gives the chat's input field the focus, and sends (takes the focus away) again.
+    private void Update()
+    {
+        if (Input.GetKeyDown(KeyCode.Return))
+        {
+            m_hasFocus = !m_hasFocus;
+        }
     }
 
     private void OnDestroy()

@@ -21,6 +21,7 @@ public class Player : Humanoid
     private float[] m_equipmentModifierValues = new float[1];
     private readonly Dictionary<string, string> m_uniques = new Dictionary<string, string>();
     private readonly HashSet<string> m_knownRecipes = new HashSet<string>();
+    private readonly List<string> m_foods = new List<string>();
     private int m_modelIndex;
     private bool m_pvp;
 
@@ -50,6 +51,19 @@ public class Player : Humanoid
     {
         UpdateEquipment(Time.unscaledDeltaTime);
         UpdateModifiers();
+        for (int i = 1; i <= 8; i++)
+        {
+            if (ZInput.GetButtonDown("Hotbar" + i))
+            {
+                UseItem(null, m_inventory.GetItemAt(i - 1, 0), false);
+            }
+        }
+    }
+
+    // The foods eaten, by name.
+    public List<string> GetFoods()
+    {
+        return m_foods;
     }
 
     // Entering the world: equips what was worn and learns the recipes it can make.

@@ -8,6 +8,7 @@ namespace UnityEngine
     {
         None = 0,
         Backspace = 8,
+        Return = 13,
         Quote = 39,
         Minus = 45,
         Slash = 47,
@@ -44,6 +45,7 @@ namespace UnityEngine
         Z = 122,
         Delete = 127,
         Insert = 277,
+        F5 = 286,
         F6 = 287,
         F7 = 288,
         F8 = 289,

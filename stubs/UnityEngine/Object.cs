@@ -311,6 +311,7 @@ namespace UnityEngine
                 copy.m_gameObject = go;
                 MonoBehaviour mb = copy as MonoBehaviour;
                 if (mb != null) mb.ResetLifecycle();
+                if (mb != null) ResetUnserializedFields(mb);
                 go.m_components.Add(copy);
                 map[c] = copy;
                 newComponents.Add(copy);
@@ -320,6 +321,23 @@ namespace UnityEngine
                 CloneHierarchy(child.gameObject, t, map, newComponents);
             }
             return go;
+        }
+
+        // As the engine copies only serialized fields, a copied script's non-public fields start as a new
+        // script's (its own empty lists, not the original's); the engine's own components keep theirs.
+        static void ResetUnserializedFields(MonoBehaviour copy)
+        {
+            Type type = copy.GetType();
+            if (type.Assembly == typeof(Object).Assembly) return;
+            Object fresh = (Object)Activator.CreateInstance(type, true);
+            RemoveRef(s_all, fresh);
+            for (; type != null && type.Assembly != typeof(Object).Assembly; type = type.BaseType)
+            {
+                foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    f.SetValue(copy, f.GetValue(fresh));
+                }
+            }
         }
 
         // Shallow copy with a fresh identity in the registry.
