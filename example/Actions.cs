@@ -95,6 +95,7 @@ namespace CyviLio.Example
                 case "quit":
                     quit = true;
                     if (Game.instance != null) Game.instance.Shutdown();
+                    CloseScene();
                     UnityEngine.Object.DestroyImmediate(world.Loader);
                     return false;
                 default:
@@ -297,6 +298,13 @@ namespace CyviLio.Example
                     + ") scale " + F(rect.localScale.x) + ": " + string.Join(", ", items));
             }
             output.WriteLine("foods eaten: " + string.Join(", ", world.Player.GetFoods()));
+        }
+
+        // The game leaves its world: the scene's objects (the HUD, the player, the inventory screen) go.
+        private void CloseScene()
+        {
+            foreach (GameObject root in Resources.FindObjectsOfTypeAll(typeof(GameObject)).Cast<GameObject>().Where(g => g.transform.parent == null && g != world.Loader).ToList())
+                UnityEngine.Object.DestroyImmediate(root);
         }
 
         // The object and those below it that are shown.
