@@ -97,6 +97,19 @@ namespace CyviLio.Example
                     if (Game.instance != null) Game.instance.Shutdown();
                     UnityEngine.Object.DestroyImmediate(world.Loader);
                     return false;
+                case "padhold":
+                    ZInput.SetButton(arg, true);
+                    Frames(1);
+                    break;
+                case "padrelease":
+                    ZInput.SetButton(arg, false);
+                    Frames(1);
+                    break;
+                case "padtap":
+                    ZInput.SetButton(arg, true);
+                    ZInput.SetButton(arg, false);
+                    Frames(1);
+                    break;
                 default:
                     output.WriteLine("unknown action: " + line.Trim());
                     break;
@@ -222,6 +235,7 @@ namespace CyviLio.Example
             output.WriteLine("equipped: " + string.Join(", ", inventory.GetAllItems().Where(i => i.m_equipped).Select(i => i.m_shared.m_name)));
             ShowPanels(inventory);
             ShowBars();
+            ShowGamepad();
             output.WriteLine("messages: " + string.Join(" | ", MessageHud.instance != null ? MessageHud.instance.m_messages.Skip(Math.Max(0, MessageHud.instance.m_messages.Count - 5)) : Enumerable.Empty<string>()));
         }
 
@@ -281,6 +295,58 @@ namespace CyviLio.Example
                 }).Where(e => e != null);
                 output.WriteLine("bar " + bar.name + (bar.gameObject.activeInHierarchy ? "" : " (hidden)") + ": " + string.Join(", ", shown));
             }
+        }
+
+        private static readonly string[] PadButtons = { "JoyButtonA", "JoyButtonB", "JoyButtonX", "JoyButtonY", "JoyLTrigger", "JoyRTrigger",
+            "JoyLBumper", "JoyRBumper", "JoyDPadLeft", "JoyDPadRight", "JoyDPadUp", "JoyDPadDown", "JoyMap", "JoyUse", "JoyHotbarUse" };
+
+        // The gamepad as the game reads it, the map, and with the inventory open on a gamepad the selected cell.
+        private void ShowGamepad()
+        {
+            output.WriteLine("pad (as the game reads it): held " + string.Join(" ", PadButtons.Where(ZInput.GetButton).DefaultIfEmpty("-"))
+                + "; left stick (" + F(ZInput.GetJoyLeftStickX()) + "," + F(ZInput.GetJoyLeftStickY()) + "); right stick ("
+                + F(ZInput.GetJoyRightStickX()) + "," + F(ZInput.GetJoyRightStickY()) + ")");
+            if (Minimap.instance != null)
+                output.WriteLine("map: " + typeof(Minimap).GetField("m_mode", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Minimap.instance));
+            if (!InventoryGui.IsVisible() || !ZInput.IsGamepadActive()) return;
+            var group = typeof(InventoryGui).GetField("m_activeGroup", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(world.Gui) as UIGroupHandler;
+            InventoryGrid grid = new[] { world.Gui.m_playerGrid, world.Gui.m_containerGrid }.FirstOrDefault(g => group != null && g.m_uiGroup == group);
+            if (grid == null)
+            {
+                output.WriteLine("selected: none of the game's grids");
+                return;
+            }
+            var pos = (Vector2i)typeof(InventoryGrid).GetField("m_selected", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(grid);
+            Inventory inventory = grid.GetInventory();
+            int index = pos.y * inventory.GetWidth() + pos.x;
+            Transform cell = index < grid.m_gridRoot.childCount ? grid.m_gridRoot.GetChild(index) : null;
+            ItemDrop.ItemData item = inventory.GetItemAt(pos.x, pos.y);
+            output.WriteLine("selected: " + (cell != null && grid == world.Gui.m_playerGrid ? PanelOf(cell) ?? grid.name : grid.name) + " (" + pos.x + "," + pos.y + ")"
+                + (item != null ? " " + item.m_shared.m_name : " -") + (cell != null && Outlined(cell) ? ", outlined" : ""));
+        }
+
+        // The plug-in's panel whose rectangle holds the cell on screen.
+        private string PanelOf(Transform cell)
+        {
+            var corners = new Vector3[4];
+            foreach (Transform layout in Children(world.Gui.m_inventoryRoot).Where(t => t.name.StartsWith("Lanmelin")))
+                foreach (RectTransform panel in Children(layout).OfType<RectTransform>())
+                {
+                    panel.GetWorldCorners(corners);
+                    Vector3 p = cell.position;
+                    if (panel.gameObject.activeInHierarchy && p.x >= corners[0].x && p.x <= corners[2].x && p.y >= corners[0].y && p.y <= corners[2].y) return panel.name;
+                }
+            return null;
+        }
+
+        // The last repaint drew thin strips above, below, left and right of the cell's centre: a frame around it.
+        private static bool Outlined(Transform cell)
+        {
+            var c = new Vector2(cell.position.x, Screen.height - cell.position.y);
+            List<Rect> drawn = GUI.drawnTextures;
+            bool h(Func<Rect, bool> side) => drawn.Any(r => r.height <= 3f && r.xMin <= c.x && r.xMax >= c.x && side(r));
+            bool v(Func<Rect, bool> side) => drawn.Any(r => r.width <= 3f && r.yMin <= c.y && r.yMax >= c.y && side(r));
+            return h(r => r.y < c.y && c.y - r.y < 70f) && h(r => r.y > c.y && r.y - c.y < 70f) && v(r => r.x < c.x && c.x - r.x < 70f) && v(r => r.x > c.x && r.x - c.x < 70f);
         }
 
         private static IEnumerable<Transform> Children(Transform t)

@@ -8,15 +8,22 @@ public class ZInput : MonoBehaviour
     private static readonly HashSet<string> s_held = new HashSet<string>();
     private static readonly Dictionary<string, int> s_downFrame = new Dictionary<string, int>();
     private static readonly Dictionary<string, int> s_upFrame = new Dictionary<string, int>();
+    private static readonly Dictionary<string, int> s_pressFrame = new Dictionary<string, int>();
     private static readonly HashSet<int> s_mouseHeld = new HashSet<int>();
     private static readonly Dictionary<int, int> s_mouseUpFrame = new Dictionary<int, int>();
     private static bool s_gamepadActive;
 
     public static ZInput instance { get; private set; }
 
+    // A new input layer starts with nothing held and the keyboard active.
     private void Awake()
     {
         instance = this;
+        s_held.Clear();
+        s_downFrame.Clear();
+        s_upFrame.Clear();
+        s_pressFrame.Clear();
+        s_gamepadActive = false;
     }
 
     private void OnDestroy()
@@ -36,6 +43,7 @@ public class ZInput : MonoBehaviour
             if (s_held.Add(name))
             {
                 s_downFrame[name] = Time.frameCount;
+                s_pressFrame[name] = Time.frameCount;
             }
         }
         else if (s_held.Remove(name))
@@ -68,16 +76,49 @@ public class ZInput : MonoBehaviour
         return s_held.Contains(name);
     }
 
+    // The game reads a press while the button is still held in the frame: a tap released within the frame is missed.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool GetButtonDown(string name)
     {
-        return s_downFrame.TryGetValue(name, out int frame) && frame == Time.frameCount;
+        return s_downFrame.TryGetValue(name, out int frame) && frame == Time.frameCount && s_held.Contains(name);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool GetButtonUp(string name)
     {
         return s_upFrame.TryGetValue(name, out int frame) && frame == Time.frameCount;
+    }
+
+    // The binding of a named button; its ButtonAction stands in for the input system's action on the device.
+    public ButtonDef GetButtonDef(string name)
+    {
+        return new ButtonDef(name);
+    }
+
+    public class ButtonDef
+    {
+        public ButtonDef(string name)
+        {
+            ButtonAction = new DeviceAction(name);
+        }
+
+        public DeviceAction ButtonAction { get; private set; }
+    }
+
+    // The device's own record of the button: a press this frame counts even when released within the frame or spent by the game.
+    public class DeviceAction
+    {
+        private readonly string m_name;
+
+        public DeviceAction(string name)
+        {
+            m_name = name;
+        }
+
+        public bool WasPressedThisFrame()
+        {
+            return s_pressFrame.TryGetValue(m_name, out int frame) && frame == Time.frameCount;
+        }
     }
 
     // The press and release of the button are spent for this frame.

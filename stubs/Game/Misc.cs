@@ -609,7 +609,7 @@ public class Minimap : MonoBehaviour
         return instance != null && instance.m_mode == MapMode.Large;
     }
 
-    private bool InTextInput()
+    private static bool InTextInput()
     {
         return false;
     }

@@ -293,12 +293,17 @@ namespace UnityEngine
             return false;
         }
 
+        // What the last repaint drew with textures, in GUI coordinates (top-left origin): the start reads it as the screen.
+        public static readonly List<Rect> drawnTextures = new List<Rect>();
+
         public static void DrawTexture(Rect position, Texture image)
         {
+            if (Event.current != null && Event.current.type == EventType.Repaint && image != null) drawnTextures.Add(position);
         }
 
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend)
         {
+            DrawTexture(position, image);
         }
 
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend)

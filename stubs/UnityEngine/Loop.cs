@@ -243,6 +243,7 @@ namespace UnityEngine
                 second.mousePosition = guiMouse;
             }
             DeliverGuiEvent(scripts, layout);
+            if (second.type == EventType.Repaint) GUI.drawnTextures.Clear();
             DeliverGuiEvent(scripts, second);
             Event.current = null;
         }
