@@ -244,6 +244,7 @@ namespace UnityEngine
                 GUI.drawn.Clear();
             }
             DeliverGuiEvent(scripts, layout);
+            if (second.type == EventType.Repaint) GUI.drawnTextures.Clear();
             DeliverGuiEvent(scripts, second);
             Event.current = null;
         }
