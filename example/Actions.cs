@@ -456,14 +456,15 @@ namespace CyviLio.Example
         private void ShowLooks(Player player)
         {
             VisEquipment vis = player.GetComponent<VisEquipment>();
-            string Worn(string field)
+            string Worn(VisEquipment on, string field)
             {
-                object hash = typeof(VisEquipment).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(vis);
+                object hash = typeof(VisEquipment).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(on);
                 GameObject prefab = hash is int h ? ObjectDB.instance.GetItemPrefab(h) : null;
                 return prefab != null ? prefab.name : hash is string name && name.Length > 0 ? name : "-";
             }
-            output.WriteLine("character: helmet " + Worn("m_helmetItemHash") + ", chest " + Worn("m_chestItemHash") + ", legs " + Worn("m_legItemHash")
-                + ", cape " + Worn("m_shoulderItemHash") + ", utility " + Worn("m_utilityItemHash") + ", trinket " + Worn("m_trinketItem"));
+            string Wears(VisEquipment on) => "helmet " + Worn(on, "m_helmetItemHash") + ", chest " + Worn(on, "m_chestItemHash") + ", legs " + Worn(on, "m_legItemHash")
+                + ", cape " + Worn(on, "m_shoulderItemHash") + ", utility " + Worn(on, "m_utilityItemHash") + ", trinket " + Worn(on, "m_trinketItem");
+            output.WriteLine("character: " + Wears(vis));
             foreach (Transform model in player.GetComponentsInChildren<Transform>(true).Where(t => t.parent != null && world.Prefab(t.name) != null))
             {
                 Transform socket = model;
@@ -480,7 +481,8 @@ namespace CyviLio.Example
                     + " " + camera.targetTexture.width + "x" + camera.targetTexture.height + ", fov " + F(camera.fieldOfView) + (camera.enabled ? "" : " (off)"));
                 foreach (Transform seen in holder != null ? Children(holder).Where(t => t != camera.transform) : Enumerable.Empty<Transform>())
                     output.WriteLine("  " + seen.name + " " + F(Length(seen.position - camera.transform.position)) + " away, yaw " + F(Euler(seen.rotation).y)
-                        + (seen.GetComponent<Light>() != null ? ", light " + F(seen.GetComponent<Light>().intensity) : ""));
+                        + (seen.GetComponent<Light>() != null ? ", light " + F(seen.GetComponent<Light>().intensity) : "")
+                        + (seen.GetComponent<VisEquipment>() != null ? ", wears " + Wears(seen.GetComponent<VisEquipment>()) : ""));
             }
             var shown = GUI.drawn.Where((d, i) => i == 0 || d.Key != GUI.drawn[i - 1].Key).Select(d => d.Key + " (" + F(d.Value.center.x) + "," + F(d.Value.center.y) + ")");
             if (shown.Any()) output.WriteLine("screen: " + string.Join(", ", shown));

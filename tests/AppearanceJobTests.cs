@@ -67,12 +67,14 @@ namespace CyviLio.Tests
             Run("quit");
         }
 
-        // J20: a chosen look shows on the worn chest, Hidden shows none, and the choice survives save and load.
+        // J20: a chosen look shows on the worn chest (and the preview's clone), Hidden shows none, and the choice survives save and load.
         [Fact]
         public void AChosenLookShowsOnTheWornPieceAndSurvivesALogIn()
         {
             Run("give ArmorLeatherChest", "give ArmorBronzeChest", "use ArmorLeatherChest", "open", "guiclick Chest", "guiclick ArmorBronzeChest");
-            Assert.Contains("chest ArmorBronzeChest,", Line(Run("show"), "character: "));
+            string shown = Run("show");
+            Assert.Contains("chest ArmorBronzeChest,", Line(shown, "character: "));
+            Assert.Contains("chest ArmorBronzeChest,", Line(shown, "  Character "));
             Assert.Contains("chest -,", Line(Run("guiclick Hidden", "show"), "character: "));
             Assert.Contains("chest ArmorLeatherChest,", Line(Run("guiclick Normal", "show"), "character: "));
             Run("guiclick ArmorBronzeChest", "save", "load");
