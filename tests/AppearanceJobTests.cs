@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -34,6 +35,27 @@ namespace CyviLio.Tests
         private static float Number(string line, string pattern)
         {
             return float.Parse(Regex.Match(line, pattern).Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        // The start run as its own program (a launch of the game) on the config folder, with the player's actions.
+        private static string Launch(string config, params string[] lines)
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            start.ArgumentList.Add(typeof(World).Assembly.Location);
+            start.ArgumentList.Add(config);
+            using Process program = Process.Start(start);
+            foreach (string line in lines) program.StandardInput.WriteLine(line);
+            program.StandardInput.Close();
+            string output = program.StandardOutput.ReadToEnd();
+            program.WaitForExit();
+            return output;
+        }
+
+        // A waist preset's data as the waist plug-in's config file holds it.
+        private static string Preset(string config, int n)
+        {
+            string file = File.ReadAllText(Directory.GetFiles(config, "*.waistappearance.cfg").Single());
+            return Regex.Match(file, "^Preset " + n + @" Data = (.*?)\r?$", RegexOptions.Multiline).Groups[1].Value;
         }
 
         // How the printout shows a hip item placed by a preset's "prefab|scale|x|y|z|rx|ry|rz" entry.
@@ -98,9 +120,7 @@ namespace CyviLio.Tests
         public void ChosenHipItemsHangAtTheHipAsConfiguredAndGoWhenChosenAgain()
         {
             string shown = Run("give SwordIron", "give KnifeFlint", "open", "guiclick Waist", "guiclick SwordIron", "guiclick KnifeFlint", "show");
-            var presets = Regex.Matches(File.ReadAllText(Directory.GetFiles(world.ConfigPath, "*.waistappearance.cfg").Single()), @"^Preset \d Data = (.*)$", RegexOptions.Multiline)
-                .Select(m => m.Groups[1].Value.TrimEnd('\r'));
-            Assert.Contains(Line(shown, "  SwordIron on "), presets.Select(p => HipLine(p, "SwordIron")));
+            Assert.Contains(Line(shown, "  SwordIron on "), new[] { 1, 2, 3 }.Select(n => HipLine(Preset(world.ConfigPath, n), "SwordIron")));
             Assert.Contains("  KnifeFlint on BackTool_attach", shown);
             Assert.Contains("2/8", Line(shown, "screen: "));
             shown = Run("guiclick SwordIron", "show");
@@ -148,6 +168,19 @@ namespace CyviLio.Tests
             shown = Run("set [見た目ライト] BrightnessPercent = 50", "guiclick LanmelinLight", "guiclick LanmelinLight", "show");
             Assert.Equal("    light intensity 1.5, range 7.76, shadow 0.75", Line(shown, "    light "));
             Run("quit");
+        }
+
+        // J26: the startup preset set in the waist plug-in's config is applied once, when the game is next launched.
+        [Fact]
+        public void TheStartupPresetIsAppliedOnceOnLaunch()
+        {
+            string config = Directory.CreateTempSubdirectory("cyvilio-config").FullName;
+            string[] hang = { "give SwordIron", "open", "guiclick Waist", "guiclick SwordIron", "show" };
+            string first = Launch(config, hang.Concat(new[] { "set [見た目腰プリセット] 起動時プリセット = 2", "set [腰武器設定] Scale v231 - SwordIron = 1.5", "show" }).ToArray());
+            var swords = first.Split('\n').Where(l => l.StartsWith("  SwordIron on ")).Select(l => l.TrimEnd('\r')).ToArray();
+            Assert.Equal(HipLine(Preset(config, 3), "SwordIron"), swords[0]);
+            Assert.EndsWith("scale 1.5", swords[1]);
+            Assert.Equal(HipLine(Preset(config, 2), "SwordIron"), Line(Launch(config, hang), "  SwordIron on "));
         }
 
         // Each tab offers only the looks of its own slot.
