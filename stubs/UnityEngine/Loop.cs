@@ -241,10 +241,10 @@ namespace UnityEngine
                 second = new Event();
                 second.type = EventType.Repaint;
                 second.mousePosition = guiMouse;
-                GUI.drawn.Clear();
             }
             DeliverGuiEvent(scripts, layout);
             if (second.type == EventType.Repaint) GUI.drawnTextures.Clear();
+            if (second.type == EventType.Repaint) GUI.drawn.Clear();
             DeliverGuiEvent(scripts, second);
             Event.current = null;
         }
