@@ -11,7 +11,7 @@ namespace CyviLio.Example
 {
     public sealed class Actions
     {
-        private readonly World world;
+        private World world;
         private readonly TextWriter output;
         private bool quit;
 
@@ -91,6 +91,15 @@ namespace CyviLio.Example
                     break;
                 case "show":
                     Show();
+                    break;
+                case "restart":
+                    Restart(arg == "vanilla");
+                    break;
+                case "die":
+                    Die();
+                    break;
+                case "loot":
+                    Loot();
                     break;
                 case "quit":
                     quit = true;
@@ -281,6 +290,54 @@ namespace CyviLio.Example
                 }).Where(e => e != null);
                 output.WriteLine("bar " + bar.name + (bar.gameObject.activeInHierarchy ? "" : " (hidden)") + ": " + string.Join(", ", shown));
             }
+        }
+
+        // The world the actions play in; a restart starts a new one.
+        public World World => world;
+
+        // The player quits (the game saves the character) and starts the game again, with the plug-ins
+        // or without them, then logs the same character in.
+        private void Restart(bool vanilla)
+        {
+            PlayerProfile profile = world.Player.m_playerProfile;
+            if (Game.instance != null) Game.instance.Shutdown();
+            UnityEngine.Object.DestroyImmediate(world.Loader);
+            world = World.Start(world.ConfigPath, profile, !vanilla);
+            output.WriteLine(vanilla ? "started without the plug-ins" : "started with the plug-ins");
+        }
+
+        // The player dies: the game builds the tombstone with the inventory, saves the character and
+        // respawns it.
+        private void Die()
+        {
+            world.Player.CreateTombStone();
+            world.Player.Save();
+            world.Load();
+            output.WriteLine("died; a tombstone stands where the player fell");
+            Frames(1);
+        }
+
+        // The player takes everything from the tombstone, as the game moves a whole inventory: each item
+        // to its own cell when it can, the rest wherever they fit.
+        private void Loot()
+        {
+            Container tombstone = Resources.FindObjectsOfTypeAll(typeof(Container)).Cast<Container>().FirstOrDefault(c => c.m_name == "Tombstone");
+            if (tombstone == null)
+            {
+                output.WriteLine("no tombstone");
+                return;
+            }
+            Inventory grave = tombstone.GetInventory();
+            Inventory inventory = world.Player.GetInventory();
+            var left = grave.GetAllItems().Where(item => !inventory.AddItem(item, item.m_stack, item.m_gridPos.x, item.m_gridPos.y, true)).ToList();
+            grave.GetAllItems().Clear();
+            foreach (ItemDrop.ItemData item in left)
+            {
+                if (!inventory.AddItem(item)) grave.GetAllItems().Add(item);
+            }
+            output.WriteLine("looted the tombstone" + (grave.NrOfItems() > 0 ? ", " + grave.NrOfItems() + " item(s) left in it" : ""));
+            if (grave.NrOfItems() == 0) UnityEngine.Object.Destroy(tombstone.gameObject);
+            Frames(1);
         }
 
         private static IEnumerable<Transform> Children(Transform t)

@@ -53,8 +53,9 @@ namespace CyviLio.Example
         };
 
         // Loads the plug-ins with their configs in configPath (a fresh folder when null), then builds
-        // the game's scene and spawns the local player.
-        public static World Start(string configPath)
+        // the game's scene and spawns the local player: the profile's character when one is given.
+        // Without plugins the game starts as it is, with no plug-in loaded.
+        public static World Start(string configPath, PlayerProfile profile = null, bool plugins = true)
         {
             EngineLoop.Reset();
             var world = new World();
@@ -62,13 +63,14 @@ namespace CyviLio.Example
             Directory.CreateDirectory(world.ConfigPath);
             Paths.ConfigPath = world.ConfigPath;
             world.Loader = new GameObject("BepInEx_Manager");
-            Chainloader.LoadPlugins(world.Loader, typeof(CyviLioPlugin).Assembly);
-            world.BuildGame();
+            if (plugins) Chainloader.LoadPlugins(world.Loader, typeof(CyviLioPlugin).Assembly);
+            else Chainloader.PluginInfos.Clear();
+            world.BuildGame(profile ?? new PlayerProfile());
             EngineLoop.RunFrame();
             return world;
         }
 
-        private void BuildGame()
+        private void BuildGame(PlayerProfile profile)
         {
             new GameObject("ZInput").AddComponent<ZInput>();
             new GameObject("EventSystem").AddComponent<EventSystem>();
@@ -105,6 +107,15 @@ namespace CyviLio.Example
                 Db.m_recipes.Add(recipe);
             }
 
+            // Worn, the strength belt and the wolf cape give a status effect that greets the player.
+            foreach (string worn in new[] { "BeltStrength", "CapeWolf" })
+            {
+                var effect = new StatusEffect();
+                effect.name = "SE_" + worn;
+                effect.m_startMessage = "$se_" + worn.ToLowerInvariant() + "_start";
+                Prefab(worn).GetComponent<ItemDrop>().m_itemData.m_shared.m_equipStatusEffect = effect;
+            }
+
             BuildInventoryGui();
             BuildHud();
             new GameObject("Minimap").AddComponent<Minimap>();
@@ -112,7 +123,7 @@ namespace CyviLio.Example
             Chest = new GameObject("Chest").AddComponent<Container>();
             Chest.m_name = "Chest";
 
-            Player = SpawnPlayer(new PlayerProfile());
+            Player = SpawnPlayer(profile);
             game.m_playerPrefab = Player.gameObject;
         }
 

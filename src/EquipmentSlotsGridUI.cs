@@ -31,7 +31,7 @@ namespace CyviLio
         private static readonly Dictionary<int, Vector3> NativeElementBaseScales = new Dictionary<int, Vector3>();
         private const string EquipmentSlotKey = "com.brinolix.equipmentslots.equipment.slot";
         private const string EquipmentRememberKey = "com.brinolix.equipmentslots.equipment.remember";
-        private const string EquipmentDeathReturnKey = "com.brinolix.equipmentslots.equipment.deathreturn";
+        private const string EquipmentDeathReturnKey = "com.brinolix.equipmentslots.deathreturn";
         private const string SpecialSlotKey = "com.brinolix.equipmentslots.special.slot";
         private const string CoinSlotKey = "com.brinolix.equipmentslots.coin.slot";
         internal const string ReleasedMarkerKey = "com.brinolix.equipmentslots.released";
@@ -1859,6 +1859,7 @@ namespace CyviLio
                 {
                     slot = kind == EquipmentKind.Helmet ? 0 : kind == EquipmentKind.Chest ? 2 : 4;
                     SetOwnerAndEquipmentSlot(item, slot);
+                    item.m_customData.Remove(EquipmentDeathReturnKey);
                     try
                     {
                         player.EquipItem(item, false);
@@ -1919,9 +1920,10 @@ namespace CyviLio
             {
                 if (item?.m_customData != null)
                 {
-                    item.m_customData.Remove("com.brinolix.equipmentslots.deathreturn.equipped");
-                    item.m_customData.Remove("com.brinolix.equipmentslots.deathreturn.keep");
-                    item.m_customData.Remove("com.brinolix.equipmentslots.deathreturn");
+                    foreach (var key in item.m_customData.Keys.Where(k => k.StartsWith(EquipmentDeathReturnKey, StringComparison.Ordinal)).ToList())
+                    {
+                        item.m_customData.Remove(key);
+                    }
                 }
             }
 

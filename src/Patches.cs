@@ -805,7 +805,7 @@ namespace CyviLio
             Player player = Player.m_localPlayer;
             if ((UnityEngine.Object)player == (UnityEngine.Object)null || __instance == null || item == null)
                 return;
-            if (PlayerInventoryAccess.Get(player) != __instance)
+            if (PlayerInventoryAccess.Get(player) != __instance || EquipmentSlotsPlayerLoadState.IsLoading)
                 return;
 
             // Container -> equipment/utility custom slot transfers are adopted

@@ -8,7 +8,12 @@ public class Character : MonoBehaviour
 {
     protected GameObject m_visual;
     protected Animator m_animator;
-    protected SEMan m_seman = new SEMan();
+    protected SEMan m_seman;
+
+    public Character()
+    {
+        m_seman = new SEMan(this);
+    }
 
     // A message on the local player's screen.
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -396,16 +396,24 @@ public class Piece : MonoBehaviour
 
 public class StatusEffect : ScriptableObject
 {
+    public string m_startMessage = "";
+
     public int NameHash()
     {
         return name.GetStableHashCode();
     }
 }
 
-// The character's active status effects.
+// The character's active status effects; one that starts shows its start message to the character.
 public class SEMan
 {
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
+    private readonly Character m_character;
+
+    public SEMan(Character character)
+    {
+        m_character = character;
+    }
 
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
     {
@@ -421,6 +429,10 @@ public class SEMan
             }
         }
         m_statusEffects.Add(statusEffect);
+        if (m_character != null && !string.IsNullOrEmpty(statusEffect.m_startMessage))
+        {
+            m_character.Message(statusEffect.m_startMessage);
+        }
         return statusEffect;
     }
 

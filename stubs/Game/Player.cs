@@ -85,17 +85,14 @@ public class Player : Humanoid
         AddUniqueKeyValue("invrows", rows.ToString());
     }
 
-    // Wears the items of the inventory marked as equipped.
+    // Wears the items of the inventory marked as equipped when it was loaded.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void EquipInventoryItems()
     {
-        foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(m_inventory.GetAllItems()))
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().FindAll(i => i.m_equipped))
         {
-            if (item.m_equipped)
-            {
-                item.m_equipped = false;
-                EquipItem(item, false);
-            }
+            item.m_equipped = false;
+            EquipItem(item, false);
         }
     }
 
@@ -239,7 +236,6 @@ public class Player : Humanoid
             return;
         }
         PlayerProfile.SavedPlayer saved = new PlayerProfile.SavedPlayer();
-        saved.m_inventoryHeight = m_inventory.GetHeight();
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
         {
             saved.m_items.Add(item.Clone());
@@ -249,11 +245,11 @@ public class Player : Humanoid
         m_playerProfile.m_savedPlayer = saved;
     }
 
-    // Reads back what Save wrote.
+    // Reads back what Save wrote: each item made anew from the item database by its prefab's name
+    // and put at its saved cell of the inventory as it is; an item outside the grid is lost.
     internal void Load(PlayerProfile.SavedPlayer saved)
     {
         m_inventory.GetAllItems().Clear();
-        typeof(Inventory).GetField("m_height", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(m_inventory, saved.m_inventoryHeight);
         m_customData = new Dictionary<string, string>(saved.m_customData);
         m_uniques.Clear();
         foreach (KeyValuePair<string, string> pair in saved.m_uniques)
@@ -263,6 +259,12 @@ public class Player : Humanoid
         foreach (ItemDrop.ItemData savedItem in saved.m_items)
         {
             ItemDrop.ItemData item = savedItem.Clone();
+            GameObject prefab = ObjectDB.instance != null && !ReferenceEquals(savedItem.m_dropPrefab, null) ? ObjectDB.instance.GetItemPrefab(savedItem.m_dropPrefab.name.GetStableHashCode()) : null;
+            if (prefab != null)
+            {
+                item.m_dropPrefab = prefab;
+                item.m_shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+            }
             m_inventory.AddItem(item, item.m_stack, item.m_gridPos.x, item.m_gridPos.y, false);
         }
     }
@@ -286,7 +288,6 @@ public class PlayerProfile
 
     internal class SavedPlayer
     {
-        public int m_inventoryHeight;
         public List<ItemDrop.ItemData> m_items = new List<ItemDrop.ItemData>();
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public Dictionary<string, string> m_uniques = new Dictionary<string, string>();
