@@ -14,6 +14,7 @@ namespace CyviLio.Example
         private readonly World world;
         private readonly TextWriter output;
         private bool quit;
+        private bool pressed;
 
         public Actions(World world, TextWriter output)
         {
@@ -68,6 +69,9 @@ namespace CyviLio.Example
                     break;
                 case "mouseup":
                     if (Point(words)) Mouse(false);
+                    break;
+                case "move":
+                    Move(words);
                     break;
                 case "chest":
                     if (InventoryGui.instance != null) InventoryGui.instance.Show(world.Chest);
@@ -166,6 +170,7 @@ namespace CyviLio.Example
         // The pointer moved over the cell (x,y) of the player grid, or of the chest's grid after "chest".
         private bool Point(string[] words)
         {
+            if (words.Length > 1 && (words[1] == "at" || words[1] == "on" || words[1] == "by")) return PointAt(words);
             bool chest = words.Length > 1 && words[1] == "chest";
             string x = words.Length > (chest ? 2 : 1) ? words[chest ? 2 : 1] : null;
             string y = words.Length > (chest ? 3 : 2) ? words[chest ? 3 : 2] : null;
@@ -205,10 +210,12 @@ namespace CyviLio.Example
         }
 
         // The left mouse button pressed or released where the pointer is, for one frame.
-        private static void Mouse(bool down)
+        private void Mouse(bool down)
         {
             Input.SetMouseButton(0, down);
             ZInput.SetMouseButton(0, down);
+            pressed = down;
+            EngineLoop.QueueGuiEvent(new Event { type = down ? EventType.MouseDown : EventType.MouseUp, mousePosition = Gui(Input.mousePosition) });
             Frames(1);
         }
 
@@ -222,6 +229,7 @@ namespace CyviLio.Example
             output.WriteLine("equipped: " + string.Join(", ", inventory.GetAllItems().Where(i => i.m_equipped).Select(i => i.m_shared.m_name)));
             ShowPanels(inventory);
             ShowBars();
+            ShowLayout();
             output.WriteLine("messages: " + string.Join(" | ", MessageHud.instance != null ? MessageHud.instance.m_messages.Skip(Math.Max(0, MessageHud.instance.m_messages.Count - 5)) : Enumerable.Empty<string>()));
         }
 
@@ -286,6 +294,68 @@ namespace CyviLio.Example
         private static IEnumerable<Transform> Children(Transform t)
         {
             for (int i = 0; i < t.childCount; i++) yield return t.GetChild(i);
+        }
+
+        // The pointer moved (with the left button held, a drag): "move at X Y", "move on NAME", "move by DX DY".
+        private void Move(string[] words)
+        {
+            Vector3 from = Input.mousePosition;
+            if (!Point(words)) return;
+            if (pressed) EngineLoop.QueueGuiEvent(new Event { type = EventType.MouseDrag, mousePosition = Gui(Input.mousePosition), delta = Gui(Input.mousePosition) - Gui(from) });
+            Frames(1);
+        }
+
+        // The pointer put on a screen point (pixels, origin bottom-left), moved by an offset, or put on the
+        // header of a named element (8 px below the middle of its top edge).
+        private bool PointAt(string[] words)
+        {
+            if (words[1] == "on")
+            {
+                string name = string.Join(" ", words.Skip(2));
+                RectTransform rect = Resources.FindObjectsOfTypeAll(typeof(RectTransform)).Cast<RectTransform>().FirstOrDefault(r => r.name == name && r.gameObject.activeInHierarchy);
+                if (rect == null)
+                {
+                    output.WriteLine("nothing shown named " + name);
+                    return false;
+                }
+                var corners = new Vector3[4];
+                rect.GetWorldCorners(corners);
+                Input.mousePosition = new Vector3((corners[1].x + corners[2].x) * 0.5f, corners[1].y - 8f, 0f);
+                return true;
+            }
+            if (words.Length < 4 || !float.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float x) || !float.TryParse(words[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float y))
+            {
+                output.WriteLine("no such point: " + string.Join(" ", words.Skip(1)));
+                return false;
+            }
+            Input.mousePosition = words[1] == "by" ? Input.mousePosition + new Vector3(x, y, 0f) : new Vector3(x, y, 0f);
+            return true;
+        }
+
+        // A screen point in GUI pixels (origin top-left), as the GUI's events carry it.
+        private static Vector2 Gui(Vector3 screen)
+        {
+            return new Vector2(screen.x, Screen.height - screen.y);
+        }
+
+        // Where the game's windows, the chest, the quick bars and the tooltip lie and how large they are,
+        // and the settings window's labels and buttons (with the screen point of each) while it is open.
+        private void ShowLayout()
+        {
+            InventoryGui gui = world.Gui;
+            var windows = new (string Name, Transform Rect)[] { ("window inventory", gui.m_player), ("window info", gui.m_infoPanel), ("window skills", gui.m_skillsDialog),
+                ("window trophies", gui.m_trophiesPanel), ("window stats", gui.m_textsDialog), ("window achievements", gui.m_achievementsPanel), ("window crafting", gui.m_crafting), ("window chest", gui.m_container) };
+            var shown = windows.Where(w => w.Rect != null && w.Rect.gameObject.activeInHierarchy).Select(w => (w.Name, w.Rect))
+                .Concat(Resources.FindObjectsOfTypeAll(typeof(HotkeyBar)).Cast<HotkeyBar>().OrderBy(b => b.name).Select(b => ("quick bar " + b.name, b.transform)))
+                .Concat(Resources.FindObjectsOfTypeAll(typeof(RectTransform)).Cast<RectTransform>().Where(r => r.name == "Tooltip" && r.gameObject.activeInHierarchy).Select(r => ("tooltip", (Transform)r)));
+            foreach (var (name, t) in shown)
+            {
+                RectTransform rect = t as RectTransform;
+                Vector3 at = rect != null ? (Vector3)rect.anchoredPosition : t.localPosition;
+                output.WriteLine(name + " at (" + F(at.x) + "," + F(at.y) + ") scale " + F(t.localScale.x));
+            }
+            if (GUILayout.LaidOut.Count > 0)
+                output.WriteLine("settings window: " + string.Join(", ", GUILayout.LaidOut.Select(c => System.Text.RegularExpressions.Regex.Replace(c.Key, @"\[\s+", "[") + (c.Key.StartsWith("[") ? " at (" + F(c.Value.center.x) + "," + F(Screen.height - c.Value.center.y) + ")" : ""))));
         }
 
         private static string F(float value)

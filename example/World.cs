@@ -62,7 +62,7 @@ namespace CyviLio.Example
             Directory.CreateDirectory(world.ConfigPath);
             Paths.ConfigPath = world.ConfigPath;
             world.Loader = new GameObject("BepInEx_Manager");
-            Chainloader.LoadPlugins(world.Loader, typeof(CyviLioPlugin).Assembly);
+            Chainloader.LoadPlugins(world.Loader, typeof(CyviLioPlugin).Assembly, typeof(ConfigurationManager.ConfigurationManager).Assembly);
             world.BuildGame();
             EngineLoop.RunFrame();
             return world;
@@ -153,6 +153,11 @@ namespace CyviLio.Example
             Child(container, "Bkg", 0f, 0f, 600f, 240f).gameObject.AddComponent<Image>();
             var containerGrid = Grid(container, "ContainerGrid");
             var crafting = Child(root, "Crafting", -700f, 0f, 500f, 600f);
+            var info = Child(root, "InfoPanel", 600f, 300f, 400f, 200f);
+            var skills = Child(root, "Skills", 600f, 20f, 300f, 200f);
+            var trophies = Child(root, "Trophies", 600f, -260f, 300f, 200f);
+            var texts = Child(root, "Texts", -700f, 420f, 300f, 120f);
+            var achievements = Child(root, "Achievements", 0f, -420f, 300f, 160f);
             var split = Child(root, "SplitDialog", 0f, 0f, 300f, 120f).gameObject.AddComponent<SplitDialog>();
             split.m_splitSlider = Child(split.transform, "Slider", 0f, 0f, 200f, 20f).gameObject.AddComponent<Slider>();
             split.gameObject.SetActive(false);
@@ -162,6 +167,11 @@ namespace CyviLio.Example
             Gui.m_player = player;
             Gui.m_container = container;
             Gui.m_crafting = crafting;
+            Gui.m_infoPanel = info;
+            Gui.m_skillsDialog = skills;
+            Gui.m_trophiesPanel = trophies;
+            Gui.m_textsDialog = texts;
+            Gui.m_achievementsPanel = achievements;
             Gui.m_playerGrid = playerGrid;
             Gui.m_containerGrid = containerGrid;
             Gui.m_splitDialog = split;

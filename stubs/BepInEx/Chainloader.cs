@@ -14,11 +14,11 @@ namespace BepInEx.Bootstrap
         /// <summary>Loaded plug-ins by GUID.</summary>
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
-        /// <summary>Adds the assembly's plug-ins to <paramref name="manager"/> in load order and lists them.</summary>
-        public static void LoadPlugins(GameObject manager, Assembly assembly)
+        /// <summary>Adds the assemblies' plug-ins to <paramref name="manager"/> in load order and lists them.</summary>
+        public static void LoadPlugins(GameObject manager, params Assembly[] assemblies)
         {
             PluginInfos.Clear();
-            var pending = assembly.GetTypes()
+            var pending = assemblies.SelectMany(a => a.GetTypes())
                 .Where(t => t.GetCustomAttribute<BepInPlugin>() != null)
                 .OrderBy(t => t.GetCustomAttribute<BepInPlugin>().GUID, StringComparer.Ordinal)
                 .ToList();

@@ -12,6 +12,11 @@ public class InventoryGui : MonoBehaviour
     public RectTransform m_player;
     public RectTransform m_container;
     public RectTransform m_crafting;
+    public RectTransform m_infoPanel;
+    public RectTransform m_skillsDialog;
+    public RectTransform m_trophiesPanel;
+    public RectTransform m_textsDialog;
+    public RectTransform m_achievementsPanel;
     public InventoryGrid m_playerGrid;
     public InventoryGrid m_containerGrid;
     public SplitDialog m_splitDialog;

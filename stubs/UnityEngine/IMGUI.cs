@@ -423,6 +423,15 @@ namespace UnityEngine
 
         static readonly Stack<Group> s_groups = new Stack<Group>();
 
+        // For the start's printout: the labels and buttons drawn in the last Repaint pass, with their rectangles.
+        public static readonly List<KeyValuePair<string, Rect>> LaidOut = new List<KeyValuePair<string, Rect>>();
+
+        static Rect Record(string text, Rect r)
+        {
+            if (Event.current != null && Event.current.type == EventType.Repaint) LaidOut.Add(new KeyValuePair<string, Rect>(text, r));
+            return r;
+        }
+
         internal static void ResetState()
         {
             s_groups.Clear();
@@ -531,13 +540,13 @@ namespace UnityEngine
 
         public static void Label(string text, params GUILayoutOption[] options)
         {
-            Rect r = Next(WidthOf(options, TextWidth(text)), LineHeight);
+            Rect r = Record(text, Next(WidthOf(options, TextWidth(text)), LineHeight));
             GUI.Label(r, text);
         }
 
         public static bool Button(string text, params GUILayoutOption[] options)
         {
-            Rect r = Next(WidthOf(options, TextWidth(text)), LineHeight);
+            Rect r = Record("[" + text + "]", Next(WidthOf(options, TextWidth(text)), LineHeight));
             return GUI.DoButton(r, GUIUtility.GetControlID(FocusType.Passive));
         }
 

@@ -44,6 +44,7 @@ namespace UnityEngine
         Z = 122,
         Delete = 127,
         Insert = 277,
+        F1 = 282,
         F6 = 287,
         F7 = 288,
         F8 = 289,

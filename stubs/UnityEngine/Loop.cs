@@ -66,7 +66,7 @@ namespace UnityEngine
             GUI.ResetState();
         }
 
-        // The next OnGUI pass delivers this event as Event.current (after a Layout event), in place of Repaint.
+        // The next OnGUI pass delivers this event as Event.current (after a Layout event), before that frame's Layout and Repaint.
         public static void QueueGuiEvent(Event e)
         {
             if (e != null) s_guiEvents.Enqueue(e);
@@ -230,20 +230,22 @@ namespace UnityEngine
             Event layout = new Event();
             layout.type = EventType.Layout;
             layout.mousePosition = guiMouse;
-            Event second;
             if (s_guiEvents.Count > 0)
             {
-                second = s_guiEvents.Dequeue();
-                layout.mousePosition = second.mousePosition;
+                Event input = s_guiEvents.Dequeue();
+                layout.mousePosition = input.mousePosition;
+                DeliverGuiEvent(scripts, layout);
+                DeliverGuiEvent(scripts, input);
+                layout = new Event();
+                layout.type = EventType.Layout;
+                layout.mousePosition = guiMouse;
             }
-            else
-            {
-                second = new Event();
-                second.type = EventType.Repaint;
-                second.mousePosition = guiMouse;
-            }
+            Event repaint = new Event();
+            repaint.type = EventType.Repaint;
+            repaint.mousePosition = guiMouse;
             DeliverGuiEvent(scripts, layout);
-            DeliverGuiEvent(scripts, second);
+            GUILayout.LaidOut.Clear();
+            DeliverGuiEvent(scripts, repaint);
             Event.current = null;
         }
 
