@@ -354,6 +354,7 @@ namespace CyviLio.Example
                 Vector3 at = rect != null ? (Vector3)rect.anchoredPosition : t.localPosition;
                 output.WriteLine(name + " at (" + F(at.x) + "," + F(at.y) + ") scale " + F(t.localScale.x));
             }
+            output.WriteLine("pvp " + (world.Player.IsPVPEnabled() ? "on" : "off"));
             if (GUILayout.LaidOut.Count > 0)
                 output.WriteLine("settings window: " + string.Join(", ", GUILayout.LaidOut.Select(c => System.Text.RegularExpressions.Regex.Replace(c.Key, @"\[\s+", "[") + (c.Key.StartsWith("[") ? " at (" + F(c.Value.center.x) + "," + F(Screen.height - c.Value.center.y) + ")" : ""))));
         }

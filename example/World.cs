@@ -145,10 +145,14 @@ namespace CyviLio.Example
         {
             var guiObject = new GameObject("InventoryGui");
             guiObject.AddComponent<RectTransform>();
+            guiObject.AddComponent<Canvas>();
             var root = Child(guiObject.transform, "root", 0f, 0f, 1920f, 1080f);
             var player = Child(root, "Player", 0f, -110f, 600f, 340f);
             Child(player, "Bkg", 0f, 0f, 600f, 340f).gameObject.AddComponent<Image>();
             var playerGrid = Grid(player, "PlayerGrid");
+            var pvp = Child(player, "PVP", -20f, -10f, 40f, 30f);
+            pvp.anchorMin = pvp.anchorMax = pvp.pivot = new Vector2(1f, 1f);
+            pvp.gameObject.AddComponent<Image>();
             var container = Child(root, "Container", 0f, 300f, 600f, 240f);
             Child(container, "Bkg", 0f, 0f, 600f, 240f).gameObject.AddComponent<Image>();
             var containerGrid = Grid(container, "ContainerGrid");
@@ -175,6 +179,7 @@ namespace CyviLio.Example
             Gui.m_playerGrid = playerGrid;
             Gui.m_containerGrid = containerGrid;
             Gui.m_splitDialog = split;
+            Gui.m_pvp = pvp.gameObject.AddComponent<Toggle>();
             Gui.m_uiGroups = new[] { playerGrid.m_uiGroup, containerGrid.m_uiGroup };
             root.gameObject.SetActive(false);
         }

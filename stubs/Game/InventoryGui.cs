@@ -21,6 +21,7 @@ public class InventoryGui : MonoBehaviour
     public InventoryGrid m_containerGrid;
     public SplitDialog m_splitDialog;
     public UIGroupHandler[] m_uiGroups = new UIGroupHandler[0];
+    public Toggle m_pvp;
 
     private float m_playerHeight = 340f;
     private float m_invGridHeight = 70f;
@@ -58,6 +59,15 @@ public class InventoryGui : MonoBehaviour
         }
     }
 
+    // The PvP check box sets the local player's PvP.
+    private void OnPVPChanged(bool on)
+    {
+        if (Player.m_localPlayer != null)
+        {
+            Player.m_localPlayer.SetPVP(m_pvp.isOn);
+        }
+    }
+
     public static bool IsVisible()
     {
         return instance != null && instance.m_visible;
@@ -73,6 +83,10 @@ public class InventoryGui : MonoBehaviour
     {
         m_visible = true;
         m_currentContainer = container;
+        if (m_pvp != null)
+        {
+            m_pvp.onValueChanged = OnPVPChanged;
+        }
         if (m_playerGrid != null)
         {
             m_playerGrid.m_onSelected = OnSelectedItem;

@@ -224,6 +224,11 @@ public class Player : Humanoid
         m_pvp = enabled;
     }
 
+    public bool IsPVPEnabled()
+    {
+        return m_pvp;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetMaxCarryWeight()
     {

@@ -18,6 +18,11 @@ namespace UnityEngine.EventSystems
         void OnPointerDown(PointerEventData eventData);
     }
 
+    public interface IPointerClickHandler : IEventSystemHandler
+    {
+        void OnPointerClick(PointerEventData eventData);
+    }
+
     public abstract class BaseEventData
     {
         internal readonly EventSystem m_eventSystem;
@@ -54,6 +59,7 @@ namespace UnityEngine.EventSystems
     {
         static EventSystem s_current;
         GameObject m_selected;
+        readonly GameObject[] m_pressed = new GameObject[3];
 
         public static EventSystem current
         {
@@ -88,6 +94,7 @@ namespace UnityEngine.EventSystems
             if (!ReferenceEquals(s_current, this)) return;
             for (int button = 0; button < 3; button++)
             {
+                if (Input.GetMouseButtonUpInternal(button)) Click(button);
                 if (!Input.GetMouseButtonDownInternal(button)) continue;
                 Vector3 mouse = Input.mousePosition;
                 PointerEventData data = new PointerEventData(this);
@@ -96,6 +103,7 @@ namespace UnityEngine.EventSystems
                 List<RaycastResult> hits = new List<RaycastResult>();
                 RaycastAll(data, hits);
                 if (hits.Count == 0) continue;
+                m_pressed[button] = Handler<IPointerClickHandler>(hits[0].gameObject);
                 for (Transform t = hits[0].gameObject.transform; t != null; t = t.parent)
                 {
                     IPointerDownHandler handler = null;
@@ -120,6 +128,41 @@ namespace UnityEngine.EventSystems
                     break;
                 }
             }
+        }
+
+        // A release over the element that took the press (or a child of it) clicks it.
+        void Click(int button)
+        {
+            GameObject pressed = m_pressed[button];
+            m_pressed[button] = null;
+            PointerEventData data = new PointerEventData(this);
+            data.position = new Vector2(Input.mousePosition.x, Input.mousePosition.y);
+            data.button = (PointerEventData.InputButton)button;
+            List<RaycastResult> hits = new List<RaycastResult>();
+            RaycastAll(data, hits);
+            if (pressed == null || hits.Count == 0 || Handler<IPointerClickHandler>(hits[0].gameObject) != pressed) return;
+            try
+            {
+                pressed.GetComponent<IPointerClickHandler>().OnPointerClick(data);
+            }
+            catch (System.Exception e)
+            {
+                Debug.LogException(e);
+            }
+        }
+
+        // The nearest GameObject from go up its parents with an active handler of that kind.
+        static GameObject Handler<T>(GameObject go) where T : class
+        {
+            for (Transform t = go.transform; t != null; t = t.parent)
+            {
+                foreach (Component c in t.gameObject.m_components)
+                {
+                    Behaviour b = c as Behaviour;
+                    if (c is T && !c.m_destroyed && (b == null || b.isActiveAndEnabled)) return t.gameObject;
+                }
+            }
+            return null;
         }
 
         // Every active, enabled Graphic with raycastTarget whose screen rectangle holds the point; topmost (drawn last) first.

@@ -61,6 +61,7 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
         static readonly bool[] s_mouseHeld = new bool[3];
         static readonly bool[] s_mouseDown = new bool[3];
+        static readonly bool[] s_mouseUp = new bool[3];
 
         // Pixels, origin at the bottom-left of the screen. Set by the start.
         public static Vector3 mousePosition { get; set; }
@@ -95,6 +96,7 @@ namespace UnityEngine
         {
             if (button < 0 || button >= s_mouseHeld.Length) return;
             if (down && !s_mouseHeld[button]) s_mouseDown[button] = true;
+            if (!down && s_mouseHeld[button]) s_mouseUp[button] = true;
             s_mouseHeld[button] = down;
         }
 
@@ -103,10 +105,16 @@ namespace UnityEngine
             return s_mouseDown[button];
         }
 
+        internal static bool GetMouseButtonUpInternal(int button)
+        {
+            return s_mouseUp[button];
+        }
+
         internal static void EndFrame()
         {
             s_down.Clear();
             System.Array.Clear(s_mouseDown, 0, s_mouseDown.Length);
+            System.Array.Clear(s_mouseUp, 0, s_mouseUp.Length);
         }
 
         internal static void ResetState()
@@ -115,6 +123,7 @@ namespace UnityEngine
             s_down.Clear();
             System.Array.Clear(s_mouseHeld, 0, s_mouseHeld.Length);
             System.Array.Clear(s_mouseDown, 0, s_mouseDown.Length);
+            System.Array.Clear(s_mouseUp, 0, s_mouseUp.Length);
             mousePosition = Vector3.zero;
         }
     }

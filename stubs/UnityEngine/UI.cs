@@ -78,6 +78,19 @@ namespace UnityEngine.UI
     {
     }
 
+    // A check box: a click flips it and tells onValueChanged.
+    public class Toggle : Selectable, IPointerClickHandler
+    {
+        public bool isOn { get; set; }
+        public System.Action<bool> onValueChanged;
+
+        public void OnPointerClick(PointerEventData eventData)
+        {
+            isOn = !isOn;
+            if (onValueChanged != null) onValueChanged(isOn);
+        }
+    }
+
     public class Slider : Selectable
     {
         public float value { get; set; }
