@@ -338,8 +338,9 @@ namespace CyviLio.Example
             return new Vector2(screen.x, Screen.height - screen.y);
         }
 
-        // Where the game's windows, the chest, the quick bars and the tooltip lie and how large they are,
-        // and the settings window's labels and buttons (with the screen point of each) while it is open.
+        // Where the game's windows, the chest and the quick bars lie (anchored position) and how large they are,
+        // the tooltip's screen point, the backgrounds in the inventory screen, PvP and the carry weight limit, and the settings window's labels and buttons (with the screen point
+        // of each) while it is open.
         private void ShowLayout()
         {
             InventoryGui gui = world.Gui;
@@ -347,14 +348,16 @@ namespace CyviLio.Example
                 ("window trophies", gui.m_trophiesPanel), ("window stats", gui.m_textsDialog), ("window achievements", gui.m_achievementsPanel), ("window crafting", gui.m_crafting), ("window chest", gui.m_container) };
             var shown = windows.Where(w => w.Rect != null && w.Rect.gameObject.activeInHierarchy).Select(w => (w.Name, w.Rect))
                 .Concat(Resources.FindObjectsOfTypeAll(typeof(HotkeyBar)).Cast<HotkeyBar>().OrderBy(b => b.name).Select(b => ("quick bar " + b.name, b.transform)))
-                .Concat(Resources.FindObjectsOfTypeAll(typeof(RectTransform)).Cast<RectTransform>().Where(r => r.name == "Tooltip" && r.gameObject.activeInHierarchy).Select(r => ("tooltip", (Transform)r)));
+                .Concat(Resources.FindObjectsOfTypeAll(typeof(RectTransform)).Cast<RectTransform>().Where(r => r.name == "Tooltip" && r.gameObject.activeInHierarchy).Select(r => ("tooltip on screen", (Transform)r)));
             foreach (var (name, t) in shown)
             {
                 RectTransform rect = t as RectTransform;
-                Vector3 at = rect != null ? (Vector3)rect.anchoredPosition : t.localPosition;
+                Vector3 at = name.StartsWith("tooltip") ? t.position : rect != null ? (Vector3)rect.anchoredPosition : t.localPosition;
                 output.WriteLine(name + " at (" + F(at.x) + "," + F(at.y) + ") scale " + F(t.localScale.x));
             }
-            output.WriteLine("pvp " + (world.Player.IsPVPEnabled() ? "on" : "off"));
+            var backgrounds = world.Gui.m_inventoryRoot.GetComponentsInChildren<Transform>(true).Where(b => b.name.StartsWith("Bkg") && b.parent.gameObject.activeInHierarchy);
+            output.WriteLine("backgrounds: " + string.Join(", ", backgrounds.Select(b => b.parent.name + (b.name == "Bkg" ? "" : " " + b.name) + (b.gameObject.activeSelf ? "" : " (hidden)"))));
+            output.WriteLine("pvp " + (world.Player.IsPVPEnabled() ? "on" : "off") + ", max carry weight " + F(world.Player.GetMaxCarryWeight()));
             if (GUILayout.LaidOut.Count > 0)
                 output.WriteLine("settings window: " + string.Join(", ", GUILayout.LaidOut.Select(c => System.Text.RegularExpressions.Regex.Replace(c.Key, @"\[\s+", "[") + (c.Key.StartsWith("[") ? " at (" + F(c.Value.center.x) + "," + F(Screen.height - c.Value.center.y) + ")" : ""))));
         }

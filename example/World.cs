@@ -198,6 +198,7 @@ namespace CyviLio.Example
         {
             var hud = new GameObject("Hud").AddComponent<Hud>();
             hud.gameObject.AddComponent<RectTransform>();
+            hud.gameObject.AddComponent<Canvas>();
             var hudroot = Child(hud.transform, "hudroot", 0f, 0f, 1920f, 1080f);
             hud.m_rootObject = hudroot.gameObject;
             Child(hudroot, "HotKeyBar", -600f, 480f, 600f, 80f).gameObject.AddComponent<HotkeyBar>();

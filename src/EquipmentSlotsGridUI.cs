@@ -1067,6 +1067,7 @@ namespace CyviLio
             }
 
             UpdatePanelTitleFonts();
+            RefreshPanelBackgroundVisibility();
             DrawGamepadSelectionOutline();
             HandlePanelDragging(CurrentGui);
         }

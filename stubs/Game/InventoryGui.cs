@@ -424,6 +424,7 @@ public class InventoryGrid : MonoBehaviour
             cell.AddComponent<Image>();
             UIInputHandler handler = cell.AddComponent<UIInputHandler>();
             handler.m_onLeftDown = OnLeftDown;
+            cell.AddComponent<UITooltip>();
             m_elements.Add(handler);
         }
         while (m_elements.Count > count)
@@ -456,6 +457,7 @@ public class InventoryGrid : MonoBehaviour
             }
             ItemDrop.ItemData item = m_inventory.GetItemAt(x, y);
             element.gameObject.name = item != null ? "Element" + i + ":" + item.m_shared.m_name : "Element" + i;
+            element.GetComponent<UITooltip>().Set(item != null ? item.m_shared.m_name : "", item != null ? item.m_shared.m_name : "");
         }
     }
 
@@ -569,26 +571,61 @@ public class UIGroupHandler : MonoBehaviour
     }
 }
 
-// A tooltip shown while the pointer is over its element; one at a time.
-public class UITooltip : MonoBehaviour
+// A tooltip shown, on the canvas, while the pointer is over its element when it has a text; one at a time.
+public class UITooltip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
 {
     private static UITooltip m_current;
     private static GameObject m_tooltip;
 
     private RectTransform m_anchor;
     private Vector2 m_fixedPosition;
+    private string m_topic = "";
+    private string m_text = "";
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnHoverStart(GameObject go)
+    public void Set(string topic, string text)
+    {
+        m_topic = topic;
+        m_text = text;
+    }
+
+    public void OnPointerEnter(PointerEventData eventData)
+    {
+        OnHoverStart(gameObject);
+    }
+
+    public void OnPointerExit(PointerEventData eventData)
+    {
+        if (m_current == this)
+        {
+            HideTooltip();
+        }
+    }
+
+    private static void HideTooltip()
     {
         if (m_tooltip != null)
         {
             UnityEngine.Object.Destroy(m_tooltip);
         }
+        m_tooltip = null;
+        m_current = null;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnHoverStart(GameObject go)
+    {
+        HideTooltip();
+        if (string.IsNullOrEmpty(m_text))
+        {
+            return;
+        }
         m_current = this;
         m_tooltip = new GameObject("Tooltip");
-        m_tooltip.AddComponent<RectTransform>();
-        m_tooltip.transform.SetParent(transform, false);
+        RectTransform rect = m_tooltip.AddComponent<RectTransform>();
+        rect.sizeDelta = new Vector2(300f, 200f);
+        Canvas canvas = GetComponentInParent<Canvas>();
+        m_tooltip.transform.SetParent(canvas != null ? canvas.transform : transform, false);
+        m_anchor = transform as RectTransform;
     }
 
     // Keeps the tooltip at its anchor, or at the fixed position when there is no anchor.

@@ -23,6 +23,16 @@ namespace UnityEngine.EventSystems
         void OnPointerClick(PointerEventData eventData);
     }
 
+    public interface IPointerEnterHandler : IEventSystemHandler
+    {
+        void OnPointerEnter(PointerEventData eventData);
+    }
+
+    public interface IPointerExitHandler : IEventSystemHandler
+    {
+        void OnPointerExit(PointerEventData eventData);
+    }
+
     public abstract class BaseEventData
     {
         internal readonly EventSystem m_eventSystem;
@@ -60,6 +70,7 @@ namespace UnityEngine.EventSystems
         static EventSystem s_current;
         GameObject m_selected;
         readonly GameObject[] m_pressed = new GameObject[3];
+        GameObject m_hovered;
 
         public static EventSystem current
         {
@@ -92,6 +103,7 @@ namespace UnityEngine.EventSystems
         protected virtual void Update()
         {
             if (!ReferenceEquals(s_current, this)) return;
+            Hover();
             for (int button = 0; button < 3; button++)
             {
                 if (Input.GetMouseButtonUpInternal(button)) Click(button);
@@ -127,6 +139,28 @@ namespace UnityEngine.EventSystems
                     }
                     break;
                 }
+            }
+        }
+
+        // The pointer entering or leaving the element under it tells the element's enter and exit handlers.
+        void Hover()
+        {
+            PointerEventData data = new PointerEventData(this);
+            data.position = new Vector2(Input.mousePosition.x, Input.mousePosition.y);
+            List<RaycastResult> hits = new List<RaycastResult>();
+            RaycastAll(data, hits);
+            GameObject hovered = hits.Count > 0 ? Handler<IPointerEnterHandler>(hits[0].gameObject) : null;
+            if (hovered == m_hovered) return;
+            GameObject left = m_hovered;
+            m_hovered = hovered;
+            try
+            {
+                if (left != null && left.GetComponent<IPointerExitHandler>() != null) left.GetComponent<IPointerExitHandler>().OnPointerExit(data);
+                if (hovered != null) hovered.GetComponent<IPointerEnterHandler>().OnPointerEnter(data);
+            }
+            catch (System.Exception e)
+            {
+                Debug.LogException(e);
             }
         }
 
