@@ -99,6 +99,7 @@ namespace CyviLio.Example
                 case "quit":
                     quit = true;
                     if (Game.instance != null) Game.instance.Shutdown();
+                    world.Leave();
                     UnityEngine.Object.DestroyImmediate(world.Loader);
                     return false;
                 default:

@@ -2,6 +2,7 @@
 // part (the local player, the inventory screen, the HUD, the item database), built as the hosts would.
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -211,6 +212,13 @@ namespace CyviLio.Example
             rect.anchoredPosition = new Vector2(x, y);
             rect.sizeDelta = new Vector2(w, h);
             return rect;
+        }
+
+        // Leaving the game: its scene goes (each object's OnDestroy runs); the loader and its plug-ins stay.
+        public void Leave()
+        {
+            foreach (GameObject root in Resources.FindObjectsOfTypeAll(typeof(GameObject)).Cast<GameObject>().Where(g => g.transform.parent == null && g != Loader).ToArray())
+                Object.DestroyImmediate(root);
         }
 
         public GameObject Prefab(string name)
