@@ -297,7 +297,7 @@ namespace CyviLio.Example
             for (int i = 0; i < t.childCount; i++) yield return t.GetChild(i);
         }
 
-        // The pointer moved (with the left button held, a drag): "move at X Y", "move on NAME", "move by DX DY".
+        // The pointer moved to a point, a header or a cell (with the left button held, a drag).
         private void Move(string[] words)
         {
             Vector3 from = Input.mousePosition;
@@ -340,8 +340,8 @@ namespace CyviLio.Example
         }
 
         // Where the game's windows, the chest and the quick bars lie (anchored position) and how large they are,
-        // the tooltip's screen point, the backgrounds in the inventory screen, PvP and the carry weight limit, and the settings window's labels and buttons (with the screen point
-        // of each) while it is open.
+        // the tooltip's screen point, the backgrounds in the inventory screen, PvP, the carry weight limit, and
+        // the settings window's labels and buttons (with the screen point of each) while it is open.
         private void ShowLayout()
         {
             InventoryGui gui = world.Gui;

@@ -39,7 +39,6 @@ namespace ConfigurationManager
         private void OnGUI()
         {
             if (!DisplayingWindow) return;
-            currentWindowRect = new Rect(0f, 0f, WindowWidth, Screen.height);
             GUILayout.BeginVertical(GUI.skin.box, GUILayout.Width(WindowWidth));
             foreach (KeyValuePair<string, PluginInfo> plugin in Chainloader.PluginInfos.OrderBy(p => p.Key, StringComparer.Ordinal).ToArray())
             {
