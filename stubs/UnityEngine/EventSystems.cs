@@ -18,6 +18,21 @@ namespace UnityEngine.EventSystems
         void OnPointerDown(PointerEventData eventData);
     }
 
+    public interface IPointerClickHandler : IEventSystemHandler
+    {
+        void OnPointerClick(PointerEventData eventData);
+    }
+
+    public interface IPointerEnterHandler : IEventSystemHandler
+    {
+        void OnPointerEnter(PointerEventData eventData);
+    }
+
+    public interface IPointerExitHandler : IEventSystemHandler
+    {
+        void OnPointerExit(PointerEventData eventData);
+    }
+
     public abstract class BaseEventData
     {
         internal readonly EventSystem m_eventSystem;
@@ -54,6 +69,8 @@ namespace UnityEngine.EventSystems
     {
         static EventSystem s_current;
         GameObject m_selected;
+        readonly GameObject[] m_pressed = new GameObject[3];
+        GameObject m_hovered;
 
         public static EventSystem current
         {
@@ -86,8 +103,10 @@ namespace UnityEngine.EventSystems
         protected virtual void Update()
         {
             if (!ReferenceEquals(s_current, this)) return;
+            Hover();
             for (int button = 0; button < 3; button++)
             {
+                if (Input.GetMouseButtonUpInternal(button)) Click(button);
                 if (!Input.GetMouseButtonDownInternal(button)) continue;
                 Vector3 mouse = Input.mousePosition;
                 PointerEventData data = new PointerEventData(this);
@@ -96,6 +115,7 @@ namespace UnityEngine.EventSystems
                 List<RaycastResult> hits = new List<RaycastResult>();
                 RaycastAll(data, hits);
                 if (hits.Count == 0) continue;
+                m_pressed[button] = Handler<IPointerClickHandler>(hits[0].gameObject);
                 for (Transform t = hits[0].gameObject.transform; t != null; t = t.parent)
                 {
                     IPointerDownHandler handler = null;
@@ -120,6 +140,63 @@ namespace UnityEngine.EventSystems
                     break;
                 }
             }
+        }
+
+        // The pointer entering or leaving the element under it tells the element's enter and exit handlers.
+        void Hover()
+        {
+            PointerEventData data = new PointerEventData(this);
+            data.position = new Vector2(Input.mousePosition.x, Input.mousePosition.y);
+            List<RaycastResult> hits = new List<RaycastResult>();
+            RaycastAll(data, hits);
+            GameObject hovered = hits.Count > 0 ? Handler<IPointerEnterHandler>(hits[0].gameObject) : null;
+            if (hovered == m_hovered) return;
+            GameObject left = m_hovered;
+            m_hovered = hovered;
+            try
+            {
+                if (left != null && left.GetComponent<IPointerExitHandler>() != null) left.GetComponent<IPointerExitHandler>().OnPointerExit(data);
+                if (hovered != null) hovered.GetComponent<IPointerEnterHandler>().OnPointerEnter(data);
+            }
+            catch (System.Exception e)
+            {
+                Debug.LogException(e);
+            }
+        }
+
+        // A release over the element that took the press (or a child of it) clicks it.
+        void Click(int button)
+        {
+            GameObject pressed = m_pressed[button];
+            m_pressed[button] = null;
+            PointerEventData data = new PointerEventData(this);
+            data.position = new Vector2(Input.mousePosition.x, Input.mousePosition.y);
+            data.button = (PointerEventData.InputButton)button;
+            List<RaycastResult> hits = new List<RaycastResult>();
+            RaycastAll(data, hits);
+            if (pressed == null || hits.Count == 0 || Handler<IPointerClickHandler>(hits[0].gameObject) != pressed) return;
+            try
+            {
+                pressed.GetComponent<IPointerClickHandler>().OnPointerClick(data);
+            }
+            catch (System.Exception e)
+            {
+                Debug.LogException(e);
+            }
+        }
+
+        // The nearest GameObject from go up its parents with an active handler of that kind.
+        static GameObject Handler<T>(GameObject go) where T : class
+        {
+            for (Transform t = go.transform; t != null; t = t.parent)
+            {
+                foreach (Component c in t.gameObject.m_components)
+                {
+                    Behaviour b = c as Behaviour;
+                    if (c is T && !c.m_destroyed && (b == null || b.isActiveAndEnabled)) return t.gameObject;
+                }
+            }
+            return null;
         }
 
         // Every active, enabled Graphic with raycastTarget whose screen rectangle holds the point; topmost (drawn last) first.
