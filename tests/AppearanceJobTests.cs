@@ -12,9 +12,17 @@ namespace CyviLio.Tests
     {
         private World world;
 
+        // In the start's screen the panel's default place lies over the inventory window's header, which takes the
+        // pointer first; each session moves the panel aside.
+        private const string Aside = "set [Appearance Panel] Position X = -600";
+
         private string Run(params string[] lines)
         {
-            if (world == null) world = World.Start(null);
+            if (world == null)
+            {
+                world = World.Start(null);
+                lines = new[] { Aside }.Concat(lines).ToArray();
+            }
             var output = new StringWriter();
             var actions = new Actions(world, output);
             foreach (string line in lines) actions.Run(line);
@@ -175,7 +183,7 @@ namespace CyviLio.Tests
         public void TheStartupPresetIsAppliedOnceOnLaunch()
         {
             string config = Directory.CreateTempSubdirectory("cyvilio-config").FullName;
-            string[] hang = { "give SwordIron", "open", "guiclick Waist", "guiclick SwordIron", "show" };
+            string[] hang = { Aside, "give SwordIron", "open", "guiclick Waist", "guiclick SwordIron", "show" };
             string first = Launch(config, hang.Concat(new[] { "set [見た目腰プリセット] 起動時プリセット = 2", "set [腰武器設定] Scale v231 - SwordIron = 1.5", "show" }).ToArray());
             var swords = first.Split('\n').Where(l => l.StartsWith("  SwordIron on ")).Select(l => l.TrimEnd('\r')).ToArray();
             Assert.Equal(HipLine(Preset(config, 3), "SwordIron"), swords[0]);

@@ -12,10 +12,16 @@ public class InventoryGui : MonoBehaviour
     public RectTransform m_player;
     public RectTransform m_container;
     public RectTransform m_crafting;
+    public RectTransform m_infoPanel;
+    public RectTransform m_skillsDialog;
+    public RectTransform m_trophiesPanel;
+    public RectTransform m_textsDialog;
+    public RectTransform m_achievementsPanel;
     public InventoryGrid m_playerGrid;
     public InventoryGrid m_containerGrid;
     public SplitDialog m_splitDialog;
     public UIGroupHandler[] m_uiGroups = new UIGroupHandler[0];
+    public Toggle m_pvp;
 
     private float m_playerHeight = 340f;
     private float m_invGridHeight = 70f;
@@ -53,6 +59,15 @@ public class InventoryGui : MonoBehaviour
         }
     }
 
+    // The PvP check box sets the local player's PvP.
+    private void OnPVPChanged(bool on)
+    {
+        if (Player.m_localPlayer != null)
+        {
+            Player.m_localPlayer.SetPVP(m_pvp.isOn);
+        }
+    }
+
     public static bool IsVisible()
     {
         return instance != null && instance.m_visible;
@@ -68,6 +83,10 @@ public class InventoryGui : MonoBehaviour
     {
         m_visible = true;
         m_currentContainer = container;
+        if (m_pvp != null)
+        {
+            m_pvp.onValueChanged = OnPVPChanged;
+        }
         if (m_playerGrid != null)
         {
             m_playerGrid.m_onSelected = OnSelectedItem;
@@ -405,6 +424,7 @@ public class InventoryGrid : MonoBehaviour
             cell.AddComponent<Image>();
             UIInputHandler handler = cell.AddComponent<UIInputHandler>();
             handler.m_onLeftDown = OnLeftDown;
+            cell.AddComponent<UITooltip>();
             m_elements.Add(handler);
         }
         while (m_elements.Count > count)
@@ -437,6 +457,7 @@ public class InventoryGrid : MonoBehaviour
             }
             ItemDrop.ItemData item = m_inventory.GetItemAt(x, y);
             element.gameObject.name = item != null ? "Element" + i + ":" + item.m_shared.m_name : "Element" + i;
+            element.GetComponent<UITooltip>().Set(item != null ? item.m_shared.m_name : "", item != null ? item.m_shared.m_name : "");
         }
     }
 
@@ -550,26 +571,61 @@ public class UIGroupHandler : MonoBehaviour
     }
 }
 
-// A tooltip shown while the pointer is over its element; one at a time.
-public class UITooltip : MonoBehaviour
+// A tooltip shown, on the canvas, while the pointer is over its element when it has a text; one at a time.
+public class UITooltip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
 {
     private static UITooltip m_current;
     private static GameObject m_tooltip;
 
     private RectTransform m_anchor;
     private Vector2 m_fixedPosition;
+    private string m_topic = "";
+    private string m_text = "";
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnHoverStart(GameObject go)
+    public void Set(string topic, string text)
+    {
+        m_topic = topic;
+        m_text = text;
+    }
+
+    public void OnPointerEnter(PointerEventData eventData)
+    {
+        OnHoverStart(gameObject);
+    }
+
+    public void OnPointerExit(PointerEventData eventData)
+    {
+        if (m_current == this)
+        {
+            HideTooltip();
+        }
+    }
+
+    private static void HideTooltip()
     {
         if (m_tooltip != null)
         {
             UnityEngine.Object.Destroy(m_tooltip);
         }
+        m_tooltip = null;
+        m_current = null;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnHoverStart(GameObject go)
+    {
+        HideTooltip();
+        if (string.IsNullOrEmpty(m_text))
+        {
+            return;
+        }
         m_current = this;
         m_tooltip = new GameObject("Tooltip");
-        m_tooltip.AddComponent<RectTransform>();
-        m_tooltip.transform.SetParent(transform, false);
+        RectTransform rect = m_tooltip.AddComponent<RectTransform>();
+        rect.sizeDelta = new Vector2(300f, 200f);
+        Canvas canvas = GetComponentInParent<Canvas>();
+        m_tooltip.transform.SetParent(canvas != null ? canvas.transform : transform, false);
+        m_anchor = transform as RectTransform;
     }
 
     // Keeps the tooltip at its anchor, or at the fixed position when there is no anchor.

@@ -43,7 +43,8 @@ namespace UnityEngine
             Time.Advance();
         }
 
-        // Destroys every object (OnDisable/OnDestroy run) and clears the registry, input, time and pending GUI events.
+        // Destroys every object (OnDisable/OnDestroy run) and clears the registry, input and pending GUI events;
+        // the clock runs on, as it does for the whole life of the game's process.
         public static void Reset()
         {
             foreach (Transform root in Transform.s_roots.ToArray())
@@ -62,11 +63,10 @@ namespace UnityEngine
             s_coroutines.Clear();
             s_guiEvents.Clear();
             Input.ResetState();
-            Time.ResetState();
             GUI.ResetState();
         }
 
-        // The next OnGUI pass delivers this event as Event.current (after a Layout event), in place of Repaint.
+        // The next OnGUI pass delivers this event as Event.current (after a Layout event), before that frame's Layout and Repaint.
         public static void QueueGuiEvent(Event e)
         {
             if (e != null) s_guiEvents.Enqueue(e);
@@ -230,22 +230,24 @@ namespace UnityEngine
             Event layout = new Event();
             layout.type = EventType.Layout;
             layout.mousePosition = guiMouse;
-            Event second;
             if (s_guiEvents.Count > 0)
             {
-                second = s_guiEvents.Dequeue();
-                layout.mousePosition = second.mousePosition;
+                Event input = s_guiEvents.Dequeue();
+                layout.mousePosition = input.mousePosition;
+                DeliverGuiEvent(scripts, layout);
+                DeliverGuiEvent(scripts, input);
+                layout = new Event();
+                layout.type = EventType.Layout;
+                layout.mousePosition = guiMouse;
             }
-            else
-            {
-                second = new Event();
-                second.type = EventType.Repaint;
-                second.mousePosition = guiMouse;
-            }
+            Event repaint = new Event();
+            repaint.type = EventType.Repaint;
+            repaint.mousePosition = guiMouse;
             DeliverGuiEvent(scripts, layout);
-            if (second.type == EventType.Repaint) GUI.drawnTextures.Clear();
-            if (second.type == EventType.Repaint) GUI.drawn.Clear();
-            DeliverGuiEvent(scripts, second);
+            GUILayout.LaidOut.Clear();
+            GUI.drawnTextures.Clear();
+            GUI.drawn.Clear();
+            DeliverGuiEvent(scripts, repaint);
             Event.current = null;
         }
 
