@@ -178,17 +178,21 @@ namespace CyviLio.Tests
             Run("quit");
         }
 
-        // J26: the startup preset set in the waist plug-in's config is applied once, when the game is next launched.
+        // J26: the waist presets' Load and Save buttons in the settings window load and store the hip settings; the preset
+        // loaded last is the startup preset, applied once when the game is next launched (each launch its own process).
         [Fact]
-        public void TheStartupPresetIsAppliedOnceOnLaunch()
+        public void WaistPresetsLoadAndSaveAndTheLastLoadedStartsTheNextLaunch()
         {
             string config = Directory.CreateTempSubdirectory("cyvilio-config").FullName;
-            string[] hang = { Aside, "give SwordIron", "open", "guiclick Waist", "guiclick SwordIron", "show" };
-            string first = Launch(config, hang.Concat(new[] { "set [見た目腰プリセット] 起動時プリセット = 2", "set [腰武器設定] Scale v231 - SwordIron = 1.5", "show" }).ToArray());
-            var swords = first.Split('\n').Where(l => l.StartsWith("  SwordIron on ")).Select(l => l.TrimEnd('\r')).ToArray();
-            Assert.Equal(HipLine(Preset(config, 3), "SwordIron"), swords[0]);
-            Assert.EndsWith("scale 1.5", swords[1]);
-            Assert.Equal(HipLine(Preset(config, 2), "SwordIron"), Line(Launch(config, hang), "  SwordIron on "));
+            string[] hang = { Aside, "give SwordIron", "open", "guiclick Waist", "guiclick SwordIron", "close", "show" };
+            string first = Launch(config, hang.Concat(new[] { "key F1", "click at 210 998", "click at 218 902", "frames 2", "show",
+                "set [腰武器設定] Scale v231 - SwordIron = 1.5", "click at 134 926", "click at 218 878", "frames 2", "show",
+                "click at 218 926", "frames 2", "show", "key F1" }).ToArray());
+            string[] swords = first.Split('\n').Where(l => l.StartsWith("  SwordIron on ")).Select(l => l.TrimEnd('\r')).ToArray();
+            string saved = Preset(config, 1);
+            Assert.StartsWith("SwordIron|1.5|", saved.Split(';').Single(e => e.StartsWith("SwordIron|")));
+            Assert.Equal(new[] { 3, 2, 3, 1 }.Select(n => HipLine(n == 1 ? saved : Preset(config, n), "SwordIron")), swords);
+            Assert.Equal(HipLine(saved, "SwordIron"), Line(Launch(config, hang), "  SwordIron on "));
         }
 
         // Each tab offers only the looks of its own slot.
