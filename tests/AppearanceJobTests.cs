@@ -112,13 +112,13 @@ namespace CyviLio.Tests
             Run("quit");
         }
 
-        // J21: a piece once held stays among the known looks after it has left the inventory.
+        // J21: pieces once held stay among the known looks after they have left the inventory (into the tombstone).
         [Fact]
         public void ALookOnceHeldStaysKnownAfterTheItemIsGone()
         {
-            Run("give HelmetLeather", "give HelmetBronze", "frames 2");
-            world.Player.GetInventory().RemoveItem(world.Player.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "HelmetBronze"));
-            Assert.Equal(new[] { "HelmetBronze", "HelmetLeather" }, Listed(Run("open", "guiclick Head", "show")).OrderBy(n => n));
+            string shown = Run("give HelmetLeather", "give HelmetBronze", "frames 2", "die", "open", "guiclick Head", "show");
+            Assert.Empty(world.Player.GetInventory().GetAllItems());
+            Assert.Equal(new[] { "HelmetBronze", "HelmetLeather" }, Listed(shown).OrderBy(n => n));
             Run("quit");
         }
 
