@@ -220,6 +220,8 @@ namespace CyviLio.Example
             foreach (ItemDrop.ItemData item in inventory.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x))
                 output.WriteLine("  " + Describe(item));
             output.WriteLine("equipped: " + string.Join(", ", inventory.GetAllItems().Where(i => i.m_equipped).Select(i => i.m_shared.m_name)));
+            if (world.Gui.IsContainerOpen())
+                output.WriteLine("chest: " + string.Join(", ", world.Chest.GetInventory().GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x).Select(Describe)));
             ShowPanels(inventory);
             ShowBars();
             output.WriteLine("messages: " + string.Join(" | ", MessageHud.instance != null ? MessageHud.instance.m_messages.Skip(Math.Max(0, MessageHud.instance.m_messages.Count - 5)) : Enumerable.Empty<string>()));

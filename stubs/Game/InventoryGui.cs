@@ -385,7 +385,7 @@ public class InventoryGrid : MonoBehaviour
         m_selected = new Vector2i(Mathf.Clamp(pos.x, 0, m_inventory.GetWidth() - 1), Mathf.Clamp(pos.y, 0, m_inventory.GetHeight() - 1));
     }
 
-    // One cell per slot of the inventory, laid out row by row; the cell under the pointer is the selected one.
+    // One cell per slot of the inventory, laid out row by row; the cell under the pointer (where it was drawn) is the selected one.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateGui()
     {
@@ -427,13 +427,13 @@ public class InventoryGrid : MonoBehaviour
             int x = i % width;
             int y = i / width;
             RectTransform rect = element.GetComponent<RectTransform>();
-            if (rect != null)
-            {
-                rect.anchoredPosition = new Vector2(x * m_elementSpace, -y * m_elementSpace);
-            }
             if (!ZInput.IsGamepadActive() && rect != null && element.gameObject.activeInHierarchy && Contains(rect, Input.mousePosition))
             {
                 m_selected = new Vector2i(x, y);
+            }
+            if (rect != null)
+            {
+                rect.anchoredPosition = new Vector2(x * m_elementSpace, -y * m_elementSpace);
             }
             ItemDrop.ItemData item = m_inventory.GetItemAt(x, y);
             element.gameObject.name = item != null ? "Element" + i + ":" + item.m_shared.m_name : "Element" + i;
@@ -463,7 +463,7 @@ public class InventoryGrid : MonoBehaviour
         {
             mod = Modifier.Split;
         }
-        else if (ZInput.GetButton("Move"))
+        else if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl))
         {
             mod = Modifier.Move;
         }

@@ -50,6 +50,8 @@ namespace UnityEngine
         F10 = 291,
         RightShift = 303,
         LeftShift = 304,
+        RightControl = 305,
+        LeftControl = 306,
         RightAlt = 307,
         LeftAlt = 308
     }
