@@ -92,9 +92,14 @@ namespace CyviLio.Example
                 case "show":
                     Show();
                     break;
+                case "unequipall":
+                    world.Player.UnequipAllItems();
+                    Frames(1);
+                    break;
                 case "quit":
                     quit = true;
                     if (Game.instance != null) Game.instance.Shutdown();
+                    CloseScene();
                     UnityEngine.Object.DestroyImmediate(world.Loader);
                     return false;
                 default:
@@ -222,6 +227,7 @@ namespace CyviLio.Example
             output.WriteLine("equipped: " + string.Join(", ", inventory.GetAllItems().Where(i => i.m_equipped).Select(i => i.m_shared.m_name)));
             if (world.Gui.IsContainerOpen())
                 output.WriteLine("chest: " + string.Join(", ", world.Chest.GetInventory().GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x).Select(Describe)));
+            ShowWorn(player, inventory);
             ShowPanels(inventory);
             ShowBars();
             output.WriteLine("messages: " + string.Join(" | ", MessageHud.instance != null ? MessageHud.instance.m_messages.Skip(Math.Max(0, MessageHud.instance.m_messages.Count - 5)) : Enumerable.Empty<string>()));
@@ -270,19 +276,69 @@ namespace CyviLio.Example
             }
         }
 
-        // Every quick bar on the HUD with the icons and amounts it shows.
+        // Every quick bar on the HUD with its position, scale and the items it shows, slot by slot (from 1):
+        // icon, amount and key label, "*" on the selected slot, [equipped] on the worn item; then the foods eaten.
         private void ShowBars()
         {
             foreach (HotkeyBar bar in Resources.FindObjectsOfTypeAll(typeof(HotkeyBar)).Cast<HotkeyBar>().OrderBy(b => b.name))
             {
-                var shown = Children(bar.transform).Where(e => e.gameObject.activeSelf).Select(e =>
+                var rect = (RectTransform)bar.transform;
+                var corners = new Vector3[4];
+                rect.GetWorldCorners(corners);
+                float slot = corners[1].y - corners[0].y;
+                var slots = new SortedDictionary<int, List<string>>();
+                foreach (Transform e in Children(bar.transform).Where(e => e.gameObject.activeSelf))
                 {
-                    UnityEngine.UI.Image icon = e.GetComponentsInChildren<UnityEngine.UI.Image>(true).FirstOrDefault(i => i.gameObject.activeSelf && i.sprite != null);
-                    UnityEngine.UI.Text amount = e.GetComponentInChildren<UnityEngine.UI.Text>();
-                    return icon == null ? null : icon.sprite.name + (amount != null && amount.text.Length > 0 ? " " + amount.text : "");
-                }).Where(e => e != null);
-                output.WriteLine("bar " + bar.name + (bar.gameObject.activeInHierarchy ? "" : " (hidden)") + ": " + string.Join(", ", shown));
+                    var c = new Vector3[4];
+                    ((RectTransform)e).GetWorldCorners(c);
+                    int index = Mathf.FloorToInt(((c[0].x + c[2].x) * 0.5f - corners[0].x) / slot);
+                    if (!slots.TryGetValue(index, out List<string> shown)) slots[index] = shown = new List<string>();
+                    var parts = Shown(e).ToList();
+                    bool selected = e.name == "LanmelinQuickBarCursor" || parts.Any(t => t.name == "selected");
+                    if (selected) shown.Insert(0, "*");
+                    shown.AddRange(parts.Select(t => t.GetComponent<UnityEngine.UI.Image>()).Where(i => i != null && i.sprite != null).Select(i => i.sprite.name)
+                        .Concat(parts.Select(t => t.GetComponent<UnityEngine.UI.Text>()).Where(t => t != null && t.text.Length > 0).Select(t => t.text))
+                        .Concat(parts.Where(t => t.name == "equiped").Select(t => "[equipped]")));
+                }
+                var items = slots.Where(p => p.Value.Any(v => v != "*")).Select(p => (p.Key + 1) + " " + string.Join(" ", p.Value.Distinct()).Replace("* ", "*"));
+                output.WriteLine("bar " + bar.name + (bar.gameObject.activeInHierarchy ? "" : " (hidden)") + " at (" + F(rect.anchoredPosition.x) + "," + F(rect.anchoredPosition.y)
+                    + ") scale " + F(rect.localScale.x) + ": " + string.Join(", ", items));
             }
+            output.WriteLine("foods eaten: " + string.Join(", ", world.Player.GetFoods()));
+        }
+
+        // The game leaves its world: the scene's objects (the HUD, the player, the inventory screen) go.
+        private void CloseScene()
+        {
+            foreach (GameObject root in Resources.FindObjectsOfTypeAll(typeof(GameObject)).Cast<GameObject>().Where(g => g.transform.parent == null && g != world.Loader).ToList())
+                UnityEngine.Object.DestroyImmediate(root);
+        }
+
+        // The object and those below it that are shown.
+        private static IEnumerable<Transform> Shown(Transform t)
+        {
+            return new[] { t }.Concat(Children(t).Where(c => c.gameObject.activeSelf).SelectMany(Shown));
+        }
+
+        // What the player wears as the game sees it: the equipment fields, each worn utility, the
+        // equipment figures, and the plug-in's keys in the player's data.
+        private void ShowWorn(Player player, Inventory inventory)
+        {
+            string Field(string name)
+            {
+                var item = typeof(Humanoid).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(player) as ItemDrop.ItemData;
+                return name.Substring(2, name.Length - 6).ToLowerInvariant() + " " + (item != null ? item.m_shared.m_name : "-");
+            }
+            output.WriteLine("worn: " + string.Join(", ", new[] { "m_helmetItem", "m_chestItem", "m_legItem", "m_shoulderItem", "m_utilityItem", "m_trinketItem" }.Select(Field)));
+            string released = CyviLioPlugin.PluginGUID + ".released";
+            var utilities = inventory.GetAllItems().Where(i => i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Utility && i.m_equipped).OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x);
+            output.WriteLine("worn utilities: " + string.Join(", ", utilities.Select(i => i.m_shared.m_name + " (" + i.m_gridPos.x + "," + i.m_gridPos.y + ")" + (i.m_customData.ContainsKey(released) ? " overflow" : ""))));
+            var sets = inventory.GetAllItems().Where(i => i.m_equipped && i.m_shared.m_setName.Length > 0).Select(i => i.m_shared.m_setName).Distinct();
+            var seman = typeof(Character).GetField("m_seman", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(player);
+            var effects = (List<StatusEffect>)typeof(SEMan).GetField("m_statusEffects", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(seman);
+            output.WriteLine("armour " + F(player.GetBodyArmor()) + ", weight " + F(player.GetEquipmentWeight()) + ", eitr regen " + F(player.GetEquipmentEitrRegenModifier())
+                + ", sets: " + string.Join(", ", sets.Select(set => set + " " + player.GetSetCount(set))) + ", effects: " + string.Join(", ", effects.Select(e => e.name)));
+            output.WriteLine("player data: " + string.Join(", ", player.m_customData.Where(k => k.Key.StartsWith(CyviLioPlugin.PluginGUID)).Select(k => k.Key.Replace(CyviLioPlugin.PluginGUID + ".", "") + "=" + k.Value)));
         }
 
         private static IEnumerable<Transform> Children(Transform t)
