@@ -183,8 +183,8 @@ namespace CyviLio
             var p = BuildPreview(item);
             if (p != null && p.Returns != null && p.Returns.Count > 0)
             {
-                Selected = item; Preview = p;
                 if (!CanFitReturns(inv, item, p.Returns)) return false;
+                Selected = item; Preview = p;
                 return Execute(player);
             }
             Selected = item; Preview = null;

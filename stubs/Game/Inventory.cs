@@ -59,7 +59,7 @@ public class Inventory
         return null;
     }
 
-    // Fills stacks of the same kind first, then takes the first free cell, row by row.
+    // Fills stacks of the same kind first, then takes free cells, row by row, a full stack each.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AddItem(ItemDrop.ItemData item)
     {
@@ -88,7 +88,7 @@ public class Inventory
                 }
             }
         }
-        if (left > 0)
+        while (left > 0)
         {
             Vector2i cell = FindEmptySlot();
             if (cell.x < 0)
@@ -97,7 +97,9 @@ public class Inventory
                 Changed();
                 return false;
             }
-            AddItem(item, left, cell.x, cell.y, false);
+            int part = Math.Min(left, Math.Max(1, item.m_shared.m_maxStackSize));
+            AddItem(part == left ? item : item.Clone(), part, cell.x, cell.y, false);
+            left -= part;
         }
         Changed();
         return true;
