@@ -514,6 +514,8 @@ namespace CyviLio
             if (source.ContainsItem(item) && item.m_stack > 0)
             {
                 item.m_equipped = false;
+                ItemData movedPart = destination.GetItemAt(destinationPos.x, destinationPos.y);
+                if (movedPart != null && movedPart != item) { EquipmentSlotsGridUI.ClearCustomSlotMarkerForMouse(movedPart); movedPart.m_customData.Remove("com.brinolix.equipmentslots.released"); }
                 ClearPendingSplit(item);
                 EquipmentState.Refresh(player);
                 LanmelinQuickBarUI.RefreshCustomBars(player);

@@ -167,6 +167,20 @@ namespace CyviLio.Tests
             Run("quit");
         }
 
+        // The split part of a slot stack put in the chest leaves the slot marker behind, so it can be taken
+        // back to a normal cell like any chest item.
+        [Fact]
+        public void ASplitPartInTheChestCarriesNoSlotMarker()
+        {
+            Run("give ArrowWood 20", "chest", "hold LeftShift", "click 1 12", "release LeftShift", "button JoyButtonA", "click chest 1 0");
+            Assert.Equal(10, In(Chest, "ArrowWood").m_stack);
+            Assert.Empty(In(Chest, "ArrowWood").m_customData);
+            Run("mousedown chest 1 0", "mouseup 3 3", "click 3 3");
+            Assert.Equal(0, Chest.NrOfItems());
+            Assert.Equal(10, Mine.GetItemAt(3, 3).m_stack);
+            Run("quit");
+        }
+
         // Nothing is lost or made by any of these moves: the arrows and the helmet add up after each one.
         [Fact]
         public void NoMoveLosesOrDuplicatesItems()
