@@ -151,11 +151,6 @@ namespace UnityEngine
         {
             s_frames++;
         }
-
-        internal static void ResetState()
-        {
-            s_frames = 0;
-        }
     }
 
     public static class Screen

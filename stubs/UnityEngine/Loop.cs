@@ -43,7 +43,8 @@ namespace UnityEngine
             Time.Advance();
         }
 
-        // Destroys every object (OnDisable/OnDestroy run) and clears the registry, input, time and pending GUI events.
+        // Destroys every object (OnDisable/OnDestroy run) and clears the registry, input and pending GUI events;
+        // the clock runs on, as it does for the whole life of the game's process.
         public static void Reset()
         {
             foreach (Transform root in Transform.s_roots.ToArray())
@@ -62,7 +63,6 @@ namespace UnityEngine
             s_coroutines.Clear();
             s_guiEvents.Clear();
             Input.ResetState();
-            Time.ResetState();
             GUI.ResetState();
         }
 
