@@ -6,20 +6,9 @@ using Xunit;
 namespace CyviLio.Tests
 {
     // J5-J8 (armour sets, utility slots, stacked stats, capes) driven through the start's actions.
-    public class EquipmentJobTests
+    public class EquipmentJobTests : StartSession
     {
         private static readonly string[] Utilities = { "BeltStrength", "BeltWanderer", "RingSwift", "BeltIron", "RingBone", "AmuletAmber", "AmuletJade" };
-        private World world;
-
-        private string Run(params string[] lines)
-        {
-            if (world == null) world = World.Start(null);
-            var output = new StringWriter();
-            var actions = new Actions(world, output);
-            foreach (string line in lines) actions.Run(line);
-            return output.ToString();
-        }
-
         private ItemDrop.ItemData Item(string prefab)
         {
             return world.Player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == prefab);

@@ -5,19 +5,8 @@ using Xunit;
 namespace CyviLio.Tests
 {
     // J16-J18, driven through the start with a gamepad: its buttons and sticks, then what the screen shows.
-    public class GamepadJobTests
+    public class GamepadJobTests : StartSession
     {
-        private World world;
-
-        private string Run(params string[] lines)
-        {
-            if (world == null) world = World.Start(null);
-            var output = new StringWriter();
-            var actions = new Actions(world, output);
-            foreach (string line in lines) actions.Run(line);
-            return output.ToString();
-        }
-
         // J16: the D-pad moves the selection by screen position from the grid into the panels above it,
         // from panel to panel, into the chest opened beside them and back; a selected panel slot is outlined.
         [Fact]

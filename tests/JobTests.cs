@@ -7,19 +7,8 @@ using Xunit;
 namespace CyviLio.Tests
 {
     // J1-J4, driven through the start as a player would: its actions, then what the screen shows.
-    public class JobTests
+    public class JobTests : StartSession
     {
-        private World world;
-
-        private string Run(params string[] lines)
-        {
-            if (world == null) world = World.Start(null);
-            var output = new StringWriter();
-            var actions = new Actions(world, output);
-            foreach (string line in lines) actions.Run(line);
-            return output.ToString();
-        }
-
         private ItemDrop.ItemData Item(string prefab, int nth = 0)
         {
             return world.Player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == prefab).ElementAt(nth);

@@ -9,19 +9,8 @@ namespace CyviLio.Tests
 {
     // J27-J34, driven through the start: settings, pointer drags over headers, the settings window's
     // buttons, hovering a cell; then what the screen shows.
-    public class LayoutJobTests
+    public class LayoutJobTests : StartSession
     {
-        private World world;
-
-        private string Run(params string[] lines)
-        {
-            if (world == null) world = World.Start(null);
-            var output = new StringWriter();
-            var actions = new Actions(world, output);
-            foreach (string line in lines) actions.Run(line);
-            return output.ToString();
-        }
-
         // Quits and launches again with the same config folder.
         private void Relaunch()
         {

@@ -7,19 +7,8 @@ using Xunit;
 namespace CyviLio.Tests
 {
     // J9-J11, driven through the start: the HUD's quick bars, their keyboard hotkeys and the gamepad.
-    public class QuickBarJobTests
+    public class QuickBarJobTests : StartSession
     {
-        private World world;
-
-        private string Run(params string[] lines)
-        {
-            if (world == null) world = World.Start(null);
-            var output = new StringWriter();
-            var actions = new Actions(world, output);
-            foreach (string line in lines) actions.Run(line);
-            return output.ToString();
-        }
-
         private ItemDrop.ItemData Item(string prefab)
         {
             return world.Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab.name == prefab);

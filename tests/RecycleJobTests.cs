@@ -7,19 +7,8 @@ namespace CyviLio.Tests
 {
     // J35, driven through the start: a left click on an item, then Delete or Backspace with the inventory open.
     // The start's recipes: HelmetBronze, ArmorBronzeChest, BeltStrength and ArrowWood each take 2 Resin.
-    public class RecycleJobTests
+    public class RecycleJobTests : StartSession
     {
-        private World world;
-
-        private string Run(params string[] lines)
-        {
-            if (world == null) world = World.Start(null);
-            var output = new StringWriter();
-            var actions = new Actions(world, output);
-            foreach (string line in lines) actions.Run(line);
-            return output.ToString();
-        }
-
         private int Count(string prefab)
         {
             return world.Player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);

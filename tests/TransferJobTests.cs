@@ -7,20 +7,9 @@ using Xunit;
 namespace CyviLio.Tests
 {
     // J12-J15, driven through the start: the pointer over the player's and the chest's cells, Ctrl and Shift held.
-    public class TransferJobTests
+    public class TransferJobTests : StartSession
     {
         private const string Key = CyviLioPlugin.PluginGUID + ".";
-        private World world;
-
-        private string Run(params string[] lines)
-        {
-            if (world == null) world = World.Start(null);
-            var output = new StringWriter();
-            var actions = new Actions(world, output);
-            foreach (string line in lines) actions.Run(line);
-            return output.ToString();
-        }
-
         private Inventory Mine => world.Player.GetInventory();
         private Inventory Chest => world.Chest.GetInventory();
 
