@@ -73,6 +73,17 @@ namespace CyviLio.Example
                     if (InventoryGui.instance != null) InventoryGui.instance.Show(world.Chest);
                     Frames(1);
                     break;
+                case "language":
+                    Localization.instance.SetLanguage(arg);
+                    Frames(1);
+                    break;
+                case "mods":
+                    foreach (string mod in AvatarMods) Assembly.Load(mod);
+                    Frames(1);
+                    break;
+                case "avatar":
+                    Avatar(arg);
+                    break;
                 case "set":
                     Set(line.Trim().Substring(3).Trim());
                     break;
@@ -201,6 +212,23 @@ namespace CyviLio.Example
             }
             entry.SetTextValue(m.Groups[3].Value);
             output.WriteLine("[" + id.Item1 + "] " + id.Item2 + " = " + entry.GetTextValue());
+            Frames(1);
+        }
+
+        // The optional avatar mods the plug-in looks for, as the loader would find them among its plug-ins.
+        private static readonly string[] AvatarMods = { "EnhancedValheimVRM", "LokiValkyr" };
+
+        // The player takes the avatar of a loaded avatar mod: "vrm" or "valkyr".
+        private void Avatar(string kind)
+        {
+            string type = kind == "vrm" ? "EnhancedValheimVRM.VrmController" : kind == "valkyr" ? "LokiValkyr.ValkyrArmor" : null;
+            Type component = type != null ? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(type)).FirstOrDefault(t => t != null) : null;
+            if (component == null)
+            {
+                output.WriteLine("no such avatar mod loaded: " + kind);
+                return;
+            }
+            world.Player.gameObject.AddComponent(component);
             Frames(1);
         }
 
