@@ -103,11 +103,29 @@ namespace CyviLio.Example
                 case "show":
                     Show();
                     break;
+                case "unequipall":
+                    world.Player.UnequipAllItems();
+                    Frames(1);
+                    break;
                 case "quit":
                     quit = true;
                     if (Game.instance != null) Game.instance.Shutdown();
+                    CloseScene();
                     UnityEngine.Object.DestroyImmediate(world.Loader);
                     return false;
+                case "padhold":
+                    ZInput.SetButton(arg, true);
+                    Frames(1);
+                    break;
+                case "padrelease":
+                    ZInput.SetButton(arg, false);
+                    Frames(1);
+                    break;
+                case "padtap":
+                    ZInput.SetButton(arg, true);
+                    ZInput.SetButton(arg, false);
+                    Frames(1);
+                    break;
                 default:
                     output.WriteLine("unknown action: " + line.Trim());
                     break;
@@ -248,8 +266,10 @@ namespace CyviLio.Example
             foreach (ItemDrop.ItemData item in inventory.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x))
                 output.WriteLine("  " + Describe(item));
             output.WriteLine("equipped: " + string.Join(", ", inventory.GetAllItems().Where(i => i.m_equipped).Select(i => i.m_shared.m_name)));
+            ShowWorn(player, inventory);
             ShowPanels(inventory);
             ShowBars();
+            ShowGamepad();
             output.WriteLine("messages: " + string.Join(" | ", MessageHud.instance != null ? MessageHud.instance.m_messages.Skip(Math.Max(0, MessageHud.instance.m_messages.Count - 5)) : Enumerable.Empty<string>()));
         }
 
@@ -296,19 +316,121 @@ namespace CyviLio.Example
             }
         }
 
-        // Every quick bar on the HUD with the icons and amounts it shows.
+        // Every quick bar on the HUD with its position, scale and the items it shows, slot by slot (from 1):
+        // icon, amount and key label, "*" on the selected slot, [equipped] on the worn item; then the foods eaten.
         private void ShowBars()
         {
             foreach (HotkeyBar bar in Resources.FindObjectsOfTypeAll(typeof(HotkeyBar)).Cast<HotkeyBar>().OrderBy(b => b.name))
             {
-                var shown = Children(bar.transform).Where(e => e.gameObject.activeSelf).Select(e =>
+                var rect = (RectTransform)bar.transform;
+                var corners = new Vector3[4];
+                rect.GetWorldCorners(corners);
+                float slot = corners[1].y - corners[0].y;
+                var slots = new SortedDictionary<int, List<string>>();
+                foreach (Transform e in Children(bar.transform).Where(e => e.gameObject.activeSelf))
                 {
-                    UnityEngine.UI.Image icon = e.GetComponentsInChildren<UnityEngine.UI.Image>(true).FirstOrDefault(i => i.gameObject.activeSelf && i.sprite != null);
-                    UnityEngine.UI.Text amount = e.GetComponentInChildren<UnityEngine.UI.Text>();
-                    return icon == null ? null : icon.sprite.name + (amount != null && amount.text.Length > 0 ? " " + amount.text : "");
-                }).Where(e => e != null);
-                output.WriteLine("bar " + bar.name + (bar.gameObject.activeInHierarchy ? "" : " (hidden)") + ": " + string.Join(", ", shown));
+                    var c = new Vector3[4];
+                    ((RectTransform)e).GetWorldCorners(c);
+                    int index = Mathf.FloorToInt(((c[0].x + c[2].x) * 0.5f - corners[0].x) / slot);
+                    if (!slots.TryGetValue(index, out List<string> shown)) slots[index] = shown = new List<string>();
+                    var parts = Shown(e).ToList();
+                    bool selected = e.name == "LanmelinQuickBarCursor" || parts.Any(t => t.name == "selected");
+                    if (selected) shown.Insert(0, "*");
+                    shown.AddRange(parts.Select(t => t.GetComponent<UnityEngine.UI.Image>()).Where(i => i != null && i.sprite != null).Select(i => i.sprite.name)
+                        .Concat(parts.Select(t => t.GetComponent<UnityEngine.UI.Text>()).Where(t => t != null && t.text.Length > 0).Select(t => t.text))
+                        .Concat(parts.Where(t => t.name == "equiped").Select(t => "[equipped]")));
+                }
+                var items = slots.Where(p => p.Value.Any(v => v != "*")).Select(p => (p.Key + 1) + " " + string.Join(" ", p.Value.Distinct()).Replace("* ", "*"));
+                output.WriteLine("bar " + bar.name + (bar.gameObject.activeInHierarchy ? "" : " (hidden)") + " at (" + F(rect.anchoredPosition.x) + "," + F(rect.anchoredPosition.y)
+                    + ") scale " + F(rect.localScale.x) + ": " + string.Join(", ", items));
             }
+            output.WriteLine("foods eaten: " + string.Join(", ", world.Player.GetFoods()));
+        }
+
+        // The game leaves its world: the scene's objects (the HUD, the player, the inventory screen) go.
+        private void CloseScene()
+        {
+            foreach (GameObject root in Resources.FindObjectsOfTypeAll(typeof(GameObject)).Cast<GameObject>().Where(g => g.transform.parent == null && g != world.Loader).ToList())
+                UnityEngine.Object.DestroyImmediate(root);
+        }
+
+        // The object and those below it that are shown.
+        private static IEnumerable<Transform> Shown(Transform t)
+        {
+            return new[] { t }.Concat(Children(t).Where(c => c.gameObject.activeSelf).SelectMany(Shown));
+        }
+
+        // What the player wears as the game sees it: the equipment fields, each worn utility, the
+        // equipment figures, and the plug-in's keys in the player's data.
+        private void ShowWorn(Player player, Inventory inventory)
+        {
+            string Field(string name)
+            {
+                var item = typeof(Humanoid).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(player) as ItemDrop.ItemData;
+                return name.Substring(2, name.Length - 6).ToLowerInvariant() + " " + (item != null ? item.m_shared.m_name : "-");
+            }
+            output.WriteLine("worn: " + string.Join(", ", new[] { "m_helmetItem", "m_chestItem", "m_legItem", "m_shoulderItem", "m_utilityItem", "m_trinketItem" }.Select(Field)));
+            string released = CyviLioPlugin.PluginGUID + ".released";
+            var utilities = inventory.GetAllItems().Where(i => i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Utility && i.m_equipped).OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x);
+            output.WriteLine("worn utilities: " + string.Join(", ", utilities.Select(i => i.m_shared.m_name + " (" + i.m_gridPos.x + "," + i.m_gridPos.y + ")" + (i.m_customData.ContainsKey(released) ? " overflow" : ""))));
+            var sets = inventory.GetAllItems().Where(i => i.m_equipped && i.m_shared.m_setName.Length > 0).Select(i => i.m_shared.m_setName).Distinct();
+            var seman = typeof(Character).GetField("m_seman", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(player);
+            var effects = (List<StatusEffect>)typeof(SEMan).GetField("m_statusEffects", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(seman);
+            output.WriteLine("armour " + F(player.GetBodyArmor()) + ", weight " + F(player.GetEquipmentWeight()) + ", eitr regen " + F(player.GetEquipmentEitrRegenModifier())
+                + ", sets: " + string.Join(", ", sets.Select(set => set + " " + player.GetSetCount(set))) + ", effects: " + string.Join(", ", effects.Select(e => e.name)));
+            output.WriteLine("player data: " + string.Join(", ", player.m_customData.Where(k => k.Key.StartsWith(CyviLioPlugin.PluginGUID)).Select(k => k.Key.Replace(CyviLioPlugin.PluginGUID + ".", "") + "=" + k.Value)));
+        }
+
+        private static readonly string[] PadButtons = { "JoyButtonA", "JoyButtonB", "JoyButtonX", "JoyButtonY", "JoyLTrigger", "JoyRTrigger",
+            "JoyLBumper", "JoyRBumper", "JoyDPadLeft", "JoyDPadRight", "JoyDPadUp", "JoyDPadDown", "JoyMap", "JoyUse", "JoyHotbarUse" };
+
+        // The gamepad as the game reads it, the map, and with the inventory open on a gamepad the selected cell.
+        private void ShowGamepad()
+        {
+            output.WriteLine("pad (as the game reads it): held " + string.Join(" ", PadButtons.Where(ZInput.GetButton).DefaultIfEmpty("-"))
+                + "; left stick (" + F(ZInput.GetJoyLeftStickX()) + "," + F(ZInput.GetJoyLeftStickY()) + "); right stick ("
+                + F(ZInput.GetJoyRightStickX()) + "," + F(ZInput.GetJoyRightStickY()) + ")");
+            if (Minimap.instance != null)
+                output.WriteLine("map: " + typeof(Minimap).GetField("m_mode", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Minimap.instance));
+            if (!InventoryGui.IsVisible() || !ZInput.IsGamepadActive()) return;
+            var group = typeof(InventoryGui).GetField("m_activeGroup", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(world.Gui) as UIGroupHandler;
+            InventoryGrid grid = new[] { world.Gui.m_playerGrid, world.Gui.m_containerGrid }.FirstOrDefault(g => group != null && g.m_uiGroup == group);
+            if (grid == null)
+            {
+                output.WriteLine("selected: none of the game's grids");
+                return;
+            }
+            var pos = (Vector2i)typeof(InventoryGrid).GetField("m_selected", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(grid);
+            Inventory inventory = grid.GetInventory();
+            int index = pos.y * inventory.GetWidth() + pos.x;
+            Transform cell = index < grid.m_gridRoot.childCount ? grid.m_gridRoot.GetChild(index) : null;
+            ItemDrop.ItemData item = inventory.GetItemAt(pos.x, pos.y);
+            output.WriteLine("selected: " + (cell != null && grid == world.Gui.m_playerGrid ? PanelOf(cell) ?? grid.name : grid.name) + " (" + pos.x + "," + pos.y + ")"
+                + (item != null ? " " + item.m_shared.m_name : " -") + (cell != null && Outlined(cell) ? ", outlined" : ""));
+        }
+
+        // The plug-in's panel whose rectangle holds the cell on screen.
+        private string PanelOf(Transform cell)
+        {
+            var corners = new Vector3[4];
+            foreach (Transform layout in Children(world.Gui.m_inventoryRoot).Where(t => t.name.StartsWith("Lanmelin")))
+                foreach (RectTransform panel in Children(layout).OfType<RectTransform>())
+                {
+                    panel.GetWorldCorners(corners);
+                    Vector3 p = cell.position;
+                    if (panel.gameObject.activeInHierarchy && p.x >= corners[0].x && p.x <= corners[2].x && p.y >= corners[0].y && p.y <= corners[2].y) return panel.name;
+                }
+            return null;
+        }
+
+        // The last repaint drew thin strips above, below, left and right of the cell's centre: a frame around it.
+        private static bool Outlined(Transform cell)
+        {
+            var c = new Vector2(cell.position.x, Screen.height - cell.position.y);
+            List<Rect> drawn = GUI.drawnTextures;
+            bool h(Func<Rect, bool> side) => drawn.Any(r => r.height <= 3f && r.xMin <= c.x && r.xMax >= c.x && side(r));
+            bool v(Func<Rect, bool> side) => drawn.Any(r => r.width <= 3f && r.yMin <= c.y && r.yMax >= c.y && side(r));
+            return h(r => r.y < c.y && c.y - r.y < 70f) && h(r => r.y > c.y && r.y - c.y < 70f) && v(r => r.x < c.x && c.x - r.x < 70f) && v(r => r.x > c.x && r.x - c.x < 70f);
         }
 
         private static IEnumerable<Transform> Children(Transform t)
