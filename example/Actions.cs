@@ -11,9 +11,10 @@ namespace CyviLio.Example
 {
     public sealed class Actions
     {
-        private readonly World world;
+        private World world;
         private readonly TextWriter output;
         private bool quit;
+        private bool pressed;
 
         public Actions(World world, TextWriter output)
         {
@@ -69,6 +70,9 @@ namespace CyviLio.Example
                 case "mouseup":
                     if (Point(words)) Mouse(false);
                     break;
+                case "move":
+                    Move(words);
+                    break;
                 case "chest":
                     if (InventoryGui.instance != null) InventoryGui.instance.Show(world.Chest);
                     Frames(1);
@@ -107,10 +111,19 @@ namespace CyviLio.Example
                     world.Player.UnequipAllItems();
                     Frames(1);
                     break;
+                case "restart":
+                    Restart(arg == "vanilla");
+                    break;
+                case "die":
+                    Die();
+                    break;
+                case "loot":
+                    Loot();
+                    break;
                 case "quit":
                     quit = true;
                     if (Game.instance != null) Game.instance.Shutdown();
-                    CloseScene();
+                    world.Leave();
                     UnityEngine.Object.DestroyImmediate(world.Loader);
                     return false;
                 case "padhold":
@@ -195,6 +208,7 @@ namespace CyviLio.Example
         // The pointer moved over the cell (x,y) of the player grid, or of the chest's grid after "chest".
         private bool Point(string[] words)
         {
+            if (words.Length > 1 && (words[1] == "at" || words[1] == "on" || words[1] == "by")) return PointAt(words);
             bool chest = words.Length > 1 && words[1] == "chest";
             string x = words.Length > (chest ? 2 : 1) ? words[chest ? 2 : 1] : null;
             string y = words.Length > (chest ? 3 : 2) ? words[chest ? 3 : 2] : null;
@@ -251,10 +265,12 @@ namespace CyviLio.Example
         }
 
         // The left mouse button pressed or released where the pointer is, for one frame.
-        private static void Mouse(bool down)
+        private void Mouse(bool down)
         {
             Input.SetMouseButton(0, down);
             ZInput.SetMouseButton(0, down);
+            pressed = down;
+            EngineLoop.QueueGuiEvent(new Event { type = down ? EventType.MouseDown : EventType.MouseUp, mousePosition = Gui(Input.mousePosition) });
             Frames(1);
         }
 
@@ -270,6 +286,7 @@ namespace CyviLio.Example
             ShowPanels(inventory);
             ShowBars();
             ShowGamepad();
+            ShowLayout();
             output.WriteLine("messages: " + string.Join(" | ", MessageHud.instance != null ? MessageHud.instance.m_messages.Skip(Math.Max(0, MessageHud.instance.m_messages.Count - 5)) : Enumerable.Empty<string>()));
         }
 
@@ -345,13 +362,6 @@ namespace CyviLio.Example
                     + ") scale " + F(rect.localScale.x) + ": " + string.Join(", ", items));
             }
             output.WriteLine("foods eaten: " + string.Join(", ", world.Player.GetFoods()));
-        }
-
-        // The game leaves its world: the scene's objects (the HUD, the player, the inventory screen) go.
-        private void CloseScene()
-        {
-            foreach (GameObject root in Resources.FindObjectsOfTypeAll(typeof(GameObject)).Cast<GameObject>().Where(g => g.transform.parent == null && g != world.Loader).ToList())
-                UnityEngine.Object.DestroyImmediate(root);
         }
 
         // The object and those below it that are shown.
@@ -433,9 +443,123 @@ namespace CyviLio.Example
             return h(r => r.y < c.y && c.y - r.y < 70f) && h(r => r.y > c.y && r.y - c.y < 70f) && v(r => r.x < c.x && c.x - r.x < 70f) && v(r => r.x > c.x && r.x - c.x < 70f);
         }
 
+        // The world the actions play in; a restart starts a new one.
+        public World World => world;
+
+        // The player quits (the game saves the character) and starts the game again, with the plug-ins
+        // or without them, then logs the same character in.
+        private void Restart(bool vanilla)
+        {
+            PlayerProfile profile = world.Player.m_playerProfile;
+            if (Game.instance != null) Game.instance.Shutdown();
+            UnityEngine.Object.DestroyImmediate(world.Loader);
+            world = World.Start(world.ConfigPath, profile, !vanilla);
+            output.WriteLine(vanilla ? "started without the plug-ins" : "started with the plug-ins");
+        }
+
+        // The player dies: the game builds the tombstone with the inventory, saves the character and
+        // respawns it.
+        private void Die()
+        {
+            world.Player.CreateTombStone();
+            world.Player.Save();
+            world.Load();
+            output.WriteLine("died; a tombstone stands where the player fell");
+            Frames(1);
+        }
+
+        // The player takes everything from the tombstone, as the game moves a whole inventory: each item
+        // to its own cell when it can, the rest wherever they fit.
+        private void Loot()
+        {
+            Container tombstone = Resources.FindObjectsOfTypeAll(typeof(Container)).Cast<Container>().FirstOrDefault(c => c.m_name == "Tombstone");
+            if (tombstone == null)
+            {
+                output.WriteLine("no tombstone");
+                return;
+            }
+            Inventory grave = tombstone.GetInventory();
+            Inventory inventory = world.Player.GetInventory();
+            var left = grave.GetAllItems().Where(item => !inventory.AddItem(item, item.m_stack, item.m_gridPos.x, item.m_gridPos.y, true)).ToList();
+            grave.GetAllItems().Clear();
+            foreach (ItemDrop.ItemData item in left)
+            {
+                if (!inventory.AddItem(item)) grave.GetAllItems().Add(item);
+            }
+            output.WriteLine("looted the tombstone" + (grave.NrOfItems() > 0 ? ", " + grave.NrOfItems() + " item(s) left in it" : ""));
+            if (grave.NrOfItems() == 0) UnityEngine.Object.Destroy(tombstone.gameObject);
+            Frames(1);
+        }
+
         private static IEnumerable<Transform> Children(Transform t)
         {
             for (int i = 0; i < t.childCount; i++) yield return t.GetChild(i);
+        }
+
+        // The pointer moved to a point, a header or a cell (with the left button held, a drag).
+        private void Move(string[] words)
+        {
+            Vector3 from = Input.mousePosition;
+            if (!Point(words)) return;
+            if (pressed) EngineLoop.QueueGuiEvent(new Event { type = EventType.MouseDrag, mousePosition = Gui(Input.mousePosition), delta = Gui(Input.mousePosition) - Gui(from) });
+            Frames(1);
+        }
+
+        // The pointer put on a screen point (pixels, origin bottom-left), moved by an offset, or put on the
+        // header of a named element (8 px below the middle of its top edge).
+        private bool PointAt(string[] words)
+        {
+            if (words[1] == "on")
+            {
+                string name = string.Join(" ", words.Skip(2));
+                RectTransform rect = Resources.FindObjectsOfTypeAll(typeof(RectTransform)).Cast<RectTransform>().FirstOrDefault(r => r.name == name && r.gameObject.activeInHierarchy);
+                if (rect == null)
+                {
+                    output.WriteLine("nothing shown named " + name);
+                    return false;
+                }
+                var corners = new Vector3[4];
+                rect.GetWorldCorners(corners);
+                Input.mousePosition = new Vector3((corners[1].x + corners[2].x) * 0.5f, corners[1].y - 8f, 0f);
+                return true;
+            }
+            if (words.Length < 4 || !float.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float x) || !float.TryParse(words[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float y))
+            {
+                output.WriteLine("no such point: " + string.Join(" ", words.Skip(1)));
+                return false;
+            }
+            Input.mousePosition = words[1] == "by" ? Input.mousePosition + new Vector3(x, y, 0f) : new Vector3(x, y, 0f);
+            return true;
+        }
+
+        // A screen point in GUI pixels (origin top-left), as the GUI's events carry it.
+        private static Vector2 Gui(Vector3 screen)
+        {
+            return new Vector2(screen.x, Screen.height - screen.y);
+        }
+
+        // Where the game's windows, the chest and the quick bars lie (anchored position) and how large they are,
+        // the tooltip's screen point, the backgrounds in the inventory screen, PvP, the carry weight limit, and
+        // the settings window's labels and buttons (with the screen point of each) while it is open.
+        private void ShowLayout()
+        {
+            InventoryGui gui = world.Gui;
+            var windows = new (string Name, Transform Rect)[] { ("window inventory", gui.m_player), ("window info", gui.m_infoPanel), ("window skills", gui.m_skillsDialog),
+                ("window trophies", gui.m_trophiesPanel), ("window stats", gui.m_textsDialog), ("window achievements", gui.m_achievementsPanel), ("window crafting", gui.m_crafting), ("window chest", gui.m_container) };
+            var shown = windows.Where(w => w.Rect != null && w.Rect.gameObject.activeInHierarchy).Select(w => (w.Name, w.Rect))
+                .Concat(Resources.FindObjectsOfTypeAll(typeof(HotkeyBar)).Cast<HotkeyBar>().OrderBy(b => b.name).Select(b => ("quick bar " + b.name, b.transform)))
+                .Concat(Resources.FindObjectsOfTypeAll(typeof(RectTransform)).Cast<RectTransform>().Where(r => r.name == "Tooltip" && r.gameObject.activeInHierarchy).Select(r => ("tooltip on screen", (Transform)r)));
+            foreach (var (name, t) in shown)
+            {
+                RectTransform rect = t as RectTransform;
+                Vector3 at = name.StartsWith("tooltip") ? t.position : rect != null ? (Vector3)rect.anchoredPosition : t.localPosition;
+                output.WriteLine(name + " at (" + F(at.x) + "," + F(at.y) + ") scale " + F(t.localScale.x));
+            }
+            var backgrounds = world.Gui.m_inventoryRoot.GetComponentsInChildren<Transform>(true).Where(b => b.name.StartsWith("Bkg") && b.parent.gameObject.activeInHierarchy);
+            output.WriteLine("backgrounds: " + string.Join(", ", backgrounds.Select(b => b.parent.name + (b.name == "Bkg" ? "" : " " + b.name) + (b.gameObject.activeSelf ? "" : " (hidden)"))));
+            output.WriteLine("pvp " + (world.Player.IsPVPEnabled() ? "on" : "off") + ", max carry weight " + F(world.Player.GetMaxCarryWeight()));
+            if (GUILayout.LaidOut.Count > 0)
+                output.WriteLine("settings window: " + string.Join(", ", GUILayout.LaidOut.Select(c => System.Text.RegularExpressions.Regex.Replace(c.Key, @"\[\s+", "[") + (c.Key.StartsWith("[") ? " at (" + F(c.Value.center.x) + "," + F(Screen.height - c.Value.center.y) + ")" : ""))));
         }
 
         private static string F(float value)

@@ -2,6 +2,7 @@
 // part (the local player, the inventory screen, the HUD, the item database), built as the hosts would.
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -64,8 +65,9 @@ namespace CyviLio.Example
         };
 
         // Loads the plug-ins with their configs in configPath (a fresh folder when null), then builds
-        // the game's scene and spawns the local player.
-        public static World Start(string configPath)
+        // the game's scene and spawns the local player: the profile's character when one is given.
+        // Without plugins the game starts as it is, with no plug-in loaded.
+        public static World Start(string configPath, PlayerProfile profile = null, bool plugins = true)
         {
             EngineLoop.Reset();
             var world = new World();
@@ -73,13 +75,14 @@ namespace CyviLio.Example
             Directory.CreateDirectory(world.ConfigPath);
             Paths.ConfigPath = world.ConfigPath;
             world.Loader = new GameObject("BepInEx_Manager");
-            Chainloader.LoadPlugins(world.Loader, typeof(CyviLioPlugin).Assembly);
-            world.BuildGame();
+            if (plugins) Chainloader.LoadPlugins(world.Loader, typeof(CyviLioPlugin).Assembly, typeof(ConfigurationManager.ConfigurationManager).Assembly);
+            else Chainloader.PluginInfos.Clear();
+            world.BuildGame(profile ?? new PlayerProfile());
             EngineLoop.RunFrame();
             return world;
         }
 
-        private void BuildGame()
+        private void BuildGame(PlayerProfile profile)
         {
             new GameObject("ZInput").AddComponent<ZInput>();
             new GameObject("EventSystem").AddComponent<EventSystem>();
@@ -126,6 +129,11 @@ namespace CyviLio.Example
                 Db.m_recipes.Add(recipe);
             }
 
+            // Worn, the strength belt and the wolf cape give a status effect that greets the player.
+            Prefab("CapeWolf").GetComponent<ItemDrop>().m_itemData.m_shared.m_equipStatusEffect = Effect("SE_CapeWolf");
+            foreach (string worn in new[] { "BeltStrength", "CapeWolf" })
+                Prefab(worn).GetComponent<ItemDrop>().m_itemData.m_shared.m_equipStatusEffect.m_startMessage = "$se_" + worn.ToLowerInvariant() + "_start";
+
             BuildInventoryGui();
             BuildHud();
             new GameObject("Minimap").AddComponent<Minimap>();
@@ -135,7 +143,7 @@ namespace CyviLio.Example
             Chest = new GameObject("Chest").AddComponent<Container>();
             Chest.m_name = "Chest";
 
-            Player = SpawnPlayer(new PlayerProfile());
+            Player = SpawnPlayer(profile);
             game.m_playerPrefab = Player.gameObject;
         }
 
@@ -168,14 +176,23 @@ namespace CyviLio.Example
         {
             var guiObject = new GameObject("InventoryGui");
             guiObject.AddComponent<RectTransform>();
+            guiObject.AddComponent<Canvas>();
             var root = Child(guiObject.transform, "root", 0f, 0f, 1920f, 1080f);
             var player = Child(root, "Player", 0f, -110f, 600f, 340f);
             Child(player, "Bkg", 0f, 0f, 600f, 340f).gameObject.AddComponent<Image>();
             var playerGrid = Grid(player, "PlayerGrid");
+            var pvp = Child(player, "PVP", -20f, -10f, 40f, 30f);
+            pvp.anchorMin = pvp.anchorMax = pvp.pivot = new Vector2(1f, 1f);
+            pvp.gameObject.AddComponent<Image>();
             var container = Child(root, "Container", 0f, 300f, 600f, 240f);
             Child(container, "Bkg", 0f, 0f, 600f, 240f).gameObject.AddComponent<Image>();
             var containerGrid = Grid(container, "ContainerGrid");
             var crafting = Child(root, "Crafting", -700f, 0f, 500f, 600f);
+            var info = Child(root, "InfoPanel", 600f, 300f, 400f, 200f);
+            var skills = Child(root, "Skills", 600f, 20f, 300f, 200f);
+            var trophies = Child(root, "Trophies", 600f, -260f, 300f, 200f);
+            var texts = Child(root, "Texts", -700f, 420f, 300f, 120f);
+            var achievements = Child(root, "Achievements", 0f, -420f, 300f, 160f);
             var split = Child(root, "SplitDialog", 0f, 0f, 300f, 120f).gameObject.AddComponent<SplitDialog>();
             split.m_splitSlider = Child(split.transform, "Slider", 0f, 0f, 200f, 20f).gameObject.AddComponent<Slider>();
             split.gameObject.SetActive(false);
@@ -185,9 +202,15 @@ namespace CyviLio.Example
             Gui.m_player = player;
             Gui.m_container = container;
             Gui.m_crafting = crafting;
+            Gui.m_infoPanel = info;
+            Gui.m_skillsDialog = skills;
+            Gui.m_trophiesPanel = trophies;
+            Gui.m_textsDialog = texts;
+            Gui.m_achievementsPanel = achievements;
             Gui.m_playerGrid = playerGrid;
             Gui.m_containerGrid = containerGrid;
             Gui.m_splitDialog = split;
+            Gui.m_pvp = pvp.gameObject.AddComponent<Toggle>();
             Gui.m_uiGroups = new[] { playerGrid.m_uiGroup, containerGrid.m_uiGroup };
             root.gameObject.SetActive(false);
         }
@@ -206,6 +229,7 @@ namespace CyviLio.Example
         {
             var hud = new GameObject("Hud").AddComponent<Hud>();
             hud.gameObject.AddComponent<RectTransform>();
+            hud.gameObject.AddComponent<Canvas>();
             var hudroot = Child(hud.transform, "hudroot", 0f, 0f, 1920f, 1080f);
             hud.m_rootObject = hudroot.gameObject;
             Child(hudroot, "HotKeyBar", -600f, 480f, 600f, 80f).gameObject.AddComponent<HotkeyBar>();
@@ -231,6 +255,13 @@ namespace CyviLio.Example
             rect.anchoredPosition = new Vector2(x, y);
             rect.sizeDelta = new Vector2(w, h);
             return rect;
+        }
+
+        // Leaving the game: its scene goes (each object's OnDestroy runs); the loader and its plug-ins stay.
+        public void Leave()
+        {
+            foreach (GameObject root in Resources.FindObjectsOfTypeAll(typeof(GameObject)).Cast<GameObject>().Where(g => g.transform.parent == null && g != Loader).ToArray())
+                Object.DestroyImmediate(root);
         }
 
         public GameObject Prefab(string name)
