@@ -284,6 +284,7 @@ namespace CyviLio.Example
             output.WriteLine("equipped: " + string.Join(", ", inventory.GetAllItems().Where(i => i.m_equipped).Select(i => i.m_shared.m_name)));
             ShowWorn(player, inventory);
             ShowPanels(inventory);
+            ShowTitles();
             ShowBars();
             ShowGamepad();
             ShowLayout();
@@ -560,6 +561,14 @@ namespace CyviLio.Example
             output.WriteLine("pvp " + (world.Player.IsPVPEnabled() ? "on" : "off") + ", max carry weight " + F(world.Player.GetMaxCarryWeight()));
             if (GUILayout.LaidOut.Count > 0)
                 output.WriteLine("settings window: " + string.Join(", ", GUILayout.LaidOut.Select(c => System.Text.RegularExpressions.Regex.Replace(c.Key, @"\[\s+", "[") + (c.Key.StartsWith("[") ? " at (" + F(c.Value.center.x) + "," + F(Screen.height - c.Value.center.y) + ")" : ""))));
+        }
+
+        // The title each of the plug-in's panels shows, in the order the panels are listed.
+        private void ShowTitles()
+        {
+            var titles = Children(world.Gui.m_inventoryRoot).Where(t => t.name.StartsWith("Lanmelin") && t.gameObject.activeInHierarchy).SelectMany(Children)
+                .Select(panel => panel.Find("Title/Text")?.GetComponent<UnityEngine.UI.Text>()).Where(text => text != null).Select(text => text.text).ToList();
+            if (titles.Count > 0) output.WriteLine("panel titles: " + string.Join(", ", titles));
         }
 
         private static string F(float value)

@@ -1,7 +1,9 @@
 // Stand-in for the configuration manager plug-in (another mod, found by the plug-in only through its GUID
 // and the names it reads by reflection): F1 opens and closes its window, which lists every setting that
 // carries a custom drawer and runs that drawer, so its buttons can be pressed. Each plug-in's settings sit under
-// its name, a button that shows or hides them (all hidden at first). Other settings are not drawn.
+// its name, a button that shows or hides them (all hidden at first). Its other settings follow by category (the
+// category a setting's attributes name, else its section): each category a button that shows or hides the names
+// of its settings (the attributes' display name, else the key). Values are not drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -47,19 +49,33 @@ namespace ConfigurationManager
                 if (!expanded.Contains(plugin.Key)) continue;
                 foreach (ConfigEntryBase entry in plugin.Value.Instance.Config.entries.Values.ToArray())
                 {
-                    object attributes = entry.Description?.Tags?.FirstOrDefault(t => t != null && t.GetType().GetField("CustomDrawer") != null);
+                    object attributes = Attributes(entry);
                     var drawer = attributes?.GetType().GetField("CustomDrawer").GetValue(attributes) as Action<ConfigEntryBase>;
                     if (drawer == null || Field(attributes, "Browsable") as bool? == false) continue;
                     GUILayout.Label(Field(attributes, "DispName") as string ?? entry.Definition.Key);
                     drawer(entry);
                 }
+                var others = plugin.Value.Instance.Config.entries.Values.Where(e => Field(Attributes(e), "CustomDrawer") == null && Field(Attributes(e), "Browsable") as bool? != false);
+                foreach (IGrouping<string, ConfigEntryBase> category in others.GroupBy(e => Field(Attributes(e), "Category") as string ?? e.Definition.Section).ToArray())
+                {
+                    string key = plugin.Key + "/" + category.Key;
+                    if (GUILayout.Button(category.Key, GUILayout.Width(WindowWidth)) && !expanded.Remove(key)) expanded.Add(key);
+                    if (!expanded.Contains(key)) continue;
+                    foreach (ConfigEntryBase entry in category) GUILayout.Label(Field(Attributes(entry), "DispName") as string ?? entry.Definition.Key);
+                }
             }
             GUILayout.EndVertical();
         }
 
+        // The tag a setting carries for this window: the one with a CustomDrawer field.
+        private static object Attributes(ConfigEntryBase entry)
+        {
+            return entry.Description?.Tags?.FirstOrDefault(t => t != null && t.GetType().GetField("CustomDrawer") != null);
+        }
+
         private static object Field(object attributes, string name)
         {
-            return attributes.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public)?.GetValue(attributes);
+            return attributes?.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public)?.GetValue(attributes);
         }
     }
 }
