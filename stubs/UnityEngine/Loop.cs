@@ -246,6 +246,7 @@ namespace UnityEngine
             DeliverGuiEvent(scripts, layout);
             GUILayout.LaidOut.Clear();
             GUI.drawnTextures.Clear();
+            GUI.drawn.Clear();
             DeliverGuiEvent(scripts, repaint);
             Event.current = null;
         }
