@@ -26,6 +26,7 @@ namespace CyviLio.Tests
             var output = new StringWriter();
             var actions = new Actions(world, output);
             foreach (string line in lines) actions.Run(line);
+            world = actions.World;
             return output.ToString();
         }
 
@@ -98,23 +99,32 @@ namespace CyviLio.Tests
             Run("quit");
         }
 
-        // J42: without the avatar mods, the plug-in's wait for the Valkyr mod ends with its message; with them
-        // loaded, it patches the Valkyr armour's Apply method.
+        // J42: without the avatar mods, the plug-in's wait for the Valkyr mod ends with its message and the
+        // visuals stay on the character; with them loaded, it patches the Valkyr armour's Apply method, the
+        // utility visuals follow the Valkyr body, and on a VRM avatar the hip item follows its hips while the
+        // utility visuals go.
         [Fact]
-        public void AvatarModsArePatchedWhenLoadedAndMissedOtherwise()
+        public void VisualsFollowTheAvatarModsWhenLoaded()
         {
             TextWriter console = System.Console.Out;
             var log = new StringWriter();
             System.Console.SetOut(log);
             try
             {
-                Run("set [Debug] Debug Log = true", "frames 610");
+                Run("set [Debug] Debug Log = true", "set [Appearance Panel] Position X = -600", "give SwordIron", "give BeltWanderer", "give RingSwift",
+                    "use BeltWanderer", "use RingSwift", "open", "guiclick Waist", "guiclick SwordIron", "close", "frames 610");
                 Assert.Contains("LokiValkyr.ValkyrArmor.Apply was not found", log.ToString());
-                string folder = world.ConfigPath;
-                Run("quit");
-                world = World.Start(folder);
-                Run("mods", "frames 2");
+                string shown = Run("avatar vrm", "show");
+                Assert.Contains("no such avatar mod loaded: vrm", shown);
+                Assert.Contains("  RingSwift on ", shown);
+                Assert.Contains("  SwordIron on BackTool_attach", shown);
+                Assert.DoesNotContain("ValkyrBody", shown);
+                Run("restart", "mods", "frames 2");
                 Assert.Contains("installed postfix on LokiValkyr.ValkyrArmor.Apply", log.ToString());
+                Assert.Contains("  RingSwift on ValkyrBody", Run("avatar valkyr", "show"));
+                shown = Run("load", "avatar vrm", "frames 20", "show");
+                Assert.Contains("  SwordIron on VRM", shown);
+                Assert.DoesNotContain("RingSwift on", shown);
             }
             finally
             {
