@@ -77,6 +77,17 @@ namespace CyviLio.Example
                     if (InventoryGui.instance != null) InventoryGui.instance.Show(world.Chest);
                     Frames(1);
                     break;
+                case "language":
+                    Localization.instance.SetLanguage(arg);
+                    Frames(1);
+                    break;
+                case "mods":
+                    foreach (string mod in AvatarMods) Assembly.Load(mod);
+                    Frames(1);
+                    break;
+                case "avatar":
+                    Avatar(arg);
+                    break;
                 case "set":
                     Set(line.Trim().Substring(3).Trim());
                     break;
@@ -249,6 +260,23 @@ namespace CyviLio.Example
             Frames(1);
         }
 
+        // The optional avatar mods the plug-in looks for, as the loader would find them among its plug-ins.
+        private static readonly string[] AvatarMods = { "EnhancedValheimVRM", "LokiValkyr" };
+
+        // The player takes the avatar of a loaded avatar mod: "vrm" or "valkyr".
+        private void Avatar(string kind)
+        {
+            string type = kind == "vrm" ? "EnhancedValheimVRM.VrmController" : kind == "valkyr" ? "LokiValkyr.ValkyrArmor" : null;
+            Type component = type != null ? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(type)).FirstOrDefault(t => t != null) : null;
+            if (component == null)
+            {
+                output.WriteLine("no such avatar mod loaded: " + kind);
+                return;
+            }
+            world.Player.gameObject.AddComponent(component);
+            Frames(1);
+        }
+
         // The left mouse button pressed or released where the pointer is, for one frame.
         private void Mouse(bool down)
         {
@@ -271,6 +299,7 @@ namespace CyviLio.Example
                 output.WriteLine("chest: " + string.Join(", ", world.Chest.GetInventory().GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x).Select(Describe)));
             ShowWorn(player, inventory);
             ShowPanels(inventory);
+            ShowTitles();
             ShowBars();
             ShowLooks(player);
             ShowGamepad();
@@ -635,6 +664,14 @@ namespace CyviLio.Example
             output.WriteLine("pvp " + (world.Player.IsPVPEnabled() ? "on" : "off") + ", max carry weight " + F(world.Player.GetMaxCarryWeight()));
             if (GUILayout.LaidOut.Count > 0)
                 output.WriteLine("settings window: " + string.Join(", ", GUILayout.LaidOut.Select(c => System.Text.RegularExpressions.Regex.Replace(c.Key, @"\[\s+", "[") + (c.Key.StartsWith("[") ? " at (" + F(c.Value.center.x) + "," + F(Screen.height - c.Value.center.y) + ")" : ""))));
+        }
+
+        // The title each of the plug-in's panels shows, in the order the panels are listed.
+        private void ShowTitles()
+        {
+            var titles = Children(world.Gui.m_inventoryRoot).Where(t => t.name.StartsWith("Lanmelin") && t.gameObject.activeInHierarchy).SelectMany(Children)
+                .Select(panel => panel.Find("Title/Text")?.GetComponent<UnityEngine.UI.Text>()).Where(text => text != null).Select(text => text.text).ToList();
+            if (titles.Count > 0) output.WriteLine("panel titles: " + string.Join(", ", titles));
         }
 
         private static string F(float value)
