@@ -10,24 +10,12 @@ namespace CyviLio.Tests
 {
     // J40-J42, driven through the start: the display language, the settings window open over the panels,
     // the avatar mods; then what the screen (and the log) shows.
-    public class CompatibilityJobTests : IDisposable
+    public class CompatibilityJobTests : StartSession, IDisposable
     {
-        private World world;
-
         // The game's language outlives a session, as the game keeps it; the next test starts in English.
         public void Dispose()
         {
             Localization.instance.SetLanguage("English");
-        }
-
-        private string Run(params string[] lines)
-        {
-            if (world == null) world = World.Start(null);
-            var output = new StringWriter();
-            var actions = new Actions(world, output);
-            foreach (string line in lines) actions.Run(line);
-            world = actions.World;
-            return output.ToString();
         }
 
         // The click on the settings window's button with this label.

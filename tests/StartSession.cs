@@ -8,13 +8,14 @@ namespace CyviLio.Tests
     {
         protected World world;
 
-        // Runs the lines (starting the world on the first call) and returns what they printed.
+        // Runs the lines (starting the world on the first call; a restart gives a new one) and returns what they printed.
         protected string Run(params string[] lines)
         {
             if (world == null) world = World.Start(null);
             var output = new StringWriter();
             var actions = new Actions(world, output);
             foreach (string line in lines) actions.Run(line);
+            world = actions.World;
             return output.ToString();
         }
     }
