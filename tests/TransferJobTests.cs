@@ -170,13 +170,15 @@ namespace CyviLio.Tests
             Run("quit");
         }
 
-        // Nothing is lost or made by any of these moves: the arrows and the helmet add up after each one.
+        // Nothing is lost or made by any of these moves (the first a refused drop, then a press on the occupied slot):
+        // the arrows and the helmet add up after each one.
         [Fact]
         public void NoMoveLosesOrDuplicatesItems()
         {
             Run("give ArrowWood 30", "give HelmetLeather", "use HelmetLeather", "chest");
             string[][] moves =
             {
+                new[] { "mousedown 1 12", "mouseup 0 9", "mousedown 0 9", "mouseup 0 9" },
                 new[] { "mousedown 1 12", "mouseup chest 0 0", "click chest 0 0" },
                 new[] { "hold LeftShift", "click chest 0 0", "release LeftShift", "button JoyButtonA", "click 2 12" },
                 new[] { "hold LeftShift", "click 2 12", "release LeftShift", "button JoyButtonA", "click chest 1 0" },

@@ -508,6 +508,12 @@ public class InventoryGrid : MonoBehaviour
             && (there.m_shared.m_name != item.m_shared.m_name || there.m_shared.m_maxStackSize <= 1 || there.m_stack + amount > there.m_shared.m_maxStackSize))
         {
             Vector2i from = item.m_gridPos;
+            if (fromInventory == m_inventory)
+            {
+                // Within one grid the two trade cells.
+                item.m_gridPos = pos;
+                return m_inventory.MoveItemToThis(m_inventory, there, there.m_stack, from.x, from.y);
+            }
             fromInventory.RemoveItem(item);
             bool swapped = fromInventory.MoveItemToThis(m_inventory, there, there.m_stack, from.x, from.y);
             m_inventory.MoveItemToThis(fromInventory, item, amount, pos.x, pos.y);
