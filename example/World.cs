@@ -102,21 +102,12 @@ namespace CyviLio.Example
             Db = db.AddComponent<ObjectDB>();
             foreach (var spec in Items)
             {
-                var prefab = new GameObject(spec.Prefab);
-                prefab.SetActive(false);
-                var drop = prefab.AddComponent<ItemDrop>();
-                var shared = drop.m_itemData.m_shared;
-                shared.m_name = spec.Name;
-                shared.m_itemType = spec.Type;
+                var shared = AddPrefab(scene, spec.Prefab, spec.Name, spec.Type).m_itemData.m_shared;
                 shared.m_maxStackSize = spec.Stack;
                 shared.m_food = spec.Food;
                 shared.m_isDrink = spec.Drink;
                 shared.m_questItem = spec.Quest;
                 shared.m_weight = 1f;
-                Sprite icon = Sprite.Create(new Texture2D(64, 64) { name = spec.Prefab }, new Rect(0f, 0f, 64f, 64f), Vector2.zero);
-                icon.name = spec.Prefab;
-                shared.m_icons = new[] { icon };
-                drop.m_itemData.m_dropPrefab = prefab;
                 foreach (var stats in UtilityStats)
                 {
                     if (stats.Prefab != spec.Prefab) continue;
@@ -127,8 +118,6 @@ namespace CyviLio.Example
                     shared.m_equipStatusEffect = Effect(stats.Effect);
                     shared.m_setStatusEffect = Effect(stats.SetEffect);
                 }
-                Db.m_items.Add(prefab);
-                scene.m_prefabs.Add(prefab);
             }
             AddHipItems(scene);
             foreach (string made in new[] { "HelmetBronze", "ArmorBronzeChest", "BeltStrength", "ArrowWood" })
@@ -161,19 +150,10 @@ namespace CyviLio.Example
         {
             foreach (var spec in HipItems)
             {
-                var prefab = new GameObject(spec.Prefab);
-                prefab.SetActive(false);
-                var drop = prefab.AddComponent<ItemDrop>();
-                var shared = drop.m_itemData.m_shared;
-                shared.m_name = spec.Name;
-                shared.m_itemType = spec.Skill == Skills.SkillType.None ? ItemDrop.ItemData.ItemType.Misc : ItemDrop.ItemData.ItemType.OneHandedWeapon;
-                shared.m_skillType = spec.Skill;
-                var texture = new Texture2D(64, 64) { name = spec.Prefab };
-                shared.m_icons = new[] { Sprite.Create(texture, new Rect(0f, 0f, 64f, 64f), Vector2.zero) };
-                shared.m_icons[0].name = spec.Prefab;
-                drop.m_itemData.m_dropPrefab = prefab;
+                ItemDrop drop = AddPrefab(scene, spec.Prefab, spec.Name, spec.Skill == Skills.SkillType.None ? ItemDrop.ItemData.ItemType.Misc : ItemDrop.ItemData.ItemType.OneHandedWeapon);
+                drop.m_itemData.m_shared.m_skillType = spec.Skill;
                 var model = new GameObject("attach");
-                model.transform.SetParent(prefab.transform, false);
+                model.transform.SetParent(drop.transform, false);
                 if (spec.Skill == Skills.SkillType.None)
                 {
                     var light = new GameObject("Point light");
@@ -182,9 +162,25 @@ namespace CyviLio.Example
                     l.intensity = 3f;
                     l.range = 10f;
                 }
-                Db.m_items.Add(prefab);
-                scene.m_prefabs.Add(prefab);
             }
+        }
+
+        // An item prefab (inactive, as the game keeps them) with its shown name, type and an icon named after it,
+        // in the item database and the scene's prefabs.
+        private ItemDrop AddPrefab(ZNetScene scene, string name, string shownName, ItemDrop.ItemData.ItemType type)
+        {
+            var prefab = new GameObject(name);
+            prefab.SetActive(false);
+            var drop = prefab.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = shownName;
+            drop.m_itemData.m_shared.m_itemType = type;
+            Sprite icon = Sprite.Create(new Texture2D(64, 64) { name = name }, new Rect(0f, 0f, 64f, 64f), Vector2.zero);
+            icon.name = name;
+            drop.m_itemData.m_shared.m_icons = new[] { icon };
+            drop.m_itemData.m_dropPrefab = prefab;
+            Db.m_items.Add(prefab);
+            scene.m_prefabs.Add(prefab);
+            return drop;
         }
 
         // The game's spawn: a new player object, the profile's saved data loaded into it, then spawned.
