@@ -224,7 +224,8 @@ namespace CyviLio.Example
             var pvp = Child(player, "PVP", -20f, -10f, 40f, 30f);
             pvp.anchorMin = pvp.anchorMax = pvp.pivot = new Vector2(1f, 1f);
             pvp.gameObject.AddComponent<Image>();
-            var container = Child(root, "Container", 0f, 300f, 600f, 240f);
+            // The chest window sits left of the player's, clear of the panels the plug-in lays out above it.
+            var container = Child(root, "Container", -650f, 250f, 600f, 240f);
             Child(container, "Bkg", 0f, 0f, 600f, 240f).gameObject.AddComponent<Image>();
             var containerGrid = Grid(container, "ContainerGrid");
             var crafting = Child(root, "Crafting", -700f, 0f, 500f, 600f);

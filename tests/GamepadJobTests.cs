@@ -16,10 +16,11 @@ namespace CyviLio.Tests
             Assert.Contains("selected: PlayerGrid (0,0) -\n", Run("show"));
             Assert.Contains("selected: LanmelinMeadPanel (4,11) -, outlined", Run("button JoyDPadUp", "show"));
             Assert.Contains("selected: LanmelinUtilityPanel (3,10) -, outlined", Run("button JoyDPadLeft", "show"));
-            Assert.Contains("selected: ContainerGrid (0,1) -\n", Run("chest", "button JoyDPadRight", "show"));
-            Assert.Contains("selected: ContainerGrid (1,1) -\n", Run("button JoyDPadRight", "show"));
-            Assert.Contains("selected: LanmelinMeadPanel (4,11) -, outlined", Run("button JoyDPadDown", "show"));
-            Assert.Contains("selected: PlayerGrid (0,0) -\n", Run("button JoyDPadDown", "show"));
+            Assert.Contains("selected: LanmelinEquipmentPanel (4,9) -, outlined", Run("chest", "button JoyDPadLeft", "button JoyDPadLeft", "button JoyDPadLeft", "show"));
+            Assert.Contains("selected: ContainerGrid (3,0) -\n", Run("button JoyDPadLeft", "show"));
+            Assert.Contains("selected: ContainerGrid (2,0) -\n", Run("button JoyDPadLeft", "show"));
+            Assert.Contains("selected: LanmelinEquipmentPanel (4,9) -, outlined", Run("button JoyDPadRight", "button JoyDPadRight", "show"));
+            Assert.Contains("selected: PlayerGrid (0,0) -\n", Run("button JoyDPadDown", "button JoyDPadDown", "show"));
             Run("quit");
         }
 

@@ -161,12 +161,13 @@ namespace CyviLio.Tests
         [Fact]
         public void ASplitPartInTheChestCarriesNoSlotMarker()
         {
-            Run("give ArrowWood 20", "chest", "hold LeftShift", "click 1 12", "release LeftShift", "button JoyButtonA", "click chest 1 0");
-            Assert.Equal(10, In(Chest, "ArrowWood").m_stack);
-            Assert.Empty(In(Chest, "ArrowWood").m_customData);
+            Run("give CookedMeat 6", "chest", "hold LeftShift", "click 7 10", "release LeftShift", "button JoyButtonA", "click chest 1 0");
+            Assert.Equal(3, In(Chest, "CookedMeat").m_stack);
+            Assert.Equal(3, Mine.GetItemAt(7, 10).m_stack);
+            Assert.Empty(In(Chest, "CookedMeat").m_customData);
             Run("mousedown chest 1 0", "mouseup 3 3", "click 3 3");
             Assert.Equal(0, Chest.NrOfItems());
-            Assert.Equal(10, Mine.GetItemAt(3, 3).m_stack);
+            Assert.Equal(3, Mine.GetItemAt(3, 3).m_stack);
             Run("quit");
         }
 
