@@ -800,7 +800,7 @@ namespace CyviLio
             for (int i = 0; i < slots.Utilities.Length; i++)
             {
                 ItemDrop.ItemData item = slots.Utilities[i].Item;
-                if (item != null && item.m_equipped && item.m_shared != null && item.m_shared.m_useDurability)
+                if (item != null && item.m_equipped && item.m_shared != null && item.m_shared.m_useDurability && item != ValheimAccess.GetEquipmentItem(__instance, "m_utilityItem"))
                     ValheimAccess.DrainEquippedItemDurability(__instance, item, dt);
             }
 
@@ -825,7 +825,7 @@ namespace CyviLio
             for (int i = 0; i < slots.Utilities.Length; i++)
             {
                 ItemDrop.ItemData item = slots.Utilities[i].Item;
-                if (item != null && item.m_equipped && item.m_shared != null)
+                if (item != null && item.m_equipped && item.m_shared != null && item != ValheimAccess.GetEquipmentItem(__instance, "m_utilityItem"))
                     __result += item.m_shared.m_weight;
             }
 
@@ -847,7 +847,7 @@ namespace CyviLio
             for (int i = 0; i < slots.Utilities.Length; i++)
             {
                 ItemDrop.ItemData item = slots.Utilities[i].Item;
-                if (item != null && item.m_equipped && item.m_shared != null)
+                if (item != null && item.m_equipped && item.m_shared != null && item != ValheimAccess.GetEquipmentItem(__instance, "m_utilityItem"))
                     __result += item.m_shared.m_eitrRegenModifier;
             }
 
