@@ -299,13 +299,24 @@ namespace CyviLio
             if (destinationInventory != null)
             {
                 try { destinationInventory.MoveItemToThis(playerInventory, item); } catch { }
+                RestoreUtilitySlotIfKept(player, playerInventory, state, item, sourceSlot);
                 RefreshAfterManualTransfer(player);
                 return true;
             }
 
             try { player.DropItem(playerInventory, item, item.m_stack); } catch { }
+            RestoreUtilitySlotIfKept(player, playerInventory, state, item, sourceSlot);
             RefreshAfterManualTransfer(player);
             return true;
+        }
+
+        private static void RestoreUtilitySlotIfKept(Player player, Inventory playerInventory, PlayerSlots state, ItemData item, int sourceSlot)
+        {
+            if (playerInventory == null || state == null || !playerInventory.ContainsItem(item)) return;
+            state.Utilities[sourceSlot].Capture(item);
+            ItemUtility.SetUtilitySlot(item, sourceSlot);
+            item.m_gridPos = ReservedPosition(player, EquipmentSlotsGridUI.EquipmentCount + sourceSlot);
+            EquipmentState.Refresh(player);
         }
         internal static bool TryHandleCustomSlotQuickTransfer(InventoryGui gui, Player player, ItemData item)
         {
@@ -335,6 +346,8 @@ namespace CyviLio
             {
                 try { container.MoveItemToThis(playerInventory, item); }
                 catch { return false; }
+
+                if (playerInventory.ContainsItem(item)) return true;
 
                 ReleaseCustomSlotAfterTransfer(player, item, sourceSlot);
                 RefreshAfterManualTransfer(player);
@@ -506,7 +519,7 @@ namespace CyviLio
             }
 
             bool moved = false;
-            try { moved = destination.MoveItemToThis(source, item, amount, destinationPos.x, destinationPos.y); }
+            try { moved = destination.MoveItemToThis(source, item, requestedAmount, destinationPos.x, destinationPos.y); }
             catch { return false; }
 
             if (!moved) return false;
@@ -1118,11 +1131,18 @@ namespace CyviLio
 
             incoming.m_stack -= amount;
 
+            if (EquipmentSlotsGridUI.IsCurrentlyEquipped(player, occupied))
+            {
+                try { player.UnequipItem(occupied, true); } catch { }
+            }
+
             destination.Remove(occupied);
             source.Add(occupied);
 
             occupied.m_gridPos = freeSourcePos;
             occupied.m_equipped = false;
+            EquipmentSlotsGridUI.ClearCustomSlotMarkerForMouse(occupied);
+            occupied.m_customData?.Remove("com.brinolix.equipmentslots.released");
 
             destination.Add(partialStack);
 

@@ -100,6 +100,20 @@ namespace CyviLio.Tests
             Run("quit");
         }
 
+        // J13: a split part of chest arrows dropped on the worn arrows' slot takes it; the worn arrows go to the
+        // chest taken off, with no slot marker.
+        [Fact]
+        public void WornArrowsSwappedIntoTheChestComeOff()
+        {
+            Run("give ArrowWood 20", "use ArrowWood", "give ArrowFlint 20", "chest", "mousedown 2 12", "mouseup chest 0 0", "click chest 0 0",
+                "hold LeftShift", "click chest 0 0", "release LeftShift", "button JoyButtonA", "click 1 12");
+            Assert.Equal(10, In(Mine, "ArrowFlint").m_stack);
+            Assert.Null(Worn(world.Player, "m_ammoItem"));
+            Assert.False(In(Chest, "ArrowWood").m_equipped);
+            Assert.Empty(In(Chest, "ArrowWood").m_customData);
+            Run("quit");
+        }
+
         // J14: Ctrl-click sorts chest items into their panels unworn; a slot item goes to the open chest,
         // or to the ground with none open.
         [Fact]
