@@ -601,7 +601,7 @@ namespace CyviLio
                 try
                 {
                     GameObject frame = item.Value;
-                    if (frame == null)
+                    if (frame == null || !HiddenFrames.Contains(frame))
                         continue;
 
                     frame.SetActive(true);
