@@ -489,11 +489,15 @@ namespace CyviLio
             if (!EquipmentMouseMove.Value) EquipmentMouseMove.Value = true;
             if (!UtilityMouseMove.Value) UtilityMouseMove.Value = true;
             if (!CapeMouseMove.Value) CapeMouseMove.Value = true;
-            if (Mathf.Approximately(CapeScale.Value, 1f)) CapeScale.Value = 0.82f;
-            if (Mathf.Approximately(FoodHotbarScale.Value, 0.72f)) FoodHotbarScale.Value = 1f;
-            if (Mathf.Approximately(MeadHotbarScale.Value, 0.72f)) MeadHotbarScale.Value = 1f;
-            if (Mathf.Approximately(AmmoHotbarScale.Value, 0.72f)) AmmoHotbarScale.Value = 1f;
-            if (Mathf.Approximately(CapeHotbarScale.Value, 0.72f)) CapeHotbarScale.Value = 1f;
+            bool legacyPresetFormat = LayoutPresetFormat.Value < 16;
+            if (legacyPresetFormat)
+            {
+                if (Mathf.Approximately(CapeScale.Value, 1f)) CapeScale.Value = 0.82f;
+                if (Mathf.Approximately(FoodHotbarScale.Value, 0.72f)) FoodHotbarScale.Value = 1f;
+                if (Mathf.Approximately(MeadHotbarScale.Value, 0.72f)) MeadHotbarScale.Value = 1f;
+                if (Mathf.Approximately(AmmoHotbarScale.Value, 0.72f)) AmmoHotbarScale.Value = 1f;
+                if (Mathf.Approximately(CapeHotbarScale.Value, 0.72f)) CapeHotbarScale.Value = 1f;
+            }
             if (LayoutPresetFormat.Value < 9)
             {
                 LayoutPreset1.Value = BuildPreset1Layout();
@@ -556,7 +560,7 @@ namespace CyviLio
             { AppearanceX.Value = -120f; AppearanceY.Value = -220f; }
             if (Mathf.Approximately(RecycleX.Value, 260f) && Mathf.Approximately(RecycleY.Value, -260f))
             { RecycleX.Value = 120f; RecycleY.Value = -220f; }
-            if (Mathf.Approximately(AppearanceX.Value, -120f) && Mathf.Approximately(AppearanceY.Value, -220f))
+            if (legacyPresetFormat && Mathf.Approximately(AppearanceX.Value, -120f) && Mathf.Approximately(AppearanceY.Value, -220f))
             { AppearanceX.Value = -205f; AppearanceY.Value = -220f; }
             MigrateV40CoordinatesBackToCanonical();
             SyncConfigManagerDefaultsToPreset1();   // Preset 1 becomes the slider baseline
@@ -889,10 +893,10 @@ namespace CyviLio
             map["クラフトウインドウのY位置。"]=l=="de"?"Y-Position des Crafting-Fensters.":l=="fr"?"Position Y de la fenêtre de fabrication.":l=="ko"?"제작 창 Y 위치입니다.":"Crafting Window Y position.";
             map["クラフトウインドウを上部からマウスでドラッグして移動できるようにします。"]=l=="de"?"Erlaubt, das Crafting-Fenster am oberen Bereich mit der Maus zu verschieben.":l=="fr"?"Permet de déplacer la fenêtre de fabrication en la faisant glisser depuis le haut avec la souris.":l=="ko"?"제작 창 상단을 마우스로 드래그하여 이동할 수 있습니다.":"Allows the Crafting Window to be moved by dragging from the top with the mouse.";
             string text; if(map.TryGetValue(ja,out text)) return text;
-            if(ja.StartsWith("ケープスロット"))return(l=="de"?"Umhang-Slot ":l=="fr"?"Utiliser l'emplacement de cape ":"망토 슬롯 ")+ja.Substring(7).TrimEnd('。')+(l=="fr"?".":" 사용");
-            if(ja.StartsWith("食べ物スロット"))return(l=="de"?"Essen-Slot ":l=="fr"?"Utiliser l'emplacement de nourriture ":"음식 슬롯 ")+ja.Substring(7).TrimEnd('。')+(l=="fr"?".":" 사용");
-            if(ja.StartsWith("ポーションスロット"))return(l=="de"?"Met-Slot ":l=="fr"?"Utiliser l'emplacement d'hydromel ":"미드 슬롯 ")+ja.Substring(9).TrimEnd('。')+(l=="fr"?".":" 사용");
-            if(ja.StartsWith("矢弾スロット"))return(l=="de"?"Munitions-Slot ":l=="fr"?"Utiliser l'emplacement de munitions ":"탄약 슬롯 ")+ja.Substring(6).TrimEnd('。')+(l=="fr"?".":" 사용");
+            if(ja.StartsWith("ケープスロット"))return(l=="de"?"Umhang-Slot ":l=="fr"?"Utiliser l'emplacement de cape ":"망토 슬롯 ")+ja.Substring(7).TrimEnd('。')+(l=="fr"?".":l=="de"?"":" 사용");
+            if(ja.StartsWith("食べ物スロット"))return(l=="de"?"Essen-Slot ":l=="fr"?"Utiliser l'emplacement de nourriture ":"음식 슬롯 ")+ja.Substring(7).TrimEnd('。')+(l=="fr"?".":l=="de"?"":" 사용");
+            if(ja.StartsWith("ポーションスロット"))return(l=="de"?"Met-Slot ":l=="fr"?"Utiliser l'emplacement d'hydromel ":"미드 슬롯 ")+ja.Substring(9).TrimEnd('。')+(l=="fr"?".":l=="de"?"":" 사용");
+            if(ja.StartsWith("矢弾スロット"))return(l=="de"?"Munitions-Slot ":l=="fr"?"Utiliser l'emplacement de munitions ":"탄약 슬롯 ")+ja.Substring(6).TrimEnd('。')+(l=="fr"?".":l=="de"?"":" 사용");
             return ja;
         }
 

@@ -170,22 +170,25 @@ namespace CyviLio.Tests
             Run("quit");
         }
 
-        // Awake turns panel coordinates saved in format 2 into the current form, and a Cape Scale of 1 into
-        // 0.82, once: the panel stays where the old values put it on the next launch.
+        // Awake turns panel coordinates saved in format 2 into the current form, and a Cape Scale of 1 saved
+        // before preset format 16 into 0.82, once: the panel stays where the old values put it on the next
+        // launch, and a Cape Scale of 1 chosen afterwards is kept.
         [Fact]
         public void OldCoordinatesAreMigratedOnce()
         {
             string folder = Directory.CreateTempSubdirectory("cyvilio-old").FullName;
-            File.WriteAllText(Path.Combine(folder, CyviLioPlugin.PluginGUID + ".cfg"), "[Layout Presets]\nPreset Format = 16\n[UI Coordinates]\nCoordinate Format = 2\n"
+            File.WriteAllText(Path.Combine(folder, CyviLioPlugin.PluginGUID + ".cfg"), "[Layout Presets]\nPreset Format = 15\n[UI Coordinates]\nCoordinate Format = 2\n"
                 + "[Equipment Panel]\nPosition X = -300\nPosition Y = 100\n[Cape Panel]\nScale = 1\n");
             world = World.Start(folder);
             string shown = Run("open", "show");
             Assert.Equal((-300m, 100m), (Where(shown, "LanmelinEquipmentPanel").X, Where(shown, "LanmelinEquipmentPanel").Y));
             Assert.Equal(0.82m, Where(shown, "LanmelinCapePanel").Scale);
             Assert.Equal(("350", "-350", "3"), (Setting("Equipment Panel", "Position X"), Setting("Equipment Panel", "Position Y"), Setting("UI Coordinates", "Coordinate Format")));
+            Run("set [Cape Panel] Scale = 1");
             Relaunch();
             shown = Run("open", "show");
             Assert.Equal((-300m, 100m), (Where(shown, "LanmelinEquipmentPanel").X, Where(shown, "LanmelinEquipmentPanel").Y));
+            Assert.Equal(1m, Where(shown, "LanmelinCapePanel").Scale);
             Run("quit");
         }
     }
