@@ -916,7 +916,8 @@ namespace CyviLio
 
     /// <summary>
     /// After the game's equipment update, each equipped utility held in PlayerSlots that uses
-    /// durability is drained for the frame's dt through ValheimAccess. Released overflow items are
+    /// durability and is not in a native utility or trinket field is drained for the frame's dt
+    /// through ValheimAccess. Released overflow items are
     /// not in PlayerSlots, so this loop does not drain them.
     /// </summary>
     [HarmonyPatch(typeof(Humanoid), "UpdateEquipment")]
@@ -930,7 +931,9 @@ namespace CyviLio
             for (int i = 0; i < slots.Utilities.Length; i++)
             {
                 ItemDrop.ItemData item = slots.Utilities[i].Item;
-                if (item != null && item.m_equipped && item.m_shared != null && item.m_shared.m_useDurability)
+                if (item != null && item.m_equipped && item.m_shared != null && item.m_shared.m_useDurability &&
+                    item != ValheimAccess.GetEquipmentItem(__instance, "m_utilityItem") &&
+                    item != ValheimAccess.GetEquipmentItem(__instance, "m_trinketItem"))
                     ValheimAccess.DrainEquippedItemDurability(__instance, item, dt);
             }
         }
