@@ -853,7 +853,7 @@ namespace CyviLio
                 InvokeLiveVisMethod(vis, "SetLegItem", legs != null ? ItemUtility.PrefabName(legs) : string.Empty);
                 InvokeLiveVisMethod(vis, "SetShoulderItem", shoulder != null ? ItemUtility.PrefabName(shoulder) : string.Empty, shoulder != null ? Mathf.Max(0, shoulder.m_variant) : 0, 1);
                 InvokeLiveVisMethod(vis, "SetTrinketItem", trinket != null ? ItemUtility.PrefabName(trinket) : string.Empty);
-                InvokeLiveVisMethod(vis, "SetUtilityItem", utility != null && utility.m_shared != null ? ItemUtility.PrefabName(utility).GetStableHashCode() : 0);
+                InvokeLiveVisMethod(vis, "SetUtilityItem", utility != null && utility.m_shared != null ? ItemUtility.PrefabName(utility) ?? string.Empty : string.Empty);
                 ApplyBeltStrengthVisualToNativeChannel(player, vis);
                 LanmelinOtherUtilityVisuals.Refresh(player, vis);
             }
