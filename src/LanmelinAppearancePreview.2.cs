@@ -113,7 +113,7 @@ namespace CyviLio
             {
                 // Rebuild a VRM preview once a pending refresh is due, keeping the
                 // current zoom.
-                if (PreviewRefreshPending && Holder != null && Time.frameCount >= PreviewRefreshNotBeforeFrame && string.Equals(ActivePreviewMode, "VRM", StringComparison.OrdinalIgnoreCase))
+                if (PreviewRefreshPending && Holder != null && Time.frameCount >= PreviewRefreshNotBeforeFrame && string.Equals(selectedMode, "VRM", StringComparison.OrdinalIgnoreCase))
                 {
                     float preservedZoom = Zoom;
                     PreviewRefreshPending = false;
