@@ -221,7 +221,7 @@ namespace CyviLio
                 // passed, keeping the current zoom.
                 if (PreviewRefreshPending && Holder != null
                     && Time.frameCount >= PreviewRefreshNotBeforeFrame
-                    && string.Equals(ActivePreviewMode, "VRM", StringComparison.OrdinalIgnoreCase))
+                    && string.Equals(requestedMode, "VRM", StringComparison.OrdinalIgnoreCase))
                 {
                     // Create resets Zoom from config, so the user's current zoom is saved and
                     // restored. Example: config 1, wheel zoom at 2.2; after the rebuild Zoom is
@@ -366,12 +366,12 @@ namespace CyviLio
             string prefab = string.Empty;
             if (utility != null && utility.m_shared != null)
             {
-                // A throwing PrefabName leaves prefab empty, which is then handled like an empty
-                // utility slot.
+                // A throwing PrefabName leaves prefab empty, so the BeltStrength rule below still
+                // applies.
                 try { prefab = ItemUtility.PrefabName(utility) ?? string.Empty; }
                 catch { }
             }
-            if (!string.IsNullOrEmpty(prefab) && !LanmelinAppearanceController.IsBeltStrengthPrefab(prefab)) return;
+            if (utility == null || (!string.IsNullOrEmpty(prefab) && !LanmelinAppearanceController.IsBeltStrengthPrefab(prefab))) return;
             int hash = utility != null && LanmelinAppearanceController.HasVisibleBeltStrengthAppearance() ? "BeltStrength".GetStableHashCode() : 0;
             try
             {
@@ -427,13 +427,13 @@ namespace CyviLio
                         if (initialized)
                         {
                             fallbackTarget = previewBounds.center;
-                            // Vertical distance is the bounds height over twice the field of view
-                            // in radians. Example: 1.8 units over 0.908 rad gives about 1.98.
-                            float heightDistance = previewBounds.size.y / (FieldOfView * 2f * Mathf.Deg2Rad);
+                            // Vertical distance is the bounds height over twice the tangent of
+                            // half the field of view. Example: 1.8 units over 0.462 gives about 3.90.
+                            float heightDistance = previewBounds.size.y / (2f * Mathf.Tan(FieldOfView * Mathf.Deg2Rad * 0.5f));
                             // Horizontal fit narrows the angle by the camera aspect when it is
                             // below 1. Example: aspect 0.533 gives 13.86°, tan(6.93°) ≈ 0.1216, so
                             // a 0.8-unit-wide model needs 0.8 / 0.243 ≈ 3.29 units; the larger of
-                            // the two distances wins, here 3.29.
+                            // the two distances wins, here 3.90.
                             float aspectAwareFov = (FieldOfView * Mathf.Deg2Rad) * Mathf.Min(Camera.aspect, 1f);
                             float horizontalDistance = previewBounds.size.x / (2f * Mathf.Tan(aspectAwareFov * 0.5f));
                             fallbackDistance = Mathf.Max(heightDistance, horizontalDistance);
@@ -506,7 +506,7 @@ namespace CyviLio
 
         /// <summary>
         /// Has effect only for VRM, configured or active. Update acts on the flag only while Holder
-        /// exists and the active mode is VRM, and then rebuilds the preview once, keeping zoom.
+        /// exists and the chosen mode is VRM, and then rebuilds the preview once, keeping zoom.
         /// </summary>
         internal static void Invalidate()
         {
@@ -536,7 +536,7 @@ namespace CyviLio
             if (playerPrefab == null) return false;
             try
             {
-                // Drops any old texture first; Update's EnsureTexture then allocates a new one and
+                // Drops any old texture first; EnsureTexture below then allocates a new one and
                 // attaches it to the new camera.
                 ReleaseTexture();
                 Holder = new GameObject("CyviLio_AppearancePreview");
@@ -634,8 +634,8 @@ namespace CyviLio
                     Camera.allowHDR = false;
                     Camera.allowMSAA = false;
                     Camera.enabled = false;
-                    // HasStableFraming was cleared above, so target and base distance are measured
-                    // in this call.
+                    // Provisional framing; target and base distance are measured again once the
+                    // holder is active and the texture sets the camera aspect.
                     FrameCameraToModel();
 
                     // Warm point light above, to the side of and in front of the model, with
@@ -673,8 +673,10 @@ namespace CyviLio
                 // afterwards with the preserved zoom.
                 Zoom = Mathf.Clamp(CyviLioPlugin.AppearancePreviewZoom != null ? CyviLioPlugin.AppearancePreviewZoom.Value : 1f, 0.5f, 3f);
                 LastConfigZoom = Zoom;
-                // HasStableFraming is already set, so this only applies the new Zoom to the cached
-                // distance.
+                // The holder is active now and the texture sets the camera aspect, so framing is
+                // measured again here and the new Zoom applied.
+                EnsureTexture();
+                HasStableFraming = false;
                 FrameCameraToModel();
                 return true;
             }
