@@ -511,9 +511,7 @@ namespace CyviLio
             float rowHeight = 47f * Mathf.Max(0.5f, CyviLioPlugin.AppearanceScale.Value);
             float top = (clamped / 2) * rowHeight;
             float bottom = top + rowHeight;
-            float viewport = SelectedSlot == 4
-                ? 156f * Mathf.Max(0.5f, CyviLioPlugin.AppearanceScale.Value)
-                : 176f * Mathf.Max(0.5f, CyviLioPlugin.AppearanceScale.Value);
+            float viewport = 156f * Mathf.Max(0.5f, CyviLioPlugin.AppearanceScale.Value);
 
             if (top < SelectionScroll.y)
             {
@@ -767,7 +765,7 @@ namespace CyviLio
         {
             int fontSize = 7;
             if (CyviLioPlugin.GetLanguageCode() == "de" &&
-                string.Equals(text, "Ausblenden", StringComparison.Ordinal))
+                string.Equals(text, "Ausgeblendet", StringComparison.Ordinal))
             {
                 fontSize = 6;
             }
