@@ -107,6 +107,13 @@ namespace CyviLio
             RectTransform container = GetContainer(gui);
             if (container == null || !container.gameObject.activeInHierarchy)
             {
+                if (Dragging)
+                {
+                    Dragging = false;
+                    LanmelinOverlayPanelDragCapture.End(LanmelinOverlayDragOwner.Container);
+                    GUIUtility.hotControl = 0;
+                }
+
                 return;
             }
 
