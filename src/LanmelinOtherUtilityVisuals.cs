@@ -1298,7 +1298,9 @@ namespace CyviLio
                 }
                 ParameterInfo[] parameters = attachItemMethod.GetParameters();
                 object[] args = parameters.Length == 6 ? new object[] { hash, variant, parent.transform, false, false, quality } : new object[] { hash, variant, parent.transform, false, false };
-                GameObject visual = attachItemMethod.Invoke(vis, args) as GameObject;
+                GameObject visual;
+                try { visual = attachItemMethod.Invoke(vis, args) as GameObject; }
+                catch { UnityEngine.Object.Destroy(parent); throw; }
                 Transform derivedParent = parent.transform;
                 // With a by-ref parent parameter the call may put a different Transform into
                 // args[2], and the visual is then kept under that one.
