@@ -942,7 +942,7 @@ namespace CyviLio {
                         else LanmelinAppearanceController.SetOtherHidden(player,true);
                     } else if (AppearanceControl==0) {
                         LanmelinAppearanceController.ClearSlot(player,(LanmelinAppearanceSlot)AppearanceTab);
-                    } else {
+                    } else if (cur!=null) {
                         LanmelinAppearanceController.SetSlot(player,(LanmelinAppearanceSlot)AppearanceTab,cur.Prefab,cur.Variant,true);
                     }
                     LanmelinAppearancePreview.Invalidate();
