@@ -898,7 +898,7 @@ namespace CyviLio
                         {
                             if (ReferenceEquals(items[i], selectedItem))
                             {
-                                selected = i;
+                                selected = GetCompactSelectedIndex(player, bar);
                                 break;
                             }
                         }
