@@ -142,7 +142,7 @@ namespace CyviLio
                 {
                     var icon = item.m_shared.m_icons[Mathf.Clamp(item.m_variant, 0, item.m_shared.m_icons.Length - 1)];
                     RectSet(Img("Icon", Root.transform, icon, Color.white).rectTransform, new Vector2(6, -12), new Vector2(32, 32));
-                    RectSet(Txt("Name", Root.transform, item.m_shared.m_name ?? "", 9, TextAnchor.UpperLeft).rectTransform, new Vector2(43, -13), new Vector2(93, 13));
+                    RectSet(Txt("Name", Root.transform, Localization.instance != null ? Localization.instance.Localize(item.m_shared.m_name ?? "") : (item.m_shared.m_name ?? ""), 9, TextAnchor.UpperLeft).rectTransform, new Vector2(43, -13), new Vector2(93, 13));
                     var preview = LanmelinRecycleController.Preview;
                     RectSet(Txt("Action", Root.transform, preview != null ? RecycleUiText("リサイクル","Recycle") : RecycleUiText("素材・削除のみ","Materials / Delete only"), 8, TextAnchor.MiddleCenter).rectTransform, new Vector2(43, -31), new Vector2(45, 18));
                     RectSet(Txt("Delete", Root.transform, RecycleUiText("削除","Delete"), 8, TextAnchor.MiddleCenter).rectTransform, new Vector2(91, -31), new Vector2(45, 18));
