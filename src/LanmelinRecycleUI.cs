@@ -12,7 +12,6 @@ namespace CyviLio
         private static bool ConfirmPending;
         private static bool Dragging;
         private static Vector2 DragOffset;
-        private static Vector2 LastMousePosition;
         private static readonly System.Reflection.FieldInfo DragItemField =
             AccessTools.Field(typeof(InventoryGui), "m_dragItem");
 
@@ -31,7 +30,11 @@ namespace CyviLio
                 !InventoryGui.IsVisible())
                 return false;
 
-            Vector2 mouse = Event.current != null ? Event.current.mousePosition : LastMousePosition;
+            Vector2 mouse;
+            if (Event.current != null)
+                mouse = Event.current.mousePosition;
+            else if (!LanmelinOverlayMouseUtil.TryGetTopLeftMouse(out mouse))
+                return false;
 
             float scale = Mathf.Max(0.5f, CyviLioPlugin.RecycleScale.Value);
             Rect panel = LanmelinOverlayCoordinateUtil.GetPanelRect(PanelRect.width, PanelRect.height, CyviLioPlugin.RecycleX.Value, CyviLioPlugin.RecycleY.Value, CyviLioPlugin.RecycleScale.Value);
