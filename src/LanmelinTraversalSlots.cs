@@ -13,7 +13,7 @@ namespace CyviLio
         private static void Postfix(Humanoid __instance, VisEquipment visEq)
         {
             Player player = __instance as Player;
-            if(player == Player.m_localPlayer && visEq != null)
+            if(player != null && player == Player.m_localPlayer && visEq != null)
             {
                 VisEquipment originalVisual = null;
                 try
@@ -53,7 +53,7 @@ namespace CyviLio
                 owner = __instance.GetComponentInParent<Player>();
             }
 
-            if(owner == Player.m_localPlayer)
+            if(owner != null && owner == Player.m_localPlayer)
             {
                 LanmelinAppearanceController.ApplyBeltStrengthVisualToNativeChannel(owner, __instance);
                 LanmelinOtherUtilityVisuals.Refresh(owner, __instance);
@@ -96,7 +96,7 @@ namespace CyviLio
             }
 
             Player owner = GetOwner(__instance);
-            if(owner != Player.m_localPlayer)
+            if(owner == null || owner != Player.m_localPlayer)
             {
                 return;
             }
@@ -199,7 +199,8 @@ namespace CyviLio
                 return;
             }
 
-            if(GetOwner(__instance) != Player.m_localPlayer)
+            Player owner = GetOwner(__instance);
+            if(owner == null || owner != Player.m_localPlayer)
             {
                 return;
             }
