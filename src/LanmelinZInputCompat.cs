@@ -137,8 +137,7 @@ namespace CyviLio
             MethodInfo[] methods = typeof(ZInput).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
 
             // The first pass looks only for a parameterless float overload. If one is found,
-            // Resolve returns at once, so in that case the vector method is not looked up and
-            // stays null.
+            // the bool pass below is skipped, but the vector method is still looked up.
             for (int i = 0; i < methods.Length; i++)
             {
                 MethodInfo method = methods[i];
@@ -150,13 +149,13 @@ namespace CyviLio
                 if (method.GetParameters().Length == 0)
                 {
                     CachedMethod = method;
-                    return;
+                    break;
                 }
             }
 
             // The second pass runs only when no parameterless overload exists, and it accepts a
             // single bool parameter.
-            for (int i = 0; i < methods.Length; i++)
+            for (int i = 0; CachedMethod == null && i < methods.Length; i++)
             {
                 MethodInfo method = methods[i];
                 if (method.Name != "GetJoyRightStickY" || method.ReturnType != typeof(float))
