@@ -228,7 +228,7 @@ namespace CyviLio
             var grid = gui?.m_playerGrid;
             var values = grid ? HarmonyLib.AccessTools.Field(typeof(InventoryGrid), "m_elements")?.GetValue(grid) as System.Collections.IList : null;
             var element = values != null && slotIndex < values.Count ? values[slotIndex] as Component : null;
-            var display = element?.GetComponentInChildren<ItemDrop.ItemData>();
+            ItemDrop.ItemData display = null;
             if (display != null && EquipmentSlotsGridUI.ItemFitsMigratedSlot(display, slotIndex))
             {
                 return display;
