@@ -1618,7 +1618,9 @@ namespace CyviLio
                 object[] arguments = parameters.Length == 6
                     ? new object[] { hash, variant, attachJoint.transform, false, false, quality }
                     : new object[] { hash, variant, attachJoint.transform, false, false };
-                GameObject visual = attachItem.Invoke(vis, arguments) as GameObject;
+                GameObject visual;
+                try { visual = attachItem.Invoke(vis, arguments) as GameObject; }
+                catch { UnityEngine.Object.Destroy(attachJoint); throw; }
                 Transform attachment = attachJoint.transform;
                 if (parameters.Length >= 3 && parameters[2].ParameterType.IsByRef)
                 {
@@ -2730,9 +2732,14 @@ namespace CyviLio
                         GameObject attachJoint = CreateIsolatedAttachJoint(socket, prefabName);
                         if (attachJoint != null)
                         {
-                            GameObject visual = attachItem.GetParameters().Length == 6
-                                ? attachItem.Invoke(vis, new object[] { hash, variant, attachJoint.transform, false, false, quality }) as GameObject
-                                : attachItem.Invoke(vis, new object[] { hash, variant, attachJoint.transform, false, false }) as GameObject;
+                            GameObject visual;
+                            try
+                            {
+                                visual = attachItem.GetParameters().Length == 6
+                                    ? attachItem.Invoke(vis, new object[] { hash, variant, attachJoint.transform, false, false, quality }) as GameObject
+                                    : attachItem.Invoke(vis, new object[] { hash, variant, attachJoint.transform, false, false }) as GameObject;
+                            }
+                            catch { UnityEngine.Object.Destroy(attachJoint); throw; }
                             if (visual != null)
                             {
                                 return new List<GameObject>() { attachJoint, visual };
