@@ -205,7 +205,7 @@ namespace CyviLio
                     for (var hitIndex = 0; hitIndex < hits.Count; hitIndex++)
                     {
                         var hit = hits[hitIndex].gameObject;
-                        if ((Object)hit == (Object)null || (Object)hit.GetComponentInParent<Component>() == (Object)null)
+                        if (hit == null || hit.GetComponentInParent<Component>() == null)
                         {
                             continue;
                         }
@@ -213,7 +213,7 @@ namespace CyviLio
                         for (var elementIndex = baseOffset; elementIndex < values.Count && elementIndex < baseOffset + ReservedCells; elementIndex++)
                         {
                             var element = values[elementIndex] as Component;
-                            if ((Object)element == (Object)null)
+                            if (element == null)
                             {
                                 continue;
                             }
@@ -242,7 +242,7 @@ namespace CyviLio
                     }
 
                     var rect = element.GetComponent<RectTransform>();
-                    if ((Object)rect == (Object)null || !element.gameObject.activeInHierarchy)
+                    if (rect == null || !element.gameObject.activeInHierarchy)
                     {
                         continue;
                     }
@@ -256,7 +256,7 @@ namespace CyviLio
                     for (var i = 0; i < 4; i++)
                     {
                         var p = corners[i];
-                        if ((Object)uiCamera != null)
+                        if (uiCamera != null)
                         {
                             p = uiCamera.WorldToScreenPoint(p);
                         }
@@ -308,7 +308,7 @@ namespace CyviLio
 
         internal static int GetCustomPanelIndex(GameObject go)
         {
-            if ((Object)go == (Object)null)
+            if (go == null)
             {
                 return -1;
             }
@@ -316,18 +316,18 @@ namespace CyviLio
             for (var i = 0; i < Panels.Count; i++)
             {
                 var panel = Panels[i];
-                if ((Object)panel?.Root == (Object)null || (Object)panel.Rect == (Object)null)
+                if (panel?.Root == null || panel.Rect == null)
                 {
                     continue;
                 }
 
-                if ((Object)go.transform == (Object)panel.Root.transform || go.transform.IsChildOf(panel.Root.transform))
+                if (go.transform == panel.Root.transform || go.transform.IsChildOf(panel.Root.transform))
                 {
                     return i;
                 }
 
                 var goRect = go.GetComponent<RectTransform>();
-                if ((Object)goRect == (Object)null)
+                if (goRect == null)
                 {
                     continue;
                 }
@@ -3836,7 +3836,7 @@ namespace CyviLio
 
         private static Vector2 GamepadScreenPoint(RectTransform rt)
         {
-            if ((Object)rt == (Object)null)
+            if (rt == null)
                 return Vector2.zero;
             try
             {

@@ -7,7 +7,7 @@ internal static class LanmelinBlockPvpWhilePanelDraggingPatch
   private static bool Prefix(Player __instance)
   {
     if (
-      (UnityEngine.Object)__instance == (UnityEngine.Object)Player.m_localPlayer
+      __instance == Player.m_localPlayer
       && LanmelinOverlayPanelDragCapture.IsDragging
       && InventoryGui.IsVisible()
     )

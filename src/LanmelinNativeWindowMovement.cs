@@ -25,8 +25,8 @@ internal static class LanmelinNativeWindowMovement
   {
     InventoryGui gui = InventoryGui.instance;
     if (
-      (UnityEngine.Object)gui == (UnityEngine.Object)null
-      || (UnityEngine.Object)gui.m_inventoryRoot == (UnityEngine.Object)null
+      gui == null
+      || gui.m_inventoryRoot == null
       || !InventoryGui.IsVisible()
     )
     {
@@ -60,8 +60,8 @@ internal static class LanmelinNativeWindowMovement
   {
     InventoryGui gui = InventoryGui.instance;
     if (
-      (UnityEngine.Object)gui == (UnityEngine.Object)null
-      || (UnityEngine.Object)gui.m_inventoryRoot == (UnityEngine.Object)null
+      gui == null
+      || gui.m_inventoryRoot == null
       || !InventoryGui.IsVisible()
     )
       return;
@@ -69,7 +69,7 @@ internal static class LanmelinNativeWindowMovement
     ApplyAllStored(GetTargets(gui));
     try
     {
-      if ((UnityEngine.Object)Player.m_localPlayer != (UnityEngine.Object)null)
+      if (Player.m_localPlayer != null)
         EquipmentSlotsGridUI.RefreshSlotElements(gui, Player.m_localPlayer);
     }
     catch
@@ -163,8 +163,8 @@ internal static class LanmelinNativeWindowMovement
   {
     InventoryGui gui = InventoryGui.instance;
     if (
-      (UnityEngine.Object)gui == (UnityEngine.Object)null
-      || (UnityEngine.Object)gui.m_inventoryRoot == (UnityEngine.Object)null
+      gui == null
+      || gui.m_inventoryRoot == null
       || !InventoryGui.IsVisible()
     )
     {
@@ -186,7 +186,7 @@ internal static class LanmelinNativeWindowMovement
         UnityEngine.RectTransform draggedTarget = (
           DragTarget >= 0 && DragTarget < targets.Length ? targets[DragTarget] : null
         );
-        if (draggedTarget != null && (UnityEngine.Object)DragParent != (UnityEngine.Object)null)
+        if (draggedTarget != null && DragParent != null)
         {
           UnityEngine.Vector2 mouse = new UnityEngine.Vector2(
             e.mousePosition.x,
@@ -227,7 +227,7 @@ internal static class LanmelinNativeWindowMovement
     {
       UnityEngine.RectTransform rt = targets[i];
       if (
-        (UnityEngine.Object)rt == (UnityEngine.Object)null
+        rt == null
         || moveEntries[i] == null
         || !moveEntries[i].Value
         || !((UnityEngine.Component)rt).gameObject.activeInHierarchy
@@ -251,7 +251,7 @@ internal static class LanmelinNativeWindowMovement
         UnityEngine.Camera startCamera = GetCanvasCamera(DragParent);
         UnityEngine.Vector2 localStart;
         DragStartMouseLocal = (
-          (UnityEngine.Object)DragParent != (UnityEngine.Object)null
+          DragParent != null
           && UnityEngine.RectTransformUtility.ScreenPointToLocalPointInRectangle(
             DragParent,
             startMouse,
@@ -285,7 +285,7 @@ internal static class LanmelinNativeWindowMovement
 
   private static UnityEngine.RectTransform GetFieldRect(InventoryGui gui, string fieldName)
   {
-    if ((UnityEngine.Object)gui == (UnityEngine.Object)null)
+    if (gui == null)
       return null;
     try
     {
@@ -297,13 +297,13 @@ internal static class LanmelinNativeWindowMovement
       );
       object value = (field != null) ? field.GetValue(gui) : null;
       UnityEngine.RectTransform rt = value as UnityEngine.RectTransform;
-      if ((UnityEngine.Object)rt != (UnityEngine.Object)null)
+      if (rt != null)
         return rt;
       UnityEngine.GameObject obj = value as UnityEngine.GameObject;
-      if ((UnityEngine.Object)obj != (UnityEngine.Object)null)
+      if (obj != null)
         return obj.GetComponent<UnityEngine.RectTransform>();
       UnityEngine.Component component = value as UnityEngine.Component;
-      return (UnityEngine.Object)component != (UnityEngine.Object)null
+      return component != null
         ? component.GetComponent<UnityEngine.RectTransform>()
         : null;
     }
@@ -405,7 +405,7 @@ internal static class LanmelinNativeWindowMovement
     BepInEx.Configuration.ConfigEntry<bool> initialized
   )
   {
-    if ((UnityEngine.Object)target == (UnityEngine.Object)null || initialized == null || initialized.Value)
+    if (target == null || initialized == null || initialized.Value)
       return;
 
     GetX(index).Value = target.anchoredPosition.x;
@@ -435,7 +435,7 @@ internal static class LanmelinNativeWindowMovement
   )
   {
     if (
-      (UnityEngine.Object)target == (UnityEngine.Object)null
+      target == null
       || x == null
       || y == null
       || initialized == null
@@ -459,7 +459,7 @@ internal static class LanmelinNativeWindowMovement
     UnityEngine.Vector2 mouse
   )
   {
-    if ((UnityEngine.Object)target == (UnityEngine.Object)null)
+    if (target == null)
       return false;
 
     if (index == 0 || index == 6)
@@ -524,10 +524,10 @@ internal static class LanmelinNativeWindowMovement
 
   private static UnityEngine.Camera GetCanvasCamera(UnityEngine.RectTransform rt)
   {
-    if ((UnityEngine.Object)rt == (UnityEngine.Object)null)
+    if (rt == null)
       return null;
     UnityEngine.Canvas canvas = ((UnityEngine.Component)rt).GetComponentInParent<UnityEngine.Canvas>();
-    if ((UnityEngine.Object)canvas == (UnityEngine.Object)null || canvas.renderMode == UnityEngine.RenderMode.ScreenSpaceOverlay)
+    if (canvas == null || canvas.renderMode == UnityEngine.RenderMode.ScreenSpaceOverlay)
       return null;
     return canvas.worldCamera;
   }

@@ -62,12 +62,12 @@ namespace CyviLio
 
         internal static bool IsVanillaBar(HotkeyBar bar)
         {
-            return (UnityEngine.Object)bar != (UnityEngine.Object)null && ReferenceEquals(bar, GetVanillaBar());
+            return bar != null && ReferenceEquals(bar, GetVanillaBar());
         }
 
         internal static bool IsCustomBar(HotkeyBar bar)
         {
-            if ((UnityEngine.Object)bar == (UnityEngine.Object)null)
+            if (bar == null)
                 return false;
 
             for (int i = 0; i < Bars.Length; i++)
@@ -81,11 +81,11 @@ namespace CyviLio
 
         internal static HotkeyBar GetVanillaBar()
         {
-            if ((UnityEngine.Object)Hud.instance?.m_rootObject == (UnityEngine.Object)null)
+            if (Hud.instance?.m_rootObject == null)
                 return null;
 
             Transform vanilla = Hud.instance.m_rootObject.transform.Find("HotKeyBar");
-            if ((UnityEngine.Object)vanilla == (UnityEngine.Object)null)
+            if (vanilla == null)
                 return null;
 
             return vanilla.GetComponent<HotkeyBar>();
@@ -93,14 +93,14 @@ namespace CyviLio
 
         private static void SetSelected(HotkeyBar bar, int value)
         {
-            if ((UnityEngine.Object)bar == (UnityEngine.Object)null || SelectedField == null)
+            if (bar == null || SelectedField == null)
                 return;
             try { SelectedField.SetValue(bar, value); } catch { }
         }
 
         private static int GetElementCount(HotkeyBar bar)
         {
-            if ((UnityEngine.Object)bar == (UnityEngine.Object)null || ElementsField == null)
+            if (bar == null || ElementsField == null)
                 return 0;
             try
             {
@@ -115,7 +115,7 @@ namespace CyviLio
 
         private static int GetSelected(HotkeyBar bar)
         {
-            if ((UnityEngine.Object)bar == (UnityEngine.Object)null || SelectedField == null)
+            if (bar == null || SelectedField == null)
                 return -1;
             try
             {
@@ -304,7 +304,7 @@ namespace CyviLio
 
         internal static void RefreshSelectionVisualsForController(Player player)
         {
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null || !Built)
+            if (player == null || !Built)
                 return;
 
             RefreshSelectionVisuals(player);
@@ -344,7 +344,7 @@ namespace CyviLio
 
         private static bool TryHandleKeyboardHotkeys(Player player)
         {
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null || !IsHotbarInputActive())
+            if (player == null || !IsHotbarInputActive())
                 return false;
 
             for (int bar = 0; bar < Bars.Length; bar++)
@@ -555,7 +555,7 @@ namespace CyviLio
 
         private static bool IsVanillaEdgePressReady(HotkeyBar vanilla, int selected, int last, bool right, bool left)
         {
-            if ((UnityEngine.Object)vanilla == (UnityEngine.Object)null)
+            if (vanilla == null)
                 return false;
 
             // Important: do NOT trust the selected+button snapshot by itself.
@@ -577,7 +577,7 @@ namespace CyviLio
 
         internal static bool TryHandleGamepadNavigationBeforeHotkeyBarUpdate(Player player, HotkeyBar instance)
         {
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null || (UnityEngine.Object)instance == (UnityEngine.Object)null || !IsHotbarInputActive())
+            if (player == null || instance == null || !IsHotbarInputActive())
                 return false;
 
             if (!ZInput.IsGamepadActive())
@@ -788,7 +788,7 @@ namespace CyviLio
 
         internal static bool TryHandleVanillaEdgeNavigation(Player player, HotkeyBar vanilla)
         {
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null || (UnityEngine.Object)vanilla == (UnityEngine.Object)null || !IsVanillaBar(vanilla))
+            if (player == null || vanilla == null || !IsVanillaBar(vanilla))
                 return false;
 
             if (!ZInput.IsGamepadActive() || !IsHotbarInputActive())
@@ -847,7 +847,7 @@ namespace CyviLio
 
         internal static void UpdateGamepadBarController(Player player)
         {
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null || !IsHotbarInputActive())
+            if (player == null || !IsHotbarInputActive())
                 return;
 
             if (KeyboardHotkeyHandledFrame != Time.frameCount)
@@ -856,7 +856,7 @@ namespace CyviLio
 
         private static void RefreshSelectionVisuals(Player player)
         {
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null || UpdateIconsMethod == null)
+            if (player == null || UpdateIconsMethod == null)
                 return;
 
             var vanilla = GetVanillaBar();
@@ -967,12 +967,12 @@ namespace CyviLio
 
         internal static bool ShouldSuppressVanillaHotbarUpdate(HotkeyBar bar)
         {
-            if ((UnityEngine.Object)bar == (UnityEngine.Object)null)
+            if (bar == null)
                 return false;
 
             var vanilla = GetVanillaBar();
 
-            if ((UnityEngine.Object)bar == (UnityEngine.Object)vanilla && CurrentBar >= 0)
+            if (bar == vanilla && CurrentBar >= 0)
             {
                 // The native bar must never claim ownership while a custom bar is active.
                 // m_selected may remain stale in vanilla, so clear it before any update.
@@ -1468,7 +1468,7 @@ namespace CyviLio
 
         private static ItemDrop.ItemData GetActuallyActiveAmmo(Player player)
         {
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null)
+            if (player == null)
                 return null;
 
             return ValheimAccess.GetEquipmentItem(player, "m_ammoItem");
@@ -1476,7 +1476,7 @@ namespace CyviLio
 
         private static int GetCompactSelectedIndex(Player player, int bar)
         {
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null || bar < 0 || bar > 1)
+            if (player == null || bar < 0 || bar > 1)
                 return -1;
 
             ItemDrop.ItemData selected = CurrentSelectedItems[bar];
@@ -1504,7 +1504,7 @@ namespace CyviLio
 
         private static int GetCompactActualCapeIndex(Player player)
         {
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null)
+            if (player == null)
                 return -1;
 
             // A released shoulder item does not count as the equipped cape.
@@ -1544,7 +1544,7 @@ namespace CyviLio
 
         private static void SyncCursorToSelectedItem(Player player, int bar)
         {
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null || bar < 0 || bar > 1)
+            if (player == null || bar < 0 || bar > 1)
                 return;
 
             var items = GetItems(player, bar) ?? new ItemDrop.ItemData[0];
@@ -1636,7 +1636,7 @@ namespace CyviLio
 
         internal static void SetQuickBarSelectionForUse(Player player, int bar, int logicalIndex)
         {
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null ||
+            if (player == null ||
                 bar < 0 || bar >= Bars.Length)
             {
                 return;
@@ -1671,7 +1671,7 @@ namespace CyviLio
 
         internal static void ForceRefreshBar(Player player, int bar)
         {
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null ||
+            if (player == null ||
                 bar < 0 || bar >= Bars.Length)
             {
                 return;
@@ -1715,8 +1715,8 @@ namespace CyviLio
 
         private static void SyncCapeNativeEquippedIndicator(Player player)
         {
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null ||
-                (UnityEngine.Object)Bars[0] == (UnityEngine.Object)null)
+            if (player == null ||
+                Bars[0] == null)
             {
                 return;
             }
@@ -1769,8 +1769,8 @@ namespace CyviLio
 
         private static void SyncAmmoNativeEquippedIndicator(Player player)
         {
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null ||
-                (UnityEngine.Object)Bars[1] == (UnityEngine.Object)null)
+            if (player == null ||
+                Bars[1] == null)
             {
                 return;
             }
@@ -1822,7 +1822,7 @@ namespace CyviLio
 
         internal static void RefreshCustomBars(Player player)
         {
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null)
+            if (player == null)
                 return;
 
             EnsureBars();
@@ -2042,7 +2042,7 @@ namespace CyviLio
 
         private static void RenderCustomBar(int barIndex, Player player)
         {
-            if (barIndex < 0 || barIndex >= Bars.Length || Bars[barIndex] == null || (UnityEngine.Object)player == (UnityEngine.Object)null)
+            if (barIndex < 0 || barIndex >= Bars.Length || Bars[barIndex] == null || player == null)
                 return;
 
             try
@@ -2184,7 +2184,7 @@ namespace CyviLio
         {
             Player player = Player.m_localPlayer;
 
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null)
+            if (player == null)
                 return;
 
             EnsureBars();

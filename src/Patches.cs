@@ -45,7 +45,7 @@ namespace CyviLio
 
             InventoryGui gui = InventoryGui.instance;
             Player player = Player.m_localPlayer;
-            if ((UnityEngine.Object)gui != (UnityEngine.Object)null && (UnityEngine.Object)player != (UnityEngine.Object)null && (UnityEngine.Object)__instance == (UnityEngine.Object)gui.m_playerGrid && item != null)
+            if (gui != null && player != null && __instance == gui.m_playerGrid && item != null)
             {
                 // A utility refresh is needed when either end of the drag touches indices 6 to 11.
                 // For example, moving an item marked for slot 8 to a plain cell still refreshes,
@@ -61,7 +61,7 @@ namespace CyviLio
             // was null. A missing GUI, player or item always falls back to the game's drop.
             InventoryGui vanillaGui = InventoryGui.instance;
             Player vanillaPlayer = Player.m_localPlayer;
-            if ((UnityEngine.Object)vanillaGui == (UnityEngine.Object)null || (UnityEngine.Object)vanillaPlayer == (UnityEngine.Object)null || item == null)
+            if (vanillaGui == null || vanillaPlayer == null || item == null)
                 return true;
 
             Inventory vanillaInventory = PlayerInventoryAccess.Get(vanillaPlayer);
@@ -69,7 +69,7 @@ namespace CyviLio
             // On a grid that is not the player grid, the only custom case is an item from the main
             // inventory dropped onto an occupied container cell. Every other drop there goes to
             // the game's drop.
-            if ((UnityEngine.Object)__instance != (UnityEngine.Object)vanillaGui.m_playerGrid)
+            if (__instance != vanillaGui.m_playerGrid)
             {
                 if (vanillaInventory != null && fromInventory == vanillaInventory)
                 {
@@ -214,9 +214,9 @@ namespace CyviLio
         {
             InventoryGui gui = InventoryGui.instance;
             Player player = Player.m_localPlayer;
-            if ((UnityEngine.Object)gui == (UnityEngine.Object)null ||
-                (UnityEngine.Object)player == (UnityEngine.Object)null ||
-                (UnityEngine.Object)__instance != (UnityEngine.Object)gui.m_playerGrid ||
+            if (gui == null ||
+                player == null ||
+                __instance != gui.m_playerGrid ||
                 item == null)
                 return;
 
@@ -303,11 +303,11 @@ namespace CyviLio
         /// </summary>
         private static void Prefix(InventoryGrid __instance)
         {
-            if ((UnityEngine.Object)InventoryGui.instance == (UnityEngine.Object)null || (UnityEngine.Object)__instance != (UnityEngine.Object)InventoryGui.instance.m_playerGrid)
+            if (InventoryGui.instance == null || __instance != InventoryGui.instance.m_playerGrid)
                 return;
 
             Player player = Player.m_localPlayer;
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null)
+            if (player == null)
                 return;
 
             EquipmentSlotsGridUI.PrepareInventoryForVanillaUpdate(player);
@@ -319,11 +319,11 @@ namespace CyviLio
         /// </summary>
         private static void Postfix(InventoryGrid __instance)
         {
-            if ((UnityEngine.Object)InventoryGui.instance == (UnityEngine.Object)null || (UnityEngine.Object)__instance != (UnityEngine.Object)InventoryGui.instance.m_playerGrid)
+            if (InventoryGui.instance == null || __instance != InventoryGui.instance.m_playerGrid)
                 return;
 
             Player player = Player.m_localPlayer;
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null)
+            if (player == null)
                 return;
 
             EquipmentSlotsGridUI.RefreshSlotElements(InventoryGui.instance, player);
@@ -345,7 +345,7 @@ namespace CyviLio
 
             // Only the local player is affected, so other Player instances keep their normal
             // limit.
-            if ((UnityEngine.Object)__instance == (UnityEngine.Object)null || (UnityEngine.Object)__instance != (UnityEngine.Object)Player.m_localPlayer)
+            if (__instance == null || __instance != Player.m_localPlayer)
                 return;
 
             __result = 999999f;
@@ -422,7 +422,7 @@ namespace CyviLio
         /// </summary>
         private static void Prefix(Player __instance, int rows)
         {
-            if ((UnityEngine.Object)__instance == (UnityEngine.Object)null || (UnityEngine.Object)__instance != (UnityEngine.Object)Player.m_localPlayer)
+            if (__instance == null || __instance != Player.m_localPlayer)
                 return;
 
             EquipmentSlotsGridUI.CaptureVanillaRows(__instance, rows);
@@ -430,7 +430,7 @@ namespace CyviLio
 
         private static void Postfix(Player __instance)
         {
-            if ((UnityEngine.Object)__instance == (UnityEngine.Object)null || (UnityEngine.Object)__instance != (UnityEngine.Object)Player.m_localPlayer)
+            if (__instance == null || __instance != Player.m_localPlayer)
                 return;
 
             // Skipped while a player load is in progress, so the load's own row handling is not
@@ -458,7 +458,7 @@ namespace CyviLio
         /// </summary>
         private static void Prefix(Player __instance)
         {
-            if ((UnityEngine.Object)__instance == (UnityEngine.Object)null || (UnityEngine.Object)__instance != (UnityEngine.Object)Player.m_localPlayer)
+            if (__instance == null || __instance != Player.m_localPlayer)
                 return;
 
             EquipmentSlotsGridUI.PrepareVanillaRowsRecoveryBeforeSpawn(__instance);
@@ -466,7 +466,7 @@ namespace CyviLio
 
         private static void Postfix(Player __instance)
         {
-            if ((UnityEngine.Object)__instance == (UnityEngine.Object)null || (UnityEngine.Object)__instance != (UnityEngine.Object)Player.m_localPlayer)
+            if (__instance == null || __instance != Player.m_localPlayer)
                 return;
 
             // Order matters here: rows are synchronized and restored first, then the base height
@@ -492,7 +492,7 @@ namespace CyviLio
         private static void Prefix(Inventory __instance, ItemDrop.ItemData item, ref int x, ref int y)
         {
             Player player = Player.m_localPlayer;
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null || __instance == null || PlayerInventoryAccess.Get(player) != __instance || item == null)
+            if (player == null || __instance == null || PlayerInventoryAccess.Get(player) != __instance || item == null)
                 return;
 
             // Skips resizing if the inventory has no m_height field, because the height accessors
@@ -535,7 +535,7 @@ namespace CyviLio
             // nothing pending.
             PendingItem = null;
 
-            if (humanoid == null || (UnityEngine.Object)humanoid != (UnityEngine.Object)Player.m_localPlayer)
+            if (humanoid == null || humanoid != Player.m_localPlayer)
                 return;
 
             if (item != null)
@@ -803,7 +803,7 @@ namespace CyviLio
         private static void Postfix(Inventory __instance, ItemDrop.ItemData item)
         {
             Player player = Player.m_localPlayer;
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null || __instance == null || item == null)
+            if (player == null || __instance == null || item == null)
                 return;
             if (PlayerInventoryAccess.Get(player) != __instance || EquipmentSlotsPlayerLoadState.IsLoading)
                 return;
@@ -846,7 +846,7 @@ namespace CyviLio
         private static bool Prefix(Humanoid __instance)
         {
             Player? player = __instance as Player;
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null || (UnityEngine.Object)player != (UnityEngine.Object)Player.m_localPlayer)
+            if (player == null || player != Player.m_localPlayer)
                 return true;
 
             // During drop protection, which ends in the spawn postfix, the check is skipped
@@ -912,7 +912,7 @@ namespace CyviLio
     {
         private static void Prefix(Player __instance)
         {
-            if ((UnityEngine.Object)__instance == (UnityEngine.Object)null)
+            if (__instance == null)
                 return;
 
             // Runs before the game serializes the inventory, so the written data uses the
@@ -922,7 +922,7 @@ namespace CyviLio
 
         private static void Postfix(Player __instance)
         {
-            if ((UnityEngine.Object)__instance == (UnityEngine.Object)null)
+            if (__instance == null)
                 return;
 
             // Restores the custom layout first, and only then confirms the row recovery, on the
